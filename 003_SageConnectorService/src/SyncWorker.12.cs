@@ -114,10 +114,10 @@ namespace SageConnector.Service
             {
                 // Refresh failures are swallowed, so the answer already sent stands. The tables
                 // catch up on a later pass.
-                try { await SyncEnquiryReferenceTablesAsync(filenamePrefix: "invoice_line_texts"); } catch { /* next poll */ }
+                try { await SyncEnquiryReferenceTablesAsync(CancellationToken.None, onlyType: "invoice_line_texts"); } catch { /* next poll */ }
 
                 // The general posting table must follow the sales invoice too.
-                try { await SyncEnquiryReferenceTablesAsync(filenamePrefix: "invoice_postings"); } catch { /* next poll */ }
+                try { await SyncEnquiryReferenceTablesAsync(CancellationToken.None, onlyType: "invoice_postings"); } catch { /* next poll */ }
             }
         }
         /// <summary>
@@ -298,7 +298,7 @@ namespace SageConnector.Service
                 {
                     // A failure here is logged as a warning and does not stop the allocation
                     // refresh that follows.
-                    try { await SyncSuppliersAsync(force: false); }
+                    try { await SyncSuppliersAsync(fullSync: false, CancellationToken.None); }
                     catch (Exception ex)
                     {
                         _logger.LogWarning(ex, "Supplier sync after purchase request {RequestId} failed", requestId);
@@ -306,7 +306,7 @@ namespace SageConnector.Service
                 }
 
                 // Pick up the allocation just made.
-                try { await SyncEnquiryReferenceTablesAsync(filenamePrefix: "sage_allocations"); }
+                try { await SyncEnquiryReferenceTablesAsync(CancellationToken.None, onlyType: "sage_allocations"); }
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Allocation sync after purchase request {RequestId} failed", requestId);

@@ -85,7 +85,7 @@ public partial class SyncWorker : BackgroundService
                 _logger.LogError(
                     "Transactions read failed ({Count} row(s) came back): nothing sent, read position kept, will retry: {Error}",
                     transactions.Count, readReason);
-                await _socketService.SendSyncResultAsync("transactions", success: false, count: 0, errors: readReason);
+                await _socketService.SendSyncResultAsync("transactions", success: false, recordCount: 0, error: readReason);
                 return false;
             }
 
@@ -103,7 +103,7 @@ public partial class SyncWorker : BackgroundService
                     // The result is reported to the remote side before the failure check, so a
                     // failed send is reported too.
                     await _socketService.SendSyncResultAsync("transactions", result.Success, transactions.Count,
-                        errors: result.Success ? null : string.Join("; ", result.Errors));
+                        error: result.Success ? null : string.Join("; ", result.Errors));
                     if (!result.Success)
                     {
                         _logger.LogError("Bulk transactions sync FAILED ({Count} records) — sentinel NOT advanced, will retry: {Errors}",
@@ -116,7 +116,7 @@ public partial class SyncWorker : BackgroundService
                     // Use Socket.IO for small deltas
                     _logger.LogInformation("Using WebSocket for transactions: {Count} records (below threshold)", transactions.Count);
                     await _socketService.SendSyncDataAsync("transactions", transactions);
-                    await _socketService.SendSyncResultAsync("transactions", success: true, count: transactions.Count);
+                    await _socketService.SendSyncResultAsync("transactions", success: true, recordCount: transactions.Count);
                 }
 
                 // A successful full enumeration reports the whole key set.
@@ -150,7 +150,7 @@ public partial class SyncWorker : BackgroundService
         {
             _logger.LogError(ex, "Error syncing transactions");
             // Any exception returns false before the sentinel calls, so the read position is kept.
-            await _socketService.SendSyncResultAsync("transactions", success: false, count: 0, errors: ex.Message);
+            await _socketService.SendSyncResultAsync("transactions", success: false, recordCount: 0, error: ex.Message);
             return false;
         }
     }

@@ -133,7 +133,7 @@ public partial class SyncWorker : BackgroundService
                     break;
                 case "product_discounts":
                     // Always forced when asked for directly.
-                    await SyncProductDiscountsAsync(force: true);
+                    await SyncProductDiscountsAsync(force: true, CancellationToken.None);
                     break;
                 case "discount_settings":
                     await SyncDiscountSettingsAsync(CancellationToken.None);
@@ -628,7 +628,7 @@ public partial class SyncWorker : BackgroundService
 
         // Discount settings and product discounts follow the customer prices setting.
         await Run("discount_settings", _config.SyncCustomerPrices, () => SyncDiscountSettingsAsync(cancellationToken));
-        await Run("product_discounts", _config.SyncCustomerPrices, () => SyncProductDiscountsAsync(force: fullSync));
+        await Run("product_discounts", _config.SyncCustomerPrices, () => SyncProductDiscountsAsync(force: fullSync, cancellationToken));
         await EnsureConnectedAsync(cancellationToken);
 
         await Run("custom_alerts_product", _config.SyncCustomAlerts, () => SyncCustomAlertsAsync("product", cancellationToken));

@@ -134,9 +134,9 @@ public partial class SyncWorker : BackgroundService
         await SendListAsync("clear_audit_trail_events", () => _sageService.GetClearAuditTrailEvents());
         await SendListAsync("cleared_tran_ranges", () => _sageService.GetClearedTranRanges());
         await SendListAsync("funds", () => _sageService.GetFunds());
-        await SendListAsync("sage_banks", () => _sageService.GetBanks());
+        await SendListAsync("sage_banks", () => _sageService.GetSageBanks());
         await SendListAsync("sofa_categories", () => _sageService.GetSofaCategories());
-        await SendListAsync("sage_stock_categories", () => _sageService.GetStockCategories());
+        await SendListAsync("sage_stock_categories", () => _sageService.GetSageStockCategories());
         await SendListAsync("protx_payments", () => _sageService.GetProtxPayments());
         await SendListAsync("vat_ledger_records", () => _sageService.GetVatLedgerRecords());
         await SendListAsync("financial_periods", () => _sageService.GetFinancialPeriods());
@@ -273,130 +273,6 @@ public partial class SyncWorker : BackgroundService
     }
 
     /// <summary>
-    /// Handles UpdateSalesOrder requests from the server.
-    /// </summary>
-    private async void OnUpdateSalesOrderRequested(object? sender, CreateSalesOrderRequest request)
-    {
-        // Declared outside the try so the catch can still pass the checker's Note. If the failure
-        // comes before construction, the note is null.
-        LedgerDateCheck? checker = null;
-        try
-        {
-            _logger.LogInformation("Processing update sales order request: {RequestId}, {OrderNumber}", 
-                request.RequestId, request.Order?.OrderNumber);
-
-            if (request.Order == null)
-            {
-                // Input failures return before any ledger read, so these replies carry no note.
-                await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null, "Order data is required");
-                return;
-            }
-
-            // An update needs the order number to find the order, so a blank or whitespace-only
-            // number is refused before the ledger is read.
-            if (string.IsNullOrWhiteSpace(request.Order.OrderNumber))
-            {
-                await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null, "Order number is required to update an order");
-                return;
-            }
-
-            // The lock date forbids the movement; a drifted close date is refused or
-            // corrected, per the customer's stated rule.
-            checker = new LedgerDateCheck(_sageService.GetLedgerState(false));
-            // Here the order date goes to the check exactly as sent, with no substitution of
-            // today.
-            var dateResult = checker.Check(request.Order.OrderDate, request.ClosedTo);
-            if (dateResult != null)
-            {
-                // A non-null check result is the refusal text. It goes back with the checker's
-                // note, and nothing is written.
-                await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null,
-                    dateResult, note: checker.Note);
-                return;
-            }
-
-            var updateResult = _sageService.UpdateSalesOrder(request.Order, request.UpdateReason);
-            if (updateResult.Bookmark != null)
-            {
-                _logger.LogInformation("Sales order updated successfully: {OrderNumber}", updateResult.Bookmark);
-                // The bookmark returned by the update is the success value, and any supplier
-                // results travel with it.
-                await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, true, updateResult.Bookmark,
-                    note: checker.Note, supplierResults: updateResult.SupplierResults);
-            }
-            else
-            {
-                // The service's last error is preferred, and the fixed text is used only when it
-                // gives none.
-                var error = _sageService.LastError ?? "Failed to update sales order";
-                _logger.LogWarning("Failed to update sales order: {Error}", error);
-                await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null, error, note: checker.Note);
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error processing update sales order request: {RequestId}", request.RequestId);
-            // ex.Message is sent back as the error text, and the note is included only if the
-            // checker was built before the failure.
-            await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null, ex.Message, note: checker?.Note);
-        }
-    }
-
-    /// <summary>
-    /// Handles CreateSalesOrder requests from the server.
-    /// </summary>
-    private async void OnCreateSalesOrderRequested(object? sender, CreateSalesOrderRequest request)
-    {
-        LedgerDateCheck? checker = null;
-        try
-        {
-            _logger.LogInformation("Processing create sales order request: {RequestId}", request.RequestId);
-
-            if (request.Order == null)
-            {
-                await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, false, null, "Order data is required");
-                return;
-            }
-
-            // The lock date forbids the movement; a drifted close date is refused or
-            // corrected, per the customer's stated rule.
-            checker = new LedgerDateCheck(_sageService.GetLedgerState(false));
-            // An order with no date (default DateTime) is checked as if dated today. Any earlier
-            // explicit date is checked as sent.
-            var dateResult = checker.Check(
-                request.Order.OrderDate == default ? DateTime.Today : request.Order.OrderDate,
-                request.ClosedTo);
-            if (dateResult != null)
-            {
-                await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, false, null,
-                    dateResult, note: checker.Note);
-                return;
-            }
-
-            // The reply's value on success is the bookmark the service returns, not the order
-            // number that was sent in.
-            var orderResult = _sageService.CreateSalesOrder(request.Order);
-            if (orderResult.Bookmark != null)
-            {
-                _logger.LogInformation("Sales order created successfully: {OrderNumber}", orderResult.Bookmark);
-                await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, true, orderResult.Bookmark,
-                    note: checker.Note, supplierResults: orderResult.SupplierResults);
-            }
-            else
-            {
-                var error = _sageService.LastError ?? "Failed to create sales order";
-                _logger.LogWarning("Failed to create sales order: {Error}", error);
-                await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, false, null, error, note: checker.Note);
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error processing create sales order request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, false, null, ex.Message, note: checker?.Note);
-        }
-    }
-
-    /// <summary>
     /// Handles CreatePurchaseOrder requests from the server.
     /// </summary>
     private async void OnCreatePurchaseOrderRequested(object? sender, CreatePurchaseOrderRequest request)
@@ -448,68 +324,6 @@ public partial class SyncWorker : BackgroundService
     }
 
     /// <summary>
-    /// Handles create-invoice requests from the server.
-    /// </summary>
-    private async void OnCreateInvoiceRequested(object? sender, CreateInvoiceRequest request)
-    {
-        LedgerDateCheck? checker = null;
-        try
-        {
-            _logger.LogInformation("Processing create invoice request: {RequestId}", request.RequestId);
-
-            if (request.Invoice == null)
-            {
-                await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false,
-                    null, "Invoice data is required", supplierResults: null);
-                return;
-            }
-
-            // The lock date forbids the movement; a drifted close date is refused or
-            // corrected, per the customer's stated rule.
-            checker = new LedgerDateCheck(_sageService.GetLedgerState(false));
-            var dateResult = checker.Check(
-                request.Invoice.InvoiceDate == default ? DateTime.Today : request.Invoice.InvoiceDate,
-                request.ClosedTo);
-            if (dateResult != null)
-            {
-                await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false,
-                    null, dateResult, supplierResults: null, note: checker.Note);
-                return;
-            }
-
-            var result = _sageService.CreateInvoice(request.Invoice, request.UpdateReason);
-
-            // Success is reported only when a bookmark came back and there are no supplier
-            // results. Any supplier results make the reply a failure that carries them, even if a
-            // bookmark is also set.
-            if (result.Bookmark != null && result.SupplierResults == null)
-            {
-                _logger.LogInformation("Invoice created successfully: {Bookmark}", result.Bookmark);
-                await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, true,
-                    result.Bookmark, supplierResults: null, note: checker.Note);
-            }
-            else if (result.SupplierResults != null)
-            {
-                _logger.LogWarning("Invoice creation failed: {Error}", result.Error);
-                await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false,
-                    null, result.Error ?? "Failed to create invoice", result.SupplierResults, note: checker.Note);
-            }
-            else
-            {
-                _logger.LogWarning("Failed to create invoice: {Error}", result.Error);
-                await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false,
-                    null, result.Error ?? "Failed to create invoice", supplierResults: null, note: checker.Note);
-            }
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error processing create invoice request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false,
-                null, ex.Message, supplierResults: null, note: checker?.Note);
-        }
-    }
-
-    /// <summary>
     /// Handles UpdateProduct requests from the server.
     /// </summary>
     private async void OnUpdateProductRequested(object? sender, UpdateProductRequest request)
@@ -556,40 +370,6 @@ public partial class SyncWorker : BackgroundService
         {
             _logger.LogError(ex, "Error processing update product request: {RequestId}", request.RequestId);
             await _socketService.SendWriteResultAsync("update_product", request.RequestId, false, null, ex.Message);
-        }
-    }
-
-    /// <summary>Probes whether a stock code is already taken, live against Sage. After a
-    /// refused create the outcome is unknown, and the page checks the code before anything
-    /// retries it - so a doubt reads as taken, pointing to a look before a re-send rather
-    /// than letting one through.</summary>
-    private async void OnStockCodeCheckRequested(object? sender, StockCodeCheckRequest request)
-    {
-        try
-        {
-            // The probe's own failure is caught here and still answered with success true. Only a
-            // failure to send the reply reaches the outer catch, which reports it as a failed
-            // check.
-            bool taken;
-            try
-            {
-                // A null product means the code is free. Any non-null result, or any exception
-                // below, reads as taken.
-                taken = _sageService.GetProduct(request.StockCode) != null;
-            }
-            catch
-            {
-                // Unknown, so treat it as taken: a doubt must never wave a create on.
-                taken = true;
-            }
-            // TAKEN or AVAILABLE is carried in the value slot of a successful write result.
-            await _socketService.SendWriteResultAsync("stock_code_check", request.RequestId, true,
-                taken ? "TAKEN" : "AVAILABLE");
-        }
-        catch (Exception ex)
-        {
-            _logger.LogError(ex, "Error processing stock code check request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("stock_code_check", request.RequestId, false, null, ex.Message);
         }
     }
 

@@ -80,7 +80,7 @@ namespace SageConnector.Service
         private async void OnPrintLabelRequested(object? sender, PrintLabelRequest request)
         {
             Task RejectAsync(string errorCode, string message) =>
-                _socketService.SendPrintResultAsync(request.StockItemId, false, errorCode, message);
+                RejectPrintAsync(request, errorCode, message);
 
             try
             {
@@ -442,7 +442,7 @@ namespace SageConnector.Service
             }
 
             // A session restart waits for a Sage write in flight, but not beyond SdoRestartWriteWait.
-            if (health.Peek() != SdoSessionAction.Restart)
+            if (health.Peek() != SdoSessionAction.RestartSession)
             {
                 _sdoRestartDeferredSince = null;
             }
@@ -466,7 +466,7 @@ namespace SageConnector.Service
             var wasStopped = health.Stopped;
             switch (health.Evaluate())
             {
-                case SdoSessionAction.Restart:
+                case SdoSessionAction.RestartSession:
                     _sdoRestartDeferredSince = null;
                     if (health.GaveUp)
                     {
@@ -642,7 +642,7 @@ namespace SageConnector.Service
                 // A hang during the restart either ends recovery, if it was the last retry, or
                 // restarts the process. The session is never retried in place while the hung call
                 // still holds Sage.
-                if (SdoHangWatch.AfterRestartStepTimedOut(health) == SdoHangAction.Stop)
+                if (SdoHangWatch.AfterRestartStepTimedOut(health) == SdoHangAction.Stopped)
                 {
                     _logger.LogError(
                         "Sage call hung for {Seconds:0}s during {Step}; that was the last retry, so the connector stops restarting this company's Sage session.",
@@ -744,7 +744,7 @@ namespace SageConnector.Service
                     }
                     _hangWriteWaitLogged = true;
                     return;
-                case SdoHangAction.Restart:
+                case SdoHangAction.ExitForFreshProcess:
                     _status.SdoSessionRestartsLastHour = health.RestartsInLastHour;
                     if (health.GaveUp)
                     {
@@ -769,12 +769,12 @@ namespace SageConnector.Service
                         }
                     }
                     return;
-                case SdoHangAction.GiveUp:
+                case SdoHangAction.GaveUp:
                     _logger.LogError(
                         "SDO: the Sage session was restarted {N} times in the last hour and a Sage call is hung again. It will try at most {Max} more times, as the hour moves on, then stop. Check the Sage services on {Machine}.",
                         health.RestartsInLastHour, 4, Environment.MachineName);
                     break;
-                case SdoHangAction.Stop:
+                case SdoHangAction.Stopped:
                     LogSdoStopped(health);
                     break;
             }

@@ -58,7 +58,7 @@ public partial class SyncWorker : BackgroundService
             }
             return true;
         }
-        if (decision == RefusedSyncTypes.Decision.RetryNow)
+        if (decision == RefusedSyncTypes.Decision.Retry)
         {
             // The weekly ask: a standing refusal has come due and the type is tried again.
             _logger.LogInformation(
@@ -102,14 +102,14 @@ public partial class SyncWorker : BackgroundService
             {
                 var why = _sageService.LastError ?? "read failed";
                 _logger.LogError("{Type} read FAILED — {Why}", syncType, why);
-                await _socketService.SendSyncResultAsync(syncType, success: false, rowCount: 0, errorMessage: why);
+                await _socketService.SendSyncResultAsync(syncType, success: false, recordCount: 0, error: why);
                 return false;
             }
             // An empty register is reported as a success with zero rows.
             if (data.Count == 0)
             {
                 _logger.LogDebug("No {Type} rows to sync", syncType);
-                await _socketService.SendSyncResultAsync(syncType, success: true, rowCount: 0);
+                await _socketService.SendSyncResultAsync(syncType, success: true, recordCount: 0);
                 // An empty read settles the reference exactly as its rows would have.
                 _dtaGate?.RecordSynced(syncType);
                 return true;
@@ -154,7 +154,7 @@ public partial class SyncWorker : BackgroundService
             _logger.LogError(ex, "Error syncing {Type}", syncType);
             // OperationCanceledException is caught here too, so a cancelled sync is reported as a
             // failed one.
-            await _socketService.SendSyncResultAsync(syncType, success: false, rowCount: 0, errorMessage: ex.Message);
+            await _socketService.SendSyncResultAsync(syncType, success: false, recordCount: 0, error: ex.Message);
             return false;
         }
         }

@@ -159,6 +159,9 @@ public interface ISageService : IDisposable
     // Empty (not null) when the file is absent or unreadable.
     Dictionary<string, string> GetControlAccounts();
 
+    // The ledger's lock date (LedgerState.ClosedLedgerDate) as a one-row table: lock_date.
+    List<Dictionary<string, object?>> GetLockDate();
+
     // All FS_Year rows (StartYear / LaterYear / CurrentPeriodCode) for the
     // financial-year upload — every row Sage holds, not just the current year.
     List<SageFinancialPeriod> GetFinancialPeriods();

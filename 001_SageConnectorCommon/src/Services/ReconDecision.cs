@@ -1,8 +1,8 @@
 namespace SageConnector.Common.Services;
 
-// When background reconciliation runs. BootFallback is the service's backstop
-// for a spanless record; a shape the reader can't parse decodes to Never.
-public enum ReconTiming { BootFallback, OneDay, None, Never, TwoDay, Weekly }
+// When background reconciliation runs: at any time, inside the window, or at an edge of the
+// machine's on-time when the last window was missed; the rest decline.
+public enum ReconTiming { AnyTime, InWindow, OutsideWindow, NotOwed, NoHistory, MorningEdge, EveningEdge, OwedWaiting }
 
 // Admission decision for one background-reconciliation authorization check.
 // Allowed is exactly "there IS a current authorization". Reason is the
@@ -10,9 +10,8 @@ public enum ReconTiming { BootFallback, OneDay, None, Never, TwoDay, Weekly }
 public readonly record struct ReconDecision(ReconTiming Timing, string Reason)
 {
     /// <summary>
-    /// None and Never decline. Because an unparseable record decodes to Never, bad data blocks
-    /// reconciliation rather than allowing it.
+    /// OutsideWindow, NotOwed, NoHistory and OwedWaiting decline.
     /// </summary>
-    public bool Allowed => Timing is ReconTiming.BootFallback
-        or ReconTiming.OneDay or ReconTiming.TwoDay or ReconTiming.Weekly;
+    public bool Allowed => Timing is ReconTiming.AnyTime
+        or ReconTiming.InWindow or ReconTiming.MorningEdge or ReconTiming.EveningEdge;
 }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Mime;
 using SageConnector.Common.Models;
-using SageConnector.Common.Utils;
 
 namespace SageConnector.Common.Services
 {

@@ -771,7 +771,7 @@ public class SageWriteService : IDisposable
             {
                 // A failing list upsert stops before the record is written, and returns the list's
                 // error.
-                if (!_sageService.UpsertPriceList(pw.ExtRef!, null, pw.ListCurrencySdo, pw.ListStatic))
+                if (!_sageService.UpsertPriceList(pw.ExtRef!, null, pw.ListCurrencySdo, pw.ListStatic, null))
                     return (false, _sageService.LastError, null);
             }
             var okP = _sageService.UpsertPriceRecord(pw);

@@ -31,7 +31,7 @@ public class SocketService : IDisposable
     /// Replaced on each connect and null after DisconnectAsync. Every send reads null as not
     /// connected.
     /// </summary>
-    private SocketIO? _socket;
+    private SocketIOClient.SocketIO? _socket;
     private bool _disposed;
     private CancellationTokenSource? _reconnectCts;
     /// <summary>
@@ -251,7 +251,7 @@ public class SocketService : IDisposable
                 _logger?.LogInformation("Using RemoteCertificateValidationCallback for SSL certificate validation");
             }
 
-            _socket = new SocketIO(_config.WebSocketUrl, options);
+            _socket = new SocketIOClient.SocketIO(_config.WebSocketUrl, options);
 
             // Set up event handlers
             _socket.OnConnected += OnConnected;
@@ -1118,7 +1118,7 @@ public class SocketService : IDisposable
 
             // Pairing lets the library reconnect, unlike the normal connection. The machine
             // details travel in the auth object rather than in a message.
-            _socket = new SocketIO(wsUrl, new SocketIOOptions
+            _socket = new SocketIOClient.SocketIO(wsUrl, new SocketIOOptions
             {
                 Auth = new
                 {

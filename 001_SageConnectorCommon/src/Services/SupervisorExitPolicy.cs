@@ -5,6 +5,17 @@ namespace SageConnector.Common.Services;
 /// deterministic given its inputs — the caller supplies the clock (<c>nowUtc</c>) and the process
 /// facts, and performs the actual kill.
 /// </summary>
+/// <summary>What the supervisor does after a worker child exits.</summary>
+public enum SupervisorExitAction
+{
+    /// <summary>Restart the child after the crash back-off.</summary>
+    CrashBackoff,
+    /// <summary>Restart the child at once: it asked for a fresh process.</summary>
+    RestartAtOnce,
+    /// <summary>End the SDO surrogate host the hung child left behind, then restart every child.</summary>
+    EndSdoHostAndRestartAll
+}
+
 public static class SupervisorExitPolicy
 {
     /// <summary>

@@ -73,15 +73,18 @@ public class CreateInvoiceRequest : WriteRequest
 public class StockCodeCheckRequest
 {
     [JsonProperty("requestId")]
+    [System.Text.Json.Serialization.JsonPropertyName("requestId")]
     public string RequestId { get; set; } = "";
 
     /// <summary>
     /// Null when the sender omits "userId".
     /// </summary>
     [JsonProperty("userId")]
+    [System.Text.Json.Serialization.JsonPropertyName("userId")]
     public int? UserId { get; set; }
 
     [JsonProperty("code")]
+    [System.Text.Json.Serialization.JsonPropertyName("code")]
     public string Code { get; set; } = "";
 }
 

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+using System.Text.Json.Serialization;
+
+namespace SageConnector.Common.Models
+{
+    /// <summary>
+    /// A custom alert. Type says what the alert hangs on: 2 for products and 0 for customers, as
+    /// the custom_alerts_* syncs select them.
+    /// </summary>
+    public class SageCustomAlert
+    {
+        [JsonProperty("type")]
+        [JsonPropertyName("type")]
+        public int Type { get; set; }
+    }
+}
