@@ -88,6 +88,7 @@ public partial class SyncWorker : BackgroundService
         CancellationToken cancellationToken, string? onlyType = null, bool fullSync = false)
     {
         // onlyType limits the pass to one table.
+        EnquiryOnlyType.Value = onlyType;
 
         await SendListAsync("departments", () => _sageService.GetDepartments());
         await SendListAsync("country_codes", () => _sageService.GetCountryCodes());
