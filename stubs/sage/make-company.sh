@@ -32,6 +32,10 @@ db="$accdata/company.sqlite"
 rm -f "$db" "$db-journal" "$db-wal" "$db-shm"
 sqlite3 -bail "$db" < "$here/schema.sql"
 sqlite3 -bail "$db" < "$here/demo.sql"
+# Each further table family keeps its tables and demo rows in one file of its own.
+for family in "$here"/tables/*.sql; do
+    [ -e "$family" ] && sqlite3 -bail "$db" < "$family"
+done
 
 cat > "$companyDir/odbc.ini" <<INI
 [ODBC Data Sources]

@@ -373,6 +373,43 @@ public partial class SageSdoService : ISageService
     }
 
     /// <summary>
+    /// Runs one read over the DSN, one reader at a time through OdbcGate, mapping each row. Values
+    /// go in as ODBC parameters (?), in order.
+    /// </summary>
+    private List<T> Read<T>(string sql, Func<OdbcDataReader, T> map, params object?[] args)
+    {
+        using var gate = OdbcGate.Enter();
+        using var conn = OpenOdbc();
+        using var cmd = new OdbcCommand(sql, conn);
+        foreach (var arg in args)
+            cmd.Parameters.Add(new OdbcParameter { Value = arg ?? DBNull.Value });
+        using var reader = cmd.ExecuteReader();
+        var rows = new List<T>();
+        while (reader.Read())
+            rows.Add(map(reader));
+        return rows;
+    }
+
+    /// <summary>
+    /// A reference-table read: one that throws counts in ReferenceReadFailures, leaves its reason
+    /// in LastError and gives an empty list, so the caller can tell a failure from an empty table.
+    /// </summary>
+    private List<T> ReadReference<T>(string what, string sql, Func<OdbcDataReader, T> map, params object?[] args)
+    {
+        try
+        {
+            return Read(sql, map, args);
+        }
+        catch (Exception ex)
+        {
+            ReferenceReadFailures++;
+            LastError = $"Reading {what} failed: {ex.Message}";
+            _logger?.LogWarning("{Error}", LastError);
+            return new List<T>();
+        }
+    }
+
+    /// <summary>
     /// Runs one call on the session, bounded by SageCallGuard.SdoCallTimeout. A call that hangs
     /// is recorded in SessionHealth and reported as a TimeoutException.
     /// </summary>
@@ -403,10 +440,4 @@ public partial class SageSdoService : ISageService
             ex = ex.InnerException!;
         return ex.Message;
     }
-
-    public bool DiscountSettingsDueForSession => throw new NotImplementedException("SageSdoService reads");
-    public LedgerState GetLedgerState(bool forceRefresh = false) => throw new NotImplementedException("SageSdoService reads");
-    public List<SageConnector.Common.Models.SageProductDiscounts>? GetProductDiscounts() => throw new NotImplementedException("SageSdoService reads");
-    public SageConnector.Common.Models.SageDiscountSettings? GetDiscountSettings() => throw new NotImplementedException("SageSdoService reads");
-    public static string DiscountFingerprint(List<SageConnector.Common.Models.SageProductDiscounts> set) => throw new NotImplementedException("SageSdoService reads");
 }
