@@ -1,0 +1,166 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace SageConnector.Tests;
+
+/// <summary>
+/// The service as its user runs it: the built program copied to a folder of its own, started with
+/// <c>--company &lt;key&gt;</c> against a demo company of its own and the backend stand-in
+/// (stubs/backend) on a free loopback port, with a certificate the stand-in issued.
+/// </summary>
+public sealed class RunningService : IDisposable
+{
+    public const string ConnectorId = "test-connector";
+
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "sagerun-" + Guid.NewGuid().ToString("N")[..8]);
+    private Process _backend = null!;
+    private readonly string[] _backendArgs;
+    private Process? _service;
+    private readonly List<string> _serviceOutput = new();
+
+    public string Key { get; } = "t" + Guid.NewGuid().ToString("N")[..8];
+    public string ProgramDir => Path.Combine(_root, "program");
+    public string CompanyDir => Path.Combine(_root, "company");
+    public string Database => Path.Combine(CompanyDir, "ACCDATA", "company.sqlite");
+    public int Port { get; }
+    public HttpClient Admin { get; }
+
+    public RunningService()
+    {
+        var repo = DemoCompany.RepoRoot;
+        // The test folder's configuration (…/bin/Debug/net10.0) names the service build to copy.
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
+        CopyDirectory(Path.Combine(repo, "003_SageConnectorService", "bin", configuration, "net10.0"), ProgramDir);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "SdoEngine.dll"), Path.Combine(ProgramDir, "SdoEngine.dll"), true);
+        DemoCompany.Run("bash", Path.Combine(repo, "stubs", "sage", "make-company.sh"), CompanyDir);
+
+        var data = Path.Combine(_root, "backend");
+        _backendArgs = new[] { Path.Combine(repo, "stubs", "backend", "server.js"), "--port=0", "--data=" + data };
+        Port = StartBackend();
+        Admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
+
+        var cert = DemoCompany.Run("env", "DATA=" + data, "node", Path.Combine(repo, "stubs", "backend", "issue-cert.js"), ConnectorId, CompanyDir, "1234").Trim();
+        Directory.CreateDirectory(Path.Combine(ProgramDir, "companies"));
+        File.WriteAllText(Path.Combine(ProgramDir, "companies", Key + ".ini"), $"""
+            [Connector]
+            ConnectorId={ConnectorId}
+            Pin=1234
+            WebSocketUrl=ws://127.0.0.1:{Port}/ws/sage
+            CertificatePath={cert}
+            [Sage]
+            SageDataPath={Path.Combine(CompanyDir, "ACCDATA")}
+            SageUsername=MANAGER
+            SagePassword=manager
+            SageOdbcDsn={DemoCompany.Dsn}
+            SageVersion=34
+            [Sync]
+            SentinelIntervalSeconds=5
+            ReconciliationNightlyOnly=true
+            ReconciliationWindow={DateTime.Now.AddHours(3):HH}:00-{DateTime.Now.AddHours(4):HH}:00
+            [Printer]
+            PrinterAutoDiscover=false
+            """);
+        StartService();
+    }
+
+    private int StartBackend()
+    {
+        _backend = Start("node", _backendArgs, null);
+        var ready = new TaskCompletionSource<int>();
+        _backend.OutputDataReceived += (_, e) =>
+        {
+            var m = e.Data == null ? null : System.Text.RegularExpressions.Regex.Match(e.Data, @"127\.0\.0\.1:(\d+)");
+            if (m is { Success: true }) ready.TrySetResult(int.Parse(m.Groups[1].Value));
+        };
+        _backend.BeginOutputReadLine();
+        return ready.Task.Wait(TimeSpan.FromSeconds(20)) ? ready.Task.Result : throw new InvalidOperationException("backend stand-in did not start");
+    }
+
+    /// <summary>Stops the backend stand-in and starts it again on the same port and data.</summary>
+    public void RestartBackend()
+    {
+        _backend.Kill(true);
+        _backend.WaitForExit();
+        _backendArgs[1] = "--port=" + Port;
+        StartBackend();
+    }
+
+    public void StartService()
+    {
+        _service = Start("dotnet", new[] { Path.Combine(ProgramDir, "SageConnector.Service.dll"), "--company", Key },
+            Path.Combine(CompanyDir, "odbc.ini"));
+        _service.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_serviceOutput) _serviceOutput.Add(e.Data); };
+        _service.BeginOutputReadLine();
+        WaitFor(() => Get("admin/connectors")!["connected"]!.AsArray().Count > 0, "the service to connect");
+    }
+
+    /// <summary>Stops the service as Ctrl-C would, and returns its exit code.</summary>
+    public int StopService()
+    {
+        DemoCompany.Run("kill", "-INT", _service!.Id.ToString());
+        if (!_service.WaitForExit(60_000)) _service.Kill(true);
+        return _service.ExitCode;
+    }
+
+    public string ServiceOutput()
+    {
+        lock (_serviceOutput) return string.Join("\n", _serviceOutput);
+    }
+
+    public void Emit(string evt, object? data) =>
+        Admin.PostAsJsonAsync("admin/emit", new { @event = evt, data }).Result.EnsureSuccessStatusCode();
+
+    public JsonNode? Get(string path)
+    {
+        var response = Admin.GetAsync(path).Result;
+        return response.IsSuccessStatusCode ? JsonNode.Parse(response.Content.ReadAsStringAsync().Result) : null;
+    }
+
+    /// <summary>The payloads the connector sent under one socket event name.</summary>
+    public List<JsonNode> Events(string name) =>
+        Get("admin/store/events/" + name)?.AsArray().Select(e => e!["payload"]!).ToList() ?? new List<JsonNode>();
+
+    public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (DateTime.UtcNow < until)
+        {
+            try { if (condition()) return; } catch (Exception) { }
+            Thread.Sleep(250);
+        }
+        throw new TimeoutException("Timed out waiting for " + what);
+    }
+
+    private static Process Start(string file, string[] args, string? odbcIni)
+    {
+        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        if (odbcIni != null) psi.Environment["ODBCINI"] = odbcIni;
+        return Process.Start(psi)!;
+    }
+
+    private static void CopyDirectory(string from, string to)
+    {
+        foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(dir.Replace(from, to));
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            if (!file.EndsWith(".ini")) File.Copy(file, file.Replace(from, to), true);
+    }
+
+    public void Dispose()
+    {
+        try { if (_service is { HasExited: false }) _service.Kill(true); } catch (Exception) { }
+        try { _backend.Kill(true); } catch (Exception) { }
+        foreach (var f in Directory.GetFiles(Common.Config.ConnectorConfig.AppDataDirectory, $"*.{Key}.*"))
+            File.Delete(f);
+        try { Directory.Delete(_root, true); } catch (IOException) { }
+    }
+}
+
+[CollectionDefinition("Running service")]
+public class RunningServiceCollection : ICollectionFixture<RunningService>
+{
+}
