@@ -25,6 +25,7 @@ public sealed class RunningService : IDisposable
     public string CompanyDir => Path.Combine(_root, "company");
     public string Database => Path.Combine(CompanyDir, "ACCDATA", "company.sqlite");
     public int Port { get; }
+    public string CertificatePath { get; }
     public HttpClient Admin { get; }
 
     public RunningService()
@@ -41,7 +42,7 @@ public sealed class RunningService : IDisposable
         Port = StartBackend();
         Admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
 
-        var cert = DemoCompany.Run("env", "DATA=" + data, "node", Path.Combine(repo, "stubs", "backend", "issue-cert.js"), ConnectorId, CompanyDir, "1234").Trim();
+        var cert = CertificatePath = DemoCompany.Run("env", "DATA=" + data, "node", Path.Combine(repo, "stubs", "backend", "issue-cert.js"), ConnectorId, CompanyDir, "1234").Trim();
         Directory.CreateDirectory(Path.Combine(ProgramDir, "companies"));
         File.WriteAllText(Path.Combine(ProgramDir, "companies", Key + ".ini"), $"""
             [Connector]

@@ -1,4 +1,8 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
+using SageConnector.Common.Auth;
+using SageConnector.Common.Services;
 using SageConnector.Common.Config;
 using Xunit;
 
@@ -59,5 +63,34 @@ public class ServiceJobTests
 
         _svc.RestartBackend();
         RunningService.WaitFor(() => _svc.Get("admin/connectors")!["connected"]!.AsArray().Count > 0, "the service to reconnect", 120);
+    }
+
+    [Fact]
+    public async Task TheBackendTakesOnlyATokenSignedWithTheCertificateItIssued()
+    {
+        var config = new ConnectorConfig
+        {
+            ConnectorId = RunningService.ConnectorId, Pin = "1234", WebSocketUrl = $"ws://127.0.0.1:{_svc.Port}/ws/sage",
+        };
+        var issued = new CertificateAuth(null);
+        Assert.True(issued.LoadFromFile(_svc.CertificatePath), issued.LoadError);
+        using (var accepted = new SocketService(config, issued, new ConnectionStatus()))
+        {
+            await accepted.ConnectAsync();
+            Assert.True(accepted.IsConnected);
+        }
+
+        // A certificate of the right name that the backend never issued.
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest("CN=" + RunningService.ConnectorId, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var own = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        var pem = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pem");
+        File.WriteAllText(pem, own.ExportCertificatePem() + "\n" + rsa.ExportPkcs8PrivateKeyPem());
+        var stranger = new CertificateAuth(null);
+        Assert.True(stranger.LoadFromFile(pem), stranger.LoadError);
+        File.Delete(pem);
+        using var refused = new SocketService(config, stranger, new ConnectionStatus());
+        await Assert.ThrowsAnyAsync<Exception>(() => refused.ConnectAsync());
+        Assert.False(refused.IsConnected);
     }
 }
