@@ -15,7 +15,7 @@ export DATA="$dir/backend" PORT="${PORT:-5080}"
 dotnet build "$root/003_SageConnectorService" -v q -nologo
 dotnet build "$root/stubs/sage/SdoEngine" -o "$out" -v q -nologo
 "$root/stubs/sage/make-company.sh" "$dir/company" "$out"
-sed -i "s#^WebSocketUrl=.*#WebSocketUrl=ws://127.0.0.1:$PORT/ws/sage#" "$out/config.ini"
+sed -i "s#127.0.0.1:5080#127.0.0.1:$PORT#" "$out/config.ini"
 cert="$(node "$root/stubs/backend/issue-cert.js" demo-connector "$dir/company" 1234)"
 mv "$cert" "$dir/company/connector.pem"
 

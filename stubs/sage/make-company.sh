@@ -71,6 +71,9 @@ SagePassword=manager
 SageFallbackUsername=SYNC
 SageOdbcDsn=$dsnName
 SageVersion=$version
+
+[Update]
+UpdateFeedUrl=http://127.0.0.1:5080/updates/
 INI
     echo "config.ini:       $programDir/config.ini"
 fi

@@ -62,6 +62,8 @@ public sealed class RunningService : IDisposable
             ReconciliationWindow={DateTime.Now.AddHours(3):HH}:00-{DateTime.Now.AddHours(4):HH}:00
             [Printer]
             PrinterAutoDiscover=false
+            [Update]
+            UpdateFeedUrl=http://127.0.0.1:{Port}/updates/
             """);
         StartService();
     }
