@@ -595,7 +595,7 @@ public partial class SyncWorker : BackgroundService
             // with a Sage max key of 25,000 and a mirror max key of 18,000, scanTo is 25,000, so
             // bands 0..10000, 10000..20000 and 20000..30000 are checked. No band beyond both max
             // keys is ever visited.
-            for (var lo = 0; lo < scanTo; lo += 10000)
+            for (var lo = 0; lo <= scanTo; lo += 10000)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var hi = lo + 10000;
