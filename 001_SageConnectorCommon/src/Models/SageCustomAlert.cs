@@ -12,5 +12,20 @@ namespace SageConnector.Common.Models
         [JsonProperty("type")]
         [JsonPropertyName("type")]
         public int Type { get; set; }
+
+        [JsonProperty("alert_id")]
+        [JsonPropertyName("alert_id")]
+        public int AlertId { get; set; }
+
+        /// <summary>
+        /// The account ref (type 0) or stock code (type 2) the alert hangs on.
+        /// </summary>
+        [JsonProperty("reference")]
+        [JsonPropertyName("reference")]
+        public string Reference { get; set; } = "";
+
+        [JsonProperty("message")]
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = "";
     }
 }

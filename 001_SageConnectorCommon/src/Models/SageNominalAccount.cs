@@ -11,5 +11,13 @@ namespace SageConnector.Common.Models
         [JsonProperty("nominal_code")]
         [JsonPropertyName("nominal_code")]
         public string NominalCode { get; set; } = "";
+
+        [JsonProperty("name")]
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = "";
+
+        [JsonProperty("balance")]
+        [JsonPropertyName("balance")]
+        public decimal Balance { get; set; }
     }
 }

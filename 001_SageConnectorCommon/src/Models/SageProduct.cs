@@ -28,5 +28,9 @@ namespace SageConnector.Common.Models
         [JsonProperty("reorder_level")]
         [JsonPropertyName("reorder_level")]
         public decimal ReorderLevel { get; set; }
+
+        [JsonProperty("qty_in_stock")]
+        [JsonPropertyName("qty_in_stock")]
+        public decimal QtyInStock { get; set; }
     }
 }

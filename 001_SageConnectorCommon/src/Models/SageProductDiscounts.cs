@@ -12,5 +12,31 @@ namespace SageConnector.Common.Models
         [JsonProperty("stock_code")]
         [JsonPropertyName("stock_code")]
         public string StockCode { get; set; } = "";
+
+        /// <summary>
+        /// The quantity breaks, lowest level first. Starts empty, so a product without breaks
+        /// writes "levels": [].
+        /// </summary>
+        [JsonProperty("levels")]
+        [JsonPropertyName("levels")]
+        public List<SageDiscountLevel> Levels { get; set; } = new List<SageDiscountLevel>();
+    }
+
+    /// <summary>
+    /// One quantity break: from Quantity units on, DiscountRate percent off.
+    /// </summary>
+    public class SageDiscountLevel
+    {
+        [JsonProperty("level")]
+        [JsonPropertyName("level")]
+        public int Level { get; set; }
+
+        [JsonProperty("quantity")]
+        [JsonPropertyName("quantity")]
+        public decimal Quantity { get; set; }
+
+        [JsonProperty("discount_rate")]
+        [JsonPropertyName("discount_rate")]
+        public decimal DiscountRate { get; set; }
     }
 }
