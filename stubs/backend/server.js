@@ -39,6 +39,11 @@ const KEY_FIELDS = {
   suppliers: 'sage_account_ref',
   invoices: 'sage_invoice_number',
   bill_of_materials: 'assembly_code',
+  products: 'sage_stock_code',
+  sales_orders: 'sage_order_number',
+  purchase_orders: 'sage_order_number',
+  nominal_accounts: 'nominal_code',
+  transactions: 'tran_number',
 };
 
 function emptyStore() {

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -39,10 +40,16 @@ public class ServiceJobTests
     [Fact]
     public void ConnectorSettings_ChangeTheScheduleAndAreAnswered()
     {
-        _svc.Emit("connector_settings", new { sentinel_interval_seconds = 45, reconWindow = "01:00-02:00", reconNightlyOnly = true });
+        var window = $"{DateTime.Now.AddHours(5):HH}:00-{DateTime.Now.AddHours(6):HH}:00";
+        _svc.Emit("connector_settings", new { sentinel_interval_seconds = 45, reconWindow = window, reconNightlyOnly = true });
         RunningService.WaitFor(() => _svc.Events("connector_settings_applied").Any(e => (int?)e["sentinelIntervalSeconds"] == 45),
             "connector_settings_applied with the site's interval");
-        RunningService.WaitFor(() => _svc.ServiceOutput().Contains("reconciliation window 01:00-02:00"), "the window to be applied");
+        RunningService.WaitFor(() => _svc.ServiceOutput().Contains("reconciliation window " + window), "the window to be applied");
+
+        // A null interval hands the change check back to the config's own.
+        _svc.Emit("connector_settings", new { sentinel_interval_seconds = (int?)null });
+        RunningService.WaitFor(() => _svc.Events("connector_settings_applied").Any(e => (int?)e["sentinelIntervalSeconds"] == 5),
+            "connector_settings_applied with the config's interval");
     }
 
     [Fact]
@@ -92,5 +99,48 @@ public class ServiceJobTests
         using var refused = new SocketService(config, stranger, new ConnectionStatus());
         await Assert.ThrowsAnyAsync<Exception>(() => refused.ConnectAsync());
         Assert.False(refused.IsConnected);
+    }
+
+    private JsonObject Mirror(string type) =>
+        _svc.Get($"admin/store/mirror/{RunningService.ConnectorId}/{type}/rows")?.AsObject() ?? new JsonObject();
+
+    [Fact]
+    public void SyncAll_SendsEveryFamily_AndSkipsATypeTheServerRefuses()
+    {
+        _svc.Admin.PostAsJsonAsync("admin/refuse-type", new { entity_type = "funds" }).Result.EnsureSuccessStatusCode();
+        _svc.Emit("sync_request", new { type = "all", fullSync = true, force = true });
+
+        RunningService.WaitFor(() => Mirror("customers").ContainsKey("ABS001"), "customers");
+        RunningService.WaitFor(() => Mirror("departments").Count > 0, "a reference table through bulk-sync");
+        RunningService.WaitFor(() => Mirror("audit_vat").Count > 0, "the banded VAT audit");
+        RunningService.WaitFor(() => _svc.Events("sync_keys").Any(k => (string?)k["type"] == "products"), "the product keys");
+        RunningService.WaitFor(() => _svc.ServiceOutput().Contains("funds: this server does not take it"), "funds refused");
+        Assert.Empty(Mirror("funds"));
+
+        // A direct ask takes the type off the refused list and tries it again.
+        _svc.Admin.PostAsJsonAsync("admin/refuse-type", new { entity_type = "funds", refuse = false }).Result.EnsureSuccessStatusCode();
+        _svc.Emit("sync_request", new { type = "funds" });
+        RunningService.WaitFor(() => Mirror("funds").Count > 0, "funds once the server takes them");
+    }
+
+    [Fact]
+    public void AFullRequestOutsideTheNightWindow_IsDeferred()
+    {
+        _svc.Emit("sync_request", new { type = "suppliers", fullSync = true });
+        RunningService.WaitFor(() => _svc.ServiceOutput().Contains("Sync request suppliers (fullSync, not forced) deferred to night"),
+            "the deferral");
+    }
+
+    [Fact]
+    public void TheSentinel_SendsAChangedRow_AndAKeySweepAfterADelete()
+    {
+        DemoCompany.Run("sqlite3", _svc.Database,
+            "INSERT INTO STOCK (STOCK_CODE, DESCRIPTION, SALES_PRICE, RECORD_MODIFY_DATE, RECORD_DELETED) " +
+            $"VALUES ('SENT-1', 'Sentinel widget', 9.5, '{DateTime.Now:yyyy-MM-dd HH:mm:ss}', 0);");
+        RunningService.WaitFor(() => Mirror("products").ContainsKey("SENT-1"), "the new product within a sentinel interval", 120);
+
+        DemoCompany.Run("sqlite3", _svc.Database, "DELETE FROM STOCK WHERE STOCK_CODE = 'SENT-1';");
+        RunningService.WaitFor(() => _svc.Events("sync_keys").Any(k => (string?)k["type"] == "products"
+            && !k["keys"]!.AsArray().Any(x => (string?)x == "SENT-1")), "the purge key sweep", 120);
     }
 }
