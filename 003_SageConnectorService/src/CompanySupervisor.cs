@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using Microsoft.Extensions.Hosting;
 using SageConnector.Common.Config;
 using SageConnector.Common.Services;
@@ -29,11 +28,6 @@ public sealed class CompanySupervisor : BackgroundService
     private static readonly TimeSpan StableRun = TimeSpan.FromMinutes(10);
     /// <summary>How often the children and their exit intents are looked at.</summary>
     private static readonly TimeSpan Tick = TimeSpan.FromSeconds(1);
-
-    private const int SIGTERM = 15;
-
-    [DllImport("libc", SetLastError = true)]
-    private static extern int kill(int pid, int sig);
 
     private readonly IReadOnlyList<CompanyEntry> _companies;
     private readonly ILogger<CompanySupervisor> _logger;
@@ -202,14 +196,11 @@ public sealed class CompanySupervisor : BackgroundService
         var process = child.Process;
         if (process == null || process.HasExited) return;
 
+        // With no stop event to signal (off Windows, or the child never listened), the child is
+        // ended once its grace has run out.
         if (!ChildStopSignal.Request(child.Pid, _logger))
-        {
-            // No stop event to signal (off Windows, or the child never listened). Off Windows the
-            // child's host stops cleanly on SIGTERM, so that is the ask.
-            if (OperatingSystem.IsWindows() || kill(child.Pid, SIGTERM) != 0)
-                _logger.LogWarning("Company '{Key}' (pid {Pid}) could not be asked to stop - ending it after {Seconds:0}s",
-                    child.Company.Key, child.Pid, ChildStopGrace.TotalSeconds);
-        }
+            _logger.LogWarning("Company '{Key}' (pid {Pid}) could not be asked to stop - ending it after {Seconds:0}s",
+                child.Company.Key, child.Pid, ChildStopGrace.TotalSeconds);
 
         using var grace = new CancellationTokenSource(ChildStopGrace);
         try

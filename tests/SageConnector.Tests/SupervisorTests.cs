@@ -149,15 +149,17 @@ public class SupervisorTests
         Assert.Matches($"Company '{install.Keys[0]}' \\(pid {pids[0]}\\) exited with code 137 .* again in 5s", install.Output());
         RunningService.WaitFor(() => install.Socket(0) is { } now && now != before, "the restarted company to connect");
 
-        // Ctrl-C: each child is asked to stop and does, then the supervisor ends cleanly.
+        // Ctrl-C: no child can be asked to stop here (no named events), so each is ended after its
+        // grace, and the supervisor ends cleanly.
         DemoCompany.Run("kill", "-INT", install.Supervisor.Id.ToString());
-        Assert.True(install.Supervisor.WaitForExit(CompanySupervisor.ChildStopGrace), "the supervisor did not stop within the grace");
+        Assert.True(install.Supervisor.WaitForExit(CompanySupervisor.ChildStopGrace + TimeSpan.FromSeconds(20)),
+            "the supervisor did not stop within the grace");
         install.Supervisor.WaitForExit(); // the rest of its output
         Assert.Equal(0, install.Supervisor.ExitCode);
         foreach (var pid in new[] { restarted, pids[1] })
         {
             Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
-            Assert.Matches($@"\(pid {pid}\) stopped \(code 0\)", install.Output());
+            Assert.Matches($@"\(pid {pid}\) did not stop within 60s - ending it", install.Output());
         }
         RunningService.WaitFor(() => install.Socket(0) == null && install.Socket(1) == null, "both companies to disconnect", 10);
     }
