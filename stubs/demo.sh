@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Runs the service against the stand-ins, for local tries: starts the backend stand-in
-# (stubs/backend), makes the demo company (stubs/sage/make-company.sh), issues the connector's
+# (stubs/backend) and the label printer stand-in (stubs/zebra, 127.0.0.1:9100), makes the demo company (stubs/sage/make-company.sh), issues the connector's
 # certificate, builds the service with the stand-in engine beside it and starts it. Arguments are
 # passed to the service (a mode such as --dump-fields, or none for the running sync).
 #
@@ -21,7 +21,9 @@ mv "$cert" "$dir/company/connector.pem"
 
 node "$root/stubs/backend/server.js" &
 backend=$!
-trap 'kill $backend 2>/dev/null' EXIT
+node "$root/stubs/zebra/zebra.js" --port=9100 --data="$dir/zebra" </dev/null &
+zebra=$!
+trap 'kill $backend $zebra 2>/dev/null' EXIT
 sleep 1
 
 export ODBCINI="$dir/company/odbc.ini"

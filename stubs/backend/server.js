@@ -4,6 +4,7 @@
 //   socket.io namespaces /ws/sage (certificate token auth) and /ws/sage/pairing
 //   /quality/api/bulk-sync/...   gzip JSON chunk uploads and the band fingerprints
 //   /quality/api/sage-queue/...  the write queue (token auth by X-Connector-Id/X-Connector-Token)
+//   /quality/api/print-documents/<ref>  a document to print (same token auth), as posted to the admin API
 //   /updates/...                 an update feed document, only if one was posted; never signed
 //   /admin/...                   send events, queue writes, make pairing tokens, read the store
 // It keeps what it receives (in memory, dumped to DATA/store.json) and answers from that.
@@ -56,6 +57,7 @@ function emptyStore() {
     refusedTypes: [],    // entity types the bulk endpoint refuses as unknown
     feed: null,          // {manifest, signature} as posted to /admin/feed
     polls: {},           // connectorId -> last pending fetch
+    printDocuments: {},  // printRef -> {connectorId, contentType, data (base64), fetches}
   };
 }
 
@@ -290,6 +292,21 @@ async function sageQueue(req, res, parts) {
   return send(res, 200, { ok: true, id, status: item.status });
 }
 
+// ─── /quality/api/print-documents ───────────────────────────────────────────
+
+function printDocument(req, res, ref) {
+  const auth = httpAuth(req);
+  if (!auth.ok) return send(res, 401, { error: `unauthorized: ${auth.reason}` });
+  const doc = store.printDocuments[ref];
+  if (req.method !== 'GET' || !doc || (doc.connectorId && doc.connectorId !== auth.connectorId)) {
+    return send(res, 404, { error: `no document ${ref} for ${auth.connectorId}` });
+  }
+  doc.fetches.push({ at: now(), connectorId: auth.connectorId });
+  save();
+  res.writeHead(200, { 'Content-Type': doc.contentType });
+  return res.end(Buffer.from(doc.data, 'base64'));
+}
+
 // ─── /updates (feed document, never signed) ─────────────────────────────────
 
 function updates(req, res, name) {
@@ -382,6 +399,21 @@ async function admin(req, res, parts) {
       save();
       return send(res, 200, store.feed);
     }
+    case 'POST print-document': {
+      // {printRef, data (base64) | text, contentType?, connectorId?}: served to the connector by printRef.
+      if (!body.printRef || (body.data === undefined && body.text === undefined)) {
+        return send(res, 400, { error: 'printRef and data (base64) or text are required' });
+      }
+      const bytes = body.data !== undefined ? Buffer.from(String(body.data), 'base64') : Buffer.from(String(body.text), 'utf8');
+      store.printDocuments[body.printRef] = {
+        connectorId: body.connectorId || null,
+        contentType: body.contentType || 'application/pdf',
+        data: bytes.toString('base64'),
+        fetches: [],
+      };
+      save();
+      return send(res, 200, { printRef: body.printRef, sizeBytes: bytes.length });
+    }
     case 'POST reset': {
       store = emptyStore();
       save();
@@ -420,6 +452,9 @@ const server = http.createServer(async (req, res) => {
     }
     if (parts[0] === 'quality' && parts[1] === 'api' && parts[2] === 'sage-queue') {
       return await sageQueue(req, res, parts.slice(3));
+    }
+    if (parts[0] === 'quality' && parts[1] === 'api' && parts[2] === 'print-documents' && parts[3] && !parts[4]) {
+      return printDocument(req, res, parts[3]);
     }
     if (parts[0] === 'updates' && req.method === 'GET') return updates(req, res, parts[1]);
     if (parts[0] === 'admin') return await admin(req, res, parts.slice(1));

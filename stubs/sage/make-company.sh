@@ -72,6 +72,9 @@ SageFallbackUsername=SYNC
 SageOdbcDsn=$dsnName
 SageVersion=$version
 
+[Printer]
+PrinterDiscoveryHosts=127.0.0.1
+
 [Update]
 UpdateFeedUrl=http://127.0.0.1:5080/updates/
 INI

@@ -8,7 +8,8 @@ namespace SageConnector.Tests;
 /// <summary>
 /// The service as its user runs it: the built program copied to a folder of its own, started with
 /// <c>--company &lt;key&gt;</c> against a demo company of its own and the backend stand-in
-/// (stubs/backend) on a free loopback port, with a certificate the stand-in issued.
+/// (stubs/backend) on a free loopback port, with a certificate the stand-in issued, and its label
+/// printer the printer stand-in (stubs/zebra) on another, which printer discovery is pointed at.
 /// </summary>
 public sealed class RunningService : IDisposable
 {
@@ -16,6 +17,7 @@ public sealed class RunningService : IDisposable
 
     private readonly string _root = Path.Combine(Path.GetTempPath(), "sagerun-" + Guid.NewGuid().ToString("N")[..8]);
     private Process _backend = null!;
+    private readonly Process _zebra;
     private readonly string[] _backendArgs;
     private Process? _service;
     private readonly List<string> _serviceOutput = new();
@@ -27,6 +29,9 @@ public sealed class RunningService : IDisposable
     public int Port { get; }
     public string CertificatePath { get; }
     public HttpClient Admin { get; }
+    public int ZebraPort { get; }
+    /// <summary>The printer stand-in's folder: state.json, labels/ and documents/.</summary>
+    public string ZebraData => Path.Combine(_root, "zebra");
 
     public RunningService()
     {
@@ -41,6 +46,9 @@ public sealed class RunningService : IDisposable
         _backendArgs = new[] { Path.Combine(repo, "stubs", "backend", "server.js"), "--port=0", "--data=" + data };
         Port = StartBackend();
         Admin = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}/") };
+
+        _zebra = Start("node", new[] { Path.Combine(repo, "stubs", "zebra", "zebra.js"), "--port=0", "--data=" + ZebraData }, null, stdin: true);
+        ZebraPort = PortFrom(_zebra, "printer stand-in");
 
         var cert = CertificatePath = DemoCompany.Run("env", "DATA=" + data, "node", Path.Combine(repo, "stubs", "backend", "issue-cert.js"), ConnectorId, CompanyDir, "1234").Trim();
         Directory.CreateDirectory(Path.Combine(ProgramDir, "companies"));
@@ -61,7 +69,12 @@ public sealed class RunningService : IDisposable
             ReconciliationNightlyOnly=true
             ReconciliationWindow={DateTime.Now.AddHours(3):HH}:00-{DateTime.Now.AddHours(4):HH}:00
             [Printer]
+            PrinterEnabled=true
+            PrinterIp=127.0.0.1
+            PrinterPort={ZebraPort}
             PrinterAutoDiscover=false
+            PrinterDiscoveryHosts=127.0.0.1
+            PrinterDiscoveryPorts={ZebraPort}
             [Update]
             UpdateFeedUrl=http://127.0.0.1:{Port}/updates/
             """);
@@ -71,15 +84,30 @@ public sealed class RunningService : IDisposable
     private int StartBackend()
     {
         _backend = Start("node", _backendArgs, null);
+        return PortFrom(_backend, "backend stand-in");
+    }
+
+    /// <summary>The loopback port a stand-in says it listens on.</summary>
+    private static int PortFrom(Process process, string what)
+    {
         var ready = new TaskCompletionSource<int>();
-        _backend.OutputDataReceived += (_, e) =>
+        process.OutputDataReceived += (_, e) =>
         {
             var m = e.Data == null ? null : System.Text.RegularExpressions.Regex.Match(e.Data, @"127\.0\.0\.1:(\d+)");
             if (m is { Success: true }) ready.TrySetResult(int.Parse(m.Groups[1].Value));
         };
-        _backend.BeginOutputReadLine();
-        return ready.Task.Wait(TimeSpan.FromSeconds(20)) ? ready.Task.Result : throw new InvalidOperationException("backend stand-in did not start");
+        process.BeginOutputReadLine();
+        return ready.Task.Wait(TimeSpan.FromSeconds(20)) ? ready.Task.Result : throw new InvalidOperationException(what + " did not start");
     }
+
+    /// <summary>Sends the printer stand-in an admin line ("paper_out on") and waits until its state shows it.</summary>
+    public void Zebra(string line, string flag, bool value)
+    {
+        _zebra.StandardInput.WriteLine(line);
+        WaitFor(() => (bool)ZebraState()[flag]! == value, line);
+    }
+
+    public JsonNode ZebraState() => JsonNode.Parse(File.ReadAllText(Path.Combine(ZebraData, "state.json")))!;
 
     /// <summary>Stops the backend stand-in and starts it again on the same port and data.</summary>
     public void RestartBackend()
@@ -136,9 +164,9 @@ public sealed class RunningService : IDisposable
         throw new TimeoutException("Timed out waiting for " + what);
     }
 
-    private static Process Start(string file, string[] args, string? odbcIni)
+    private static Process Start(string file, string[] args, string? odbcIni, bool stdin = false)
     {
-        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = stdin };
         foreach (var a in args) psi.ArgumentList.Add(a);
         if (odbcIni != null) psi.Environment["ODBCINI"] = odbcIni;
         return Process.Start(psi)!;
@@ -157,6 +185,7 @@ public sealed class RunningService : IDisposable
     {
         try { if (_service is { HasExited: false }) _service.Kill(true); } catch (Exception) { }
         try { _backend.Kill(true); } catch (Exception) { }
+        try { _zebra.Kill(true); } catch (Exception) { }
         foreach (var f in Directory.GetFiles(Common.Config.ConnectorConfig.AppDataDirectory, $"*.{Key}.*"))
             File.Delete(f);
         try { Directory.Delete(_root, true); } catch (IOException) { }

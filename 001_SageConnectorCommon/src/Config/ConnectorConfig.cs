@@ -66,6 +66,11 @@ public class ConnectorConfig
     public string? PrinterMacAddress { get; set; }
     public bool PrinterAutoDiscover { get; set; } = true;
     public bool PrinterConfirmPrinted { get; set; } = true;
+    /// <summary>Where printer discovery looks: a comma list of addresses, each an IPv4 address or a
+    /// range such as 10.0.0.0/24. Empty scans a /24 around each of this machine's own addresses.</summary>
+    public string? PrinterDiscoveryHosts { get; set; }
+    /// <summary>The raw print port(s) discovery probes, a comma list.</summary>
+    public string PrinterDiscoveryPorts { get; set; } = "9100";
 
     // Updates
     public bool AutoUpdate { get; set; } = true;
@@ -315,6 +320,8 @@ public class ConnectorConfig
         Text("Printer", nameof(PrinterMacAddress), c => c.PrinterMacAddress, (c, v) => c.PrinterMacAddress = v),
         Flag("Printer", nameof(PrinterAutoDiscover), c => c.PrinterAutoDiscover, (c, v) => c.PrinterAutoDiscover = v),
         Flag("Printer", nameof(PrinterConfirmPrinted), c => c.PrinterConfirmPrinted, (c, v) => c.PrinterConfirmPrinted = v),
+        Text("Printer", nameof(PrinterDiscoveryHosts), c => c.PrinterDiscoveryHosts, (c, v) => c.PrinterDiscoveryHosts = v),
+        Text("Printer", nameof(PrinterDiscoveryPorts), c => c.PrinterDiscoveryPorts, (c, v) => c.PrinterDiscoveryPorts = v ?? "9100"),
 
         Flag("Update", nameof(AutoUpdate), c => c.AutoUpdate, (c, v) => c.AutoUpdate = v),
         Text("Update", nameof(UpdateFeedUrl), c => c.UpdateFeedUrl, (c, v) => c.UpdateFeedUrl = v),

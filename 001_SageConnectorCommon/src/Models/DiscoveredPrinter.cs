@@ -31,5 +31,16 @@ namespace SageConnector.Common.Models
         [JsonProperty("modelName")]
         [JsonPropertyName("modelName")]
         public string? ModelName { get; set; }
+
+        [JsonProperty("firmware")]
+        [JsonPropertyName("firmware")]
+        public string? Firmware { get; set; }
+
+        /// <summary>
+        /// Printhead resolution in dots per inch. 0 until the printer's details are read.
+        /// </summary>
+        [JsonProperty("dpi")]
+        [JsonPropertyName("dpi")]
+        public int Dpi { get; set; }
     }
 }

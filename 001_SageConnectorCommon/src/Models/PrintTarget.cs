@@ -5,7 +5,7 @@ namespace SageConnector.Common.Models
 {
     /// <summary>
     /// The printer a request names: its host, port and how it is reached. Label printers take
-    /// only mode "tcp", and a missing mode counts as tcp.
+    /// only mode "tcp", and a missing mode counts as tcp; documents also take mode "windows".
     /// </summary>
     public class PrintTarget
     {
@@ -23,5 +23,13 @@ namespace SageConnector.Common.Models
         [JsonProperty("mode")]
         [JsonPropertyName("mode")]
         public string? Mode { get; set; }
+
+        /// <summary>
+        /// The Windows print queue a document goes to in mode "windows"; Host stands in for it
+        /// when it is not given.
+        /// </summary>
+        [JsonProperty("queue")]
+        [JsonPropertyName("queue")]
+        public string? Queue { get; set; }
     }
 }

@@ -219,9 +219,9 @@ public class PrinterService {
     }
 
     /// <summary>Parse a ZPL Host Identification (~HI) response: model,firmware,... comma-separated.</summary>
-    private static void ParseHostIdentification(string response, PrinterStatus status) {
+    internal static void ParseHostIdentification(string response, PrinterStatus status) {
         if (string.IsNullOrWhiteSpace(response)) return;
-        var fields = response.Split(',');
+        var fields = response.Trim('\u0002', '\u0003', ' ', '\r', '\n').Split(',');
         // The model is the first comma field and the firmware is the second. A reply without
         // commas fills only the model.
         if (fields.Length >= 1) status.ModelName = fields[0].Trim().Trim('"');
