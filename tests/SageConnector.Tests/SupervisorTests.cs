@@ -94,7 +94,7 @@ public sealed class SupervisedInstall : IDisposable
     }
 
     /// <summary>The pid the supervisor last started the company's child with.</summary>
-    public int ChildPid(int i, int start = 1)
+    public int ChildPid(int i, int start = 1, int seconds = 60)
     {
         var pid = 0;
         RunningService.WaitFor(() =>
@@ -102,7 +102,7 @@ public sealed class SupervisedInstall : IDisposable
             var m = Regex.Match(Output(), $@"Company '{Keys[i]}' started \(pid (\d+), start {start}\)");
             pid = m.Success ? int.Parse(m.Groups[1].Value) : 0;
             return m.Success;
-        }, $"start {start} of company {Keys[i]}");
+        }, $"start {start} of company {Keys[i]}", seconds);
         return pid;
     }
 
@@ -177,12 +177,13 @@ public class SupervisorTests
             Pid = pids[0], AtUtc = DateTime.UtcNow - ExitIntent.SupervisorKillAfter, Kind = ExitIntent.KindSdoHang,
             Reason = "test hang", SdoProgId = "SDOEngine.34",
         });
-        install.ChildPid(0, start: 2);
-        install.ChildPid(1, start: 2);
+        // The other company cannot be asked to stop here: it is ended after its grace, then both start.
+        install.ChildPid(0, start: 2, seconds: 100);
+        install.ChildPid(1, start: 2, seconds: 100);
         var output = install.Output();
         Assert.Contains($"Company '{install.Keys[0]}' (pid {pids[0]}) has not exited", output);
         Assert.Contains("No SDO host", output);
-        Assert.Contains($"(pid {pids[1]}) stopped", output);
+        Assert.Contains($"(pid {pids[1]}) did not stop within 60s - ending it", output);
         Assert.DoesNotContain("again in", output);
     }
 }
