@@ -153,6 +153,17 @@ public sealed class RunningService : IDisposable
     public List<JsonNode> Events(string name) =>
         Get("admin/store/events/" + name)?.AsArray().Select(e => e!["payload"]!).ToList() ?? new List<JsonNode>();
 
+    /// <summary>As the static WaitFor, with the end of the service's log in the failure.</summary>
+    public void Await(Func<bool> condition, string what, int seconds = 60)
+    {
+        try { WaitFor(condition, what, seconds); }
+        catch (TimeoutException ex)
+        {
+            var log = ServiceOutput().Split('\n');
+            throw new TimeoutException(ex.Message + "\n" + string.Join("\n", log.Skip(Math.Max(0, log.Length - 60))));
+        }
+    }
+
     public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
