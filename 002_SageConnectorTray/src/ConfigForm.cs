@@ -140,6 +140,8 @@ public class ConfigForm : Form
         };
         btnCancel.Click += (s, e) => Close();
         Controls.Add(btnCancel);
+        // The panel was added first, so it stood in front and covered the buttons.
+        panel.SendToBack();
     }
 
     private void CreateCloudTab(TabPage tab)

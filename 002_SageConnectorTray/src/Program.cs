@@ -77,7 +77,7 @@ static class Program
             Directory.CreateDirectory(logPath);
         }
 
-        var logFile = Path.Combine(logPath, $"tray-{DateTime.Now:yyyyMMdd}.log");
+        var logFile = Path.Combine(logPath, "tray-.log"); // the daily roll adds yyyyMMdd
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Debug()
             .WriteTo.File(logFile,
@@ -227,7 +227,7 @@ static class Program
             {
                 // With throwOnError false, an unregistered ProgID returns null instead of
                 // throwing.
-                var testType = Type.GetTypeFromProgID(progId, false);
+                var testType = SageConnector.Common.Services.SageSdoService.EngineTypeFromProgId(progId);
                 if (testType != null)
                 {
                     Console.WriteLine($"    {progId}: Available");
@@ -311,7 +311,7 @@ static class Program
                 try
                 {
                     Console.WriteLine($"  Trying: {progId}");
-                    var type = Type.GetTypeFromProgID(progId, false);
+                    var type = SageConnector.Common.Services.SageSdoService.EngineTypeFromProgId(progId);
                     if (type != null)
                     {
                         // The first ProgID that both resolves and instantiates is used. A failed

@@ -55,8 +55,13 @@ public class CertificateAuth
             }
 
             var cert = File.ReadAllText(path).Contains("-----BEGIN", StringComparison.Ordinal)
+#if NETFRAMEWORK
+                ? PemFile.LoadCertificate(path)
+                : new X509Certificate2(path, password);
+#else
                 ? X509Certificate2.CreateFromPemFile(path)
                 : X509CertificateLoader.LoadPkcs12FromFile(path, password);
+#endif
             if (!cert.HasPrivateKey || cert.GetRSAPrivateKey() == null)
             {
                 LoadError = "Certificate has no RSA private key";

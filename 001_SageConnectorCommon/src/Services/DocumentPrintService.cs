@@ -270,7 +270,7 @@ public class DocumentPrintService {
 
     private static async Task<string?> HostNameAsync(string ip, CancellationToken ct) {
         try {
-            var entry = await Dns.GetHostEntryAsync(ip, ct).WaitAsync(TimeSpan.FromSeconds(2), ct);
+            var entry = await Dns.GetHostEntryAsync(ip).WaitAsync(TimeSpan.FromSeconds(2), ct);
             return string.IsNullOrEmpty(entry.HostName) || entry.HostName == ip ? null : entry.HostName;
         }
         catch (Exception ex) when (ex is SocketException or TimeoutException or ArgumentException) {

@@ -286,9 +286,8 @@ public interface ISageService : IDisposable
 
     // Sage's ledger position. Services that cannot read it keep this
     // default: not Ok, with a note.
-    LedgerState GetLedgerState(bool forceRefresh = false)
-        => new LedgerState { Note = "Sage lock unavailable" };
+    LedgerState GetLedgerState(bool forceRefresh = false);
 
     // Liveness probe; by default the connection test.
-    bool Probe() => TestConnection();
+    bool Probe();
 }

@@ -40,7 +40,7 @@ public static class SageReportScratch
     /// <summary>
     /// The sync types that run one of those reports.
     /// </summary>
-    public static readonly IReadOnlySet<string> SyncTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    public static readonly ISet<string> SyncTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         "vat_returns", "vat_details", "vat_summaries",
         "ecsales_fills", "ecsales_splits", "rtd_summaries", "update_ledgers",

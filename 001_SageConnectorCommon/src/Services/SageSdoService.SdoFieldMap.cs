@@ -91,7 +91,7 @@ public class SdoFieldMap
                     if (equalsIndex > 0)
                     {
                         var fieldList = trimmed[(equalsIndex + 1)..].Trim();
-                        foreach (var field in fieldList.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                        foreach (var field in fieldList.Split(',').Select(f => f.Trim()).Where(f => f.Length > 0))
                             _fields[currentType].Add(field);
                     }
                 }

@@ -1145,7 +1145,7 @@ public class SocketService : IDisposable
             {
                 try
                 {
-                    var json = response.GetValue<object>();
+                    var json = JsonConvert.DeserializeObject(response.GetValue<JsonElement>().GetRawText());
                     var status = JsonConvert.DeserializeObject<PairingStatusResponse>(
                         JsonConvert.SerializeObject(json)
                     );
@@ -1176,7 +1176,7 @@ public class SocketService : IDisposable
             {
                 try
                 {
-                    var json = response.GetValue<object>();
+                    var json = JsonConvert.DeserializeObject(response.GetValue<JsonElement>().GetRawText());
                     var push = JsonConvert.DeserializeObject<CertificatePushResponse>(
                         JsonConvert.SerializeObject(json)
                     );
@@ -1201,7 +1201,7 @@ public class SocketService : IDisposable
             {
                 try
                 {
-                    var json = response.GetValue<object>();
+                    var json = JsonConvert.DeserializeObject(response.GetValue<JsonElement>().GetRawText());
                     var rejection = JsonConvert.DeserializeObject<PairingRejectedResponse>(
                         JsonConvert.SerializeObject(json)
                     );

@@ -171,7 +171,7 @@ public class ReconCoverage
 
     /// <summary>What the completed recon covered; "all" is added only when the
     /// recon read something and was not marked incomplete.</summary>
-    public IReadOnlySet<string> Covered
+    public ISet<string> Covered
     {
         get
         {
@@ -213,7 +213,7 @@ public class DeferredFullSyncs
     /// are dropped (already fetched — no immediate duplicate); any type recon
     /// did NOT cover is always returned.
     /// </summary>
-    public List<string> TakeAfterRecon(IReadOnlySet<string> coveredByRecon, bool reconSucceeded)
+    public List<string> TakeAfterRecon(ISet<string> coveredByRecon, bool reconSucceeded)
     {
         lock (_lock)
         {

@@ -54,11 +54,16 @@ public static class ReleaseFeed
             // Trim drops the trailing newline a signature file usually ends with. Malformed base64
             // throws here and is reported as false below.
             var signature = Convert.FromBase64String(signatureText.Trim());
+#if NETFRAMEWORK
+            // The .NET Framework build (the tray's) reads no PEM key; only the service verifies.
+            return false;
+#else
             using var key = System.Security.Cryptography.ECDsa.Create();
             key.ImportFromPem(publicKeyPem);
             return key.VerifyData(manifest, signature,
                 System.Security.Cryptography.HashAlgorithmName.SHA256,
                 System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence);
+#endif
         }
         catch
         {
@@ -149,7 +154,7 @@ public static class ReleaseFeed
     public static bool InWindow(string? window, TimeSpan localTimeOfDay)
     {
         if (string.IsNullOrWhiteSpace(window)) return true;
-        var parts = window.Split('-', StringSplitOptions.TrimEntries);
+        var parts = window.Split('-').Select(p => p.Trim()).ToArray();
         if (parts.Length != 2 || !TimeSpan.TryParse(parts[0], out var start) || !TimeSpan.TryParse(parts[1], out var end))
             return false;
         // Example: "22:00-02:00" is true at 23:30 and false at exactly 02:00, because the end is

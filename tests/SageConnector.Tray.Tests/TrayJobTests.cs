@@ -1,0 +1,79 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+using SageConnector.Common.Auth;
+using SageConnector.Common.Config;
+using SageConnector.Common.Services;
+using Xunit;
+
+namespace SageConnector.Tray.Tests;
+
+/// <summary>The tray's jobs that run without a person: its command-line modes, the config form's
+/// connection test and the setup wizard's pairing.</summary>
+public class TrayJobTests : IClassFixture<TrayDemo>
+{
+    private readonly TrayDemo _demo;
+
+    public TrayJobTests(TrayDemo demo) => _demo = demo;
+
+    [Fact]
+    public void Test_sdo_read_logs_in_through_the_engine_and_reads_the_company()
+    {
+        var (exit, output) = _demo.Tray("--test-sdo-read");
+
+        Assert.True(exit == 0, output);
+        Assert.Contains("Connected! Company: Demo Trading Ltd", output);
+        Assert.Matches(@"Products: [1-9]\d*\s+Sample: \[\S+\] ", output);
+        Assert.Matches(@"Customers: [1-9]\d*\s+Sample: \[\S+\] ", output);
+        Assert.Matches(@"Suppliers: [1-9]\d*\s+Sample: \[\S+\] ", output);
+        Assert.Contains("SDO Read Test completed successfully!", output);
+    }
+
+    [Fact]
+    public void Diagnose_finds_the_engine_in_the_program_folder()
+    {
+        var (exit, output) = _demo.Tray("--diagnose");
+
+        Assert.Equal(0, exit);
+        Assert.Contains("SDOEngine.34: Available", output);
+        Assert.Contains("Active SDO Engine: SDOEngine.40", output);
+    }
+
+    [Fact]
+    public void Odbc_test_opens_the_configured_dsn_and_reports_an_unknown_one()
+    {
+        var config = ConnectorConfig.Load(_demo.ConfigPath);
+        using (var good = new SageDataService(config, null))
+            Assert.True(good.TestConnection(), good.LastError);
+
+        config.SageOdbcDsn = "NoSuchCompany";
+        using var bad = new SageDataService(config, null);
+        Assert.False(bad.TestConnection());
+        Assert.Contains("NoSuchCompany", bad.LastError);
+    }
+
+    [Fact]
+    public async Task Setup_wizard_pairs_with_a_token_and_saves_the_pushed_certificate()
+    {
+        var server = _demo.Backend();
+        string token;
+        using (var http = new WebClient())
+        {
+            http.Headers[HttpRequestHeader.ContentType] = "application/json";
+            token = (string)JObject.Parse(http.UploadString(server + "/admin/pairing-token", "{\"connectorId\":\"paired-tray\"}"))["token"]!;
+        }
+
+        var pairing = new ConnectorPairing(_demo.ConfigPath) { Timeout = TimeSpan.FromSeconds(30) };
+        Assert.True(await pairing.PairAsync(server, token), pairing.LastError);
+
+        var saved = ConnectorConfig.Load(_demo.ConfigPath);
+        Assert.Equal("paired-tray", saved.ConnectorId);
+        var auth = new CertificateAuth(null);
+        Assert.True(auth.LoadFromFile(saved.CertificatePath), auth.LoadError);
+        Assert.Contains("paired-tray", auth.GetInfo()!.Subject);
+
+        // A token pairs once.
+        var again = new ConnectorPairing(_demo.ConfigPath) { Timeout = TimeSpan.FromSeconds(30) };
+        Assert.False(await again.PairAsync(server, token));
+        Assert.Contains("already used", again.LastError);
+    }
+}
