@@ -36,5 +36,48 @@ namespace SageConnector.Common.Models
         [JsonProperty("list_static")]
         [JsonPropertyName("list_static")]
         public bool? ListStatic { get; set; }
+
+        /// <summary>
+        /// The record's fields, named as SagePriceRow reads them; each is written only when given.
+        /// </summary>
+        [JsonProperty("type")]
+        [JsonPropertyName("type")]
+        public string? Type { get; set; }
+
+        [JsonProperty("pricing_ref")]
+        [JsonPropertyName("pricing_ref")]
+        public string? PricingRef { get; set; }
+
+        [JsonProperty("stock_code")]
+        [JsonPropertyName("stock_code")]
+        public string? StockCode { get; set; }
+
+        [JsonProperty("calc_method")]
+        [JsonPropertyName("calc_method")]
+        public int? CalcMethod { get; set; }
+
+        [JsonProperty("calc_value")]
+        [JsonPropertyName("calc_value")]
+        public decimal? CalcValue { get; set; }
+
+        [JsonProperty("rounder_adjustment")]
+        [JsonPropertyName("rounder_adjustment")]
+        public decimal? RounderAdjustment { get; set; }
+
+        [JsonProperty("rounder_direction")]
+        [JsonPropertyName("rounder_direction")]
+        public int? RounderDirection { get; set; }
+
+        [JsonProperty("rounder_method")]
+        [JsonPropertyName("rounder_method")]
+        public int? RounderMethod { get; set; }
+
+        [JsonProperty("rounder_multiple_of")]
+        [JsonPropertyName("rounder_multiple_of")]
+        public decimal? RounderMultipleOf { get; set; }
+
+        [JsonProperty("stored_price")]
+        [JsonPropertyName("stored_price")]
+        public decimal? StoredPrice { get; set; }
     }
 }

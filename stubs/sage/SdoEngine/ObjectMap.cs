@@ -19,6 +19,9 @@ namespace SdoStandIn
             Pair("StockRecord", "STOCK"),
             Pair("NominalRecord", "NOMINAL_LEDGER"),
             Pair("HeaderData", "AUDIT_HEADER"),
+            Pair("StockTranRecord", "STOCK_TRAN"),
+            Pair("BankRecord", "BANK"),
+            Pair("PriceRecord", "PRICE"),
         };
 
         /// <summary>The table behind an object name (any case), or null.</summary>
