@@ -21,11 +21,49 @@ namespace SdoStandIn
             Pair("HeaderData", "AUDIT_HEADER"),
         };
 
+        /// <summary>
+        /// Posting objects: a header table and its item table written together by one Update. The
+        /// header key is the header table's first column; each item's link column takes it; the header's
+        /// date column is checked against the company's closed period.
+        /// </summary>
+        internal static readonly IReadOnlyList<PostingEntry> Postings = new[]
+        {
+            new PostingEntry("TransactionPost", "AUDIT_HEADER", "AUDIT_SPLIT", "TRAN_NUMBER", "HEADER_NUMBER", "DATE"),
+            new PostingEntry("InvoicePost", "INVOICE", "INVOICE_ITEM", "INVOICE_NUMBER", "INVOICE_NUMBER", "INVOICE_DATE"),
+            new PostingEntry("SopPost", "SALES_ORDER", "SOP_ITEM", "ORDER_NUMBER", "ORDER_NUMBER", "ORDER_DATE"),
+            new PostingEntry("PopPost", "PURCHASE_ORDER", "POP_ITEM", "ORDER_NUMBER", "ORDER_NUMBER", "ORDER_DATE"),
+        };
+
+        /// <summary>The posting behind an object name (any case), or null.</summary>
+        internal static PostingEntry PostingFor(string objectName)
+            => Postings.FirstOrDefault(p => string.Equals(p.Name, objectName, StringComparison.OrdinalIgnoreCase));
+
         /// <summary>The table behind an object name (any case), or null.</summary>
         internal static string TableFor(string objectName)
             => Entries.FirstOrDefault(e => string.Equals(e.Key, objectName, StringComparison.OrdinalIgnoreCase)).Value;
 
         private static KeyValuePair<string, string> Pair(string objectName, string table)
             => new KeyValuePair<string, string>(objectName, table);
+    }
+
+    /// <summary>One posting object: its name, header and item tables, key, link and date columns.</summary>
+    internal sealed class PostingEntry
+    {
+        internal PostingEntry(string name, string headerTable, string itemTable, string keyColumn, string linkColumn, string dateColumn)
+        {
+            Name = name;
+            HeaderTable = headerTable;
+            ItemTable = itemTable;
+            KeyColumn = keyColumn;
+            LinkColumn = linkColumn;
+            DateColumn = dateColumn;
+        }
+
+        internal string Name { get; }
+        internal string HeaderTable { get; }
+        internal string ItemTable { get; }
+        internal string KeyColumn { get; }
+        internal string LinkColumn { get; }
+        internal string DateColumn { get; }
     }
 }

@@ -28,6 +28,7 @@ namespace SdoStandIn
         private readonly object _sync = new object();
         private readonly string _id = Guid.NewGuid().ToString("N");
         private OdbcConnection _connection;
+        private OdbcTransaction _transaction; // set while a posting object writes
         private string _userName;
 
         internal Workspace(string name, int version)
@@ -124,21 +125,32 @@ namespace SdoStandIn
         /// <summary>The user this workspace logged in as, or null.</summary>
         public string UserName { get { lock (_sync) return _userName; } }
 
-        /// <summary>Every object name CreateObject accepts in this company, in a fixed order.</summary>
+        /// <summary>Every record object name CreateObject accepts in this company, in a fixed order (posting objects are not listed).</summary>
         public string[] ObjectNames
         {
             get
             {
-                var tables = new HashSet<string>(
-                    Rows("SELECT name FROM sqlite_master WHERE type = 'table'").Select(r => Convert.ToString(r[0])),
-                    StringComparer.OrdinalIgnoreCase);
+                var tables = ObjectNamesTables();
                 return ObjectMap.Entries.Where(e => tables.Contains(e.Value)).Select(e => e.Key).ToArray();
             }
         }
 
+        private HashSet<string> ObjectNamesTables()
+            => new HashSet<string>(
+                Rows("SELECT name FROM sqlite_master WHERE type = 'table'").Select(r => Convert.ToString(r[0])),
+                StringComparer.OrdinalIgnoreCase);
+
         public object CreateObject(string objectName)
         {
             EnsureConnected();
+            var posting = ObjectMap.PostingFor(objectName);
+            if (posting != null)
+            {
+                var tables = ObjectNamesTables();
+                if (!tables.Contains(posting.HeaderTable) || !tables.Contains(posting.ItemTable))
+                    throw new SdoException($"Unknown object {objectName}");
+                return new PostingObject(this, posting);
+            }
             var entry = ObjectMap.Entries.FirstOrDefault(e => string.Equals(e.Key, objectName, StringComparison.OrdinalIgnoreCase));
             if (entry.Key == null || !ObjectNames.Contains(entry.Key))
                 throw new SdoException($"Unknown object {objectName}");
@@ -181,6 +193,31 @@ namespace SdoStandIn
         }
 
         // ---- database access, shared by the record objects ----
+
+        /// <summary>Runs <paramref name="work"/> in one database transaction: all of it is written, or none.</summary>
+        internal void InTransaction(Action work)
+        {
+            lock (_sync)
+            {
+                EnsureConnected();
+                _transaction = _connection.BeginTransaction();
+                try
+                {
+                    work();
+                    _transaction.Commit();
+                }
+                catch
+                {
+                    _transaction.Rollback();
+                    throw;
+                }
+                finally
+                {
+                    _transaction.Dispose();
+                    _transaction = null;
+                }
+            }
+        }
 
         internal void EnsureConnected()
         {
@@ -232,6 +269,7 @@ namespace SdoStandIn
             EnsureConnected();
             var cmd = _connection.CreateCommand();
             cmd.CommandText = sql;
+            cmd.Transaction = _transaction;
             for (int i = 0; i < args.Length; i++)
                 cmd.Parameters.AddWithValue("p" + i, ToDbValue(args[i]));
             return cmd;
