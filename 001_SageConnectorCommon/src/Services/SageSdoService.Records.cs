@@ -292,6 +292,8 @@ public partial class SageSdoService
         var list = string.IsNullOrWhiteSpace(priceListRef) ? "ND" : priceListRef.Trim();
         return RecordWrite("price list of " + accountRef, ws =>
         {
+            if (list != "ND" && !FindKey(ws.CreateObject("PriceListRecord"), "PRICE_LIST_REF", list))
+                return $"Price list {list} not found";
             dynamic customer = ws.CreateObject("SalesRecord");
             if (!FindLive(customer, "ACCOUNT_REF", accountRef))
                 return $"Customer {accountRef} not found";
@@ -302,11 +304,77 @@ public partial class SageSdoService
         });
     }
 
+    /// <summary>Adds the price list header, or writes the values given over the one there.</summary>
     public bool UpsertPriceList(string reference, string description, int? currencySdo, bool? hasStaticPrices, DateTime? lastUpdated)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        if (string.IsNullOrWhiteSpace(reference))
+            return Refuse("Price list reference is required");
+        if (reference.Length > 8 || reference.Equals("ND", StringComparison.OrdinalIgnoreCase))
+            return Refuse($"Price list reference '{reference}' must be 1 to 8 characters and not ND");
+        return RecordWrite("price list " + reference, ws =>
+        {
+            dynamic list = ws.CreateObject("PriceListRecord");
+            if (FindKey(list, "PRICE_LIST_REF", reference))
+            {
+                if (!(bool)list.Edit())
+                    return $"Price list {reference} could not be held for edit";
+            }
+            else
+            {
+                list.AddNew();
+                list.Fields.Item("PRICE_LIST_REF").Value = reference;
+                list.Fields.Item("DESCRIPTION").Value = description ?? reference;
+            }
+            if (description != null) list.Fields.Item("DESCRIPTION").Value = description;
+            if (currencySdo != null) list.Fields.Item("CURRENCY").Value = currencySdo.Value;
+            if (hasStaticPrices != null) list.Fields.Item("STATIC_PRICES").Value = hasStaticPrices.Value;
+            if (lastUpdated != null) list.Fields.Item("LAST_UPDATED").Value = lastUpdated.Value;
+            return (bool)list.Update() ? null : $"Price list {reference} was not written";
+        });
+    }
 
+    /// <summary>
+    /// With line references: removes those price records of the list and keeps the list. Without:
+    /// removes the list and its prices, unless a customer is still on it. A list already gone is
+    /// nothing left to remove.
+    /// </summary>
     public bool DeletePriceList(string reference, IEnumerable<string> lineReferences)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        if (string.IsNullOrWhiteSpace(reference))
+            return Refuse("Price list reference is required");
+        var lines = (lineReferences ?? Enumerable.Empty<string>()).Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
+        List<string> prices, customers;
+        try
+        {
+            prices = Read("SELECT PRICE_ID FROM PRICE WHERE PRICING_REF = ? AND TYPE = 'C' ORDER BY PRICE_ID",
+                r => r.GetStringSafe("PRICE_ID"), reference);
+            customers = lines.Count > 0 ? new List<string>()
+                : Read("SELECT ACCOUNT_REF FROM SALES_LEDGER WHERE PRICE_LIST_REF = ? AND RECORD_DELETED = 0 ORDER BY ACCOUNT_REF",
+                    r => r.GetStringSafe("ACCOUNT_REF"), reference);
+        }
+        catch (Exception ex)
+        {
+            return Refuse($"Reading price list {reference} failed: {ex.Message}");
+        }
+        if (customers.Count > 0)
+            return Refuse($"Price list {reference} is in use by {string.Join(", ", customers)} and cannot be deleted");
+
+        return RecordWrite("delete price list " + reference, ws =>
+        {
+            dynamic price = ws.CreateObject("PriceRecord");
+            foreach (var id in lines.Count > 0 ? prices.Intersect(lines).ToList() : prices)
+            {
+                if (FindKey(price, "PRICE_ID", id))
+                    price.Delete();
+            }
+            if (lines.Count > 0)
+                return null;
+            dynamic list = ws.CreateObject("PriceListRecord");
+            if (FindKey(list, "PRICE_LIST_REF", reference))
+                list.Delete();
+            return null;
+        });
+    }
 
     /// <summary>Adds the PRICE row of the reference, or writes the fields given over the one there.</summary>
     public bool UpsertPriceRecord(SagePriceWrite write)

@@ -22,6 +22,7 @@ namespace SdoStandIn
             Pair("StockTranRecord", "STOCK_TRAN"),
             Pair("BankRecord", "BANK"),
             Pair("PriceRecord", "PRICE"),
+            Pair("PriceListRecord", "PRICE_LIST"),
         };
 
         /// <summary>
