@@ -91,6 +91,11 @@ public class RecordWriteTests
         Assert.Equal(before - 3, decimal.Parse(Sql("SELECT QTY_IN_STOCK FROM STOCK WHERE STOCK_CODE = 'LAMP-LED';")));
         Assert.Equal($"AO|{DateTime.Today:yyyy-MM-dd}|-3.0|3.0|11.75",
             Sql("SELECT TYPE, DATE, QUANTITY, QTY_USED, COST_PRICE FROM STOCK_TRAN WHERE STOCK_CODE = 'LAMP-LED' AND REFERENCE = 'Breakage';"));
+
+        // A movement today in a period the site has closed is refused before Sage is touched.
+        _svc.Emit("adjust_stock", new { request_id = "rw-adjust-2", stock_code = "LAMP-LED", quantity_change = 1, reason = "Closed", closed_to = $"{DateTime.Today:yyyy-MM-dd}" });
+        Assert.StartsWith("ledger_period_closed", (string?)WriteResult("rw-adjust-2")["error"]);
+        Assert.Equal("0", Sql("SELECT COUNT(*) FROM STOCK_TRAN WHERE REFERENCE = 'Closed';"));
     }
 
     [Fact]
