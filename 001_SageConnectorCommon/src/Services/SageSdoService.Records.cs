@@ -13,11 +13,12 @@ namespace SageConnector.Common.Services;
 // price lists.
 //
 // Every write goes through the engine's record objects (SalesRecord, PurchaseRecord, StockRecord,
-// NominalRecord, StockTranRecord, BankRecord, PriceRecord), never by SQL, so a record the package
-// holds for another user refuses the write with the engine's own message, and the next ODBC read
-// sees what was written. A model member is written to the column the reads take it from (its JSON
-// name in upper case, or the column the read's map names); balances, stock levels and the deleted
-// flag are never written from a model: transactions and stock movements own them.
+// NominalRecord, StockTranRecord, BankRecord, PriceRecord, PriceListRecord), never by SQL, so a
+// record the package holds for another user refuses the write with the engine's own message, and
+// the next ODBC read sees what was written. A model member is written to the column the reads take
+// it from (its JSON name in upper case, or the column the read's map names); balances, stock
+// levels and the deleted flag are never written from a model: transactions and stock movements
+// own them.
 public partial class SageSdoService
 {
     /// <summary>Columns a model never writes: ledger-owned amounts, stock levels and the engine's own.</summary>
