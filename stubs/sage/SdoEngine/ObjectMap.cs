@@ -17,12 +17,12 @@ namespace SdoStandIn
             Pair("SalesRecord", "SALES_LEDGER"),
             Pair("PurchaseRecord", "PURCHASE_LEDGER"),
             Pair("StockRecord", "STOCK"),
-            Pair("NominalRecord", "NOMINAL_LEDGER"),
-            Pair("HeaderData", "AUDIT_HEADER"),
             Pair("StockTranRecord", "STOCK_TRAN"),
             Pair("BankRecord", "BANK"),
             Pair("PriceRecord", "PRICE"),
             Pair("PriceListRecord", "PRICE_LIST"),
+            Pair("NominalRecord", "NOMINAL_LEDGER"),
+            Pair("HeaderData", "AUDIT_HEADER"),
         };
 
         /// <summary>
