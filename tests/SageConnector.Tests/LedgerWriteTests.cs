@@ -82,4 +82,82 @@ public class LedgerWriteTests
         Assert.Equal(tran, (long)again["tran_number"]!);
         Assert.Equal("Unknown bank account 5000", (string?)Result("post_bank", BankPayment(9203, "5000"), "bank_post_result", 9203)["error"]);
     }
+
+    private static object Receipt(int requestId, string account, string amount, params object[] allocations) => new
+    {
+        request_id = requestId, reference = "REC" + requestId, account_ref = account, bank_code = "1200", date = "20-07-2025",
+        amount, allocations,
+    };
+
+    [Fact]
+    public void PostReceipt_PostsTheReceiptAndAllocatesItToTheInvoicesItCan()
+    {
+        // Invoice 1001 (transaction 1, 1250.40) has 474.00 allocated already.
+        var result = Result("post_receipt", Receipt(9301, "ABS001", "100.00",
+            new { invoice_number = "1001", amount = "60.00" }, new { invoice_number = "1999", amount = "" }), "receipt_post_result", 9301);
+        Assert.True((bool)result["ok"]!, (string?)result["error"]);
+        var tran = (long)result["tran_number"]!;
+        Assert.Equal("SR|ABS001|1200|100.0", Sql($"SELECT TYPE, ACCOUNT_REF, BANK_CODE, GROSS_AMOUNT FROM AUDIT_HEADER WHERE TRAN_NUMBER = {tran};"));
+        var lines = result["allocations"]!.AsArray();
+        Assert.True((bool)lines[0]!["ok"]!, (string?)lines[0]!["error"]);
+        Assert.Equal(1, (long)lines[0]!["tran_number"]!);
+        Assert.Equal($"1|{tran}|SR|60.0", Sql($"SELECT TRAN_NUMBER, CROSS_REF, TYPE, AMOUNT FROM AUDIT_USAGE WHERE CROSS_REF = {tran} AND TRAN_NUMBER = 1;"));
+        Assert.Equal("Invoice 1999 is not posted on account ABS001.", (string?)lines[1]!["error"]);
+    }
+
+    [Fact]
+    public void PostAllocation_PutsAReceiptAgainstAnInvoice_OnceOnly_AndOnTheSameAccount()
+    {
+        // Invoice 1003 is transaction 7 (99.99) on O'NEIL.
+        var receipt = (long)Result("post_receipt", Receipt(9401, "O'NEIL", "99.99"), "receipt_post_result", 9401)["tran_number"]!;
+        object Allocation(int id, long tranB) => new { request_id = id, reference = "ALLOC", account_ref = "O'NEIL", tran_a = 7, tran_b = tranB, amount = "" };
+
+        var done = Result("post_allocation", Allocation(9402, receipt), "allocation_post_result", 9402);
+        Assert.True((bool)done["ok"]!, (string?)done["error"]);
+        Assert.Equal("99.99", (string?)done["allocated"]);
+        Assert.Equal("0.00", (string?)done["outstanding_a"]);
+        Assert.True((bool)Result("post_allocation", Allocation(9403, receipt), "allocation_post_result", 9403)["already_allocated"]!);
+        Assert.Equal("Transaction 1 is not on account O'NEIL.", (string?)Result("post_allocation", Allocation(9404, 1), "allocation_post_result", 9404)["error"]);
+    }
+
+    [Fact]
+    public void PostPurchase_PostsTheInvoiceAndItsPayment_AndAllocatesOneToTheOther()
+    {
+        object Purchase(int id, string supplier) => new
+        {
+            request_id = id, reference = "BACS-0801", type = "INVOICE", invoice_ref = "FA-7781", supplier_ref = supplier, date = "01-08-2025",
+            lines = new[] { new { nominal_code = "5000", net = "50.00", tax_code = "T1", vat = "10.00" } },
+            payment = new { bank_code = "1200" },
+        };
+        var result = Result("post_purchase", Purchase(9501, "FAS001"), "purchase_post_result", 9501);
+        Assert.True((bool)result["ok"]!, (string?)result["error"]);
+        var (doc, pay) = ((long)result["document_tran_number"]!, (long)result["payment_tran_number"]!);
+        Assert.Equal("PI|FAS001|60.0\nPP|FAS001|60.0", Sql($"SELECT TYPE, ACCOUNT_REF, GROSS_AMOUNT FROM AUDIT_HEADER WHERE TRAN_NUMBER IN ({doc}, {pay}) ORDER BY TYPE;"));
+        Assert.Equal(("60.00", "0.00"), ((string?)result["allocated"], (string?)result["outstanding"]));
+        Assert.Equal("Unknown supplier account 'NOSUCH'.", (string?)Result("post_purchase", Purchase(9502, "NOSUCH"), "purchase_post_result", 9502)["error"]);
+    }
+
+    [Fact]
+    public void PostInvoice_MakesTheInvoiceAndPostsItToTheLedger()
+    {
+        object Invoice(int id, string date) => new
+        {
+            request_id = id, date, type = "SI", account = "BRI002", reference = "WEB-" + id, post = true,
+            lines = new object[]
+            {
+                new { stock_code = "DESK-120", description = "Desk", quantity = "2", unit_price = "100.00", tax_code = "T1", vat = "40.00", nominal_code = "4000" },
+                new { text = "Delivered to site", description = "" },
+            },
+        };
+        var result = Result("post_invoice", Invoice(9601, "05-08-2025"), "invoice_post_result", 9601);
+        Assert.True((bool)result["ok"]!, (string?)result["error"]);
+        var number = (int)result["invoice_number"]!;
+        Assert.Equal(("240.00", 1), ((string?)result["gross_value"], (int)result["texts_written"]!));
+        Assert.Equal("1|1|BRI002|240.0|2", Sql($"SELECT INVOICE_TYPE_CODE, POSTED_CODE, ACCOUNT_REF, GROSS_AMOUNT, (SELECT COUNT(*) FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {number}) FROM INVOICE WHERE INVOICE_NUMBER = {number};"));
+        Assert.Equal($"SI|240.0|{number}", Sql($"SELECT h.TYPE, h.GROSS_AMOUNT, s.INV_REF FROM AUDIT_HEADER h JOIN AUDIT_SPLIT s ON s.HEADER_NUMBER = h.TRAN_NUMBER WHERE h.DETAILS = 'Invoice {number}';"));
+
+        // In the closed period nothing is made.
+        Assert.Equal("The date is in a closed period", (string?)Result("post_invoice", Invoice(9602, "31-03-2025"), "invoice_post_result", 9602)["error"]);
+        Assert.Equal("0", Sql($"SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER > {number};"));
+    }
 }

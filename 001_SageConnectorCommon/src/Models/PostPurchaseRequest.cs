@@ -33,6 +33,17 @@ namespace SageConnector.Common.Models
         public string SupplierRef { get; set; } = "";
 
         /// <summary>
+        /// The document's date, dd-MM-yyyy, as in PostBankRequest.
+        /// </summary>
+        [JsonProperty("date")]
+        [JsonPropertyName("date")]
+        public string Date { get; set; } = "";
+
+        [JsonProperty("details")]
+        [JsonPropertyName("details")]
+        public string Details { get; set; } = "";
+
+        /// <summary>
         /// The document's lines, each kept as the JSON it came in. Starts empty, never null unless
         /// the JSON sends null.
         /// </summary>
@@ -60,6 +71,20 @@ namespace SageConnector.Common.Models
         [JsonProperty("bank_code")]
         [JsonPropertyName("bank_code")]
         public string BankCode { get; set; } = "";
+
+        /// <summary>
+        /// Decimal pounds as a string; empty pays the whole document.
+        /// </summary>
+        [JsonProperty("amount")]
+        [JsonPropertyName("amount")]
+        public string Amount { get; set; } = "";
+
+        /// <summary>
+        /// dd-MM-yyyy; empty takes the document's date.
+        /// </summary>
+        [JsonProperty("date")]
+        [JsonPropertyName("date")]
+        public string Date { get; set; } = "";
     }
 
     /// <summary>

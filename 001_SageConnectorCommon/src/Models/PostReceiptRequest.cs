@@ -12,6 +12,58 @@ namespace SageConnector.Common.Models
         [JsonProperty("request_id")]
         [JsonPropertyName("request_id")]
         public int RequestId { get; set; }
+
+        [JsonProperty("reference")]
+        [JsonPropertyName("reference")]
+        public string Reference { get; set; } = "";
+
+        [JsonProperty("account_ref")]
+        [JsonPropertyName("account_ref")]
+        public string AccountRef { get; set; } = "";
+
+        [JsonProperty("bank_code")]
+        [JsonPropertyName("bank_code")]
+        public string BankCode { get; set; } = "";
+
+        /// <summary>
+        /// dd-MM-yyyy, as in PostBankRequest.
+        /// </summary>
+        [JsonProperty("date")]
+        [JsonPropertyName("date")]
+        public string Date { get; set; } = "";
+
+        /// <summary>
+        /// Decimal pounds as a string, not parsed here.
+        /// </summary>
+        [JsonProperty("amount")]
+        [JsonPropertyName("amount")]
+        public string Amount { get; set; } = "";
+
+        [JsonProperty("details")]
+        [JsonPropertyName("details")]
+        public string Details { get; set; } = "";
+
+        /// <summary>
+        /// The invoices to put the receipt against. Starts empty, never null unless the JSON sends
+        /// null.
+        /// </summary>
+        [JsonProperty("allocations")]
+        [JsonPropertyName("allocations")]
+        public List<ReceiptAllocation> Allocations { get; set; } = new();
+    }
+
+    /// <summary>
+    /// One invoice a receipt is to be put against, and how much of it.
+    /// </summary>
+    public class ReceiptAllocation
+    {
+        [JsonProperty("invoice_number")]
+        [JsonPropertyName("invoice_number")]
+        public string InvoiceNumber { get; set; } = "";
+
+        [JsonProperty("amount")]
+        [JsonPropertyName("amount")]
+        public string Amount { get; set; } = "";
     }
 
     /// <summary>

@@ -56,6 +56,4 @@ public partial class SageSdoService
 
     public bool DeleteSupplier(string accountRef)
         => throw new NotImplementedException("SageSdoService writes");
-    public CreditAllocationResult AllocateCreditToInvoice(string accountRef, string creditNoteNumber, string invoiceNumber, decimal? amount, bool flag)
-        => throw new NotImplementedException("SageSdoService writes");
 }

@@ -19,6 +19,7 @@ namespace SdoStandIn
             Pair("StockRecord", "STOCK"),
             Pair("NominalRecord", "NOMINAL_LEDGER"),
             Pair("HeaderData", "AUDIT_HEADER"),
+            Pair("UsageData", "AUDIT_USAGE"),
         };
 
         /// <summary>
