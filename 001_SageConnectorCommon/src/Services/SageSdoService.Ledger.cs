@@ -29,6 +29,8 @@ public partial class SageSdoService
         var credits = -request.Lines.Where(l => l.SignedAmount < 0).Sum(l => l.SignedAmount);
         if (debits == 0 || debits != credits)
             return RefusePosting($"The journal does not balance: debits {debits:0.00}, credits {credits:0.00}.", out error);
+        if (InClosedPeriod(date))
+            return RefusePosting(ClosedPeriodMessage, out error);
 
         try
         {
@@ -77,6 +79,8 @@ public partial class SageSdoService
             return RefusePosting($"Unknown bank entry type '{request.Type}' (PAYMENT, RECEIPT or TRANSFER).", out error);
         if (!TryPostingDate(request.Date, out var date))
             return RefusePosting($"Invalid bank entry date '{request.Date}' (expected dd-MM-yyyy).", out error);
+        if (InClosedPeriod(date))
+            return RefusePosting(ClosedPeriodMessage, out error);
         var amountGiven = !string.IsNullOrWhiteSpace(request.Amount);
         if (!TryAmount(amountGiven ? request.Amount : "0", out var amount))
             return RefusePosting($"Invalid amount '{request.Amount}'.", out error);
@@ -181,6 +185,8 @@ public partial class SageSdoService
         var bank = (request.BankCode ?? "").Trim();
         if (!TryPostingDate(request.Date, out var date))
             return RefusePosting($"Invalid receipt date '{request.Date}' (expected dd-MM-yyyy).", out error);
+        if (InClosedPeriod(date))
+            return RefusePosting(ClosedPeriodMessage, out error);
         if (!TryAmount(request.Amount, out var amount) || amount <= 0)
             return RefusePosting($"Invalid receipt amount '{request.Amount}'.", out error);
         var reference = PostingText(request.Reference, 30);
@@ -271,6 +277,8 @@ public partial class SageSdoService
         var supplier = (request.SupplierRef ?? "").Trim();
         if (!TryPostingDate(request.Date, out var date))
             return RefusePosting($"Invalid purchase date '{request.Date}' (expected dd-MM-yyyy).", out error);
+        if (InClosedPeriod(date))
+            return RefusePosting(ClosedPeriodMessage, out error);
         var docRef = PostingText(string.IsNullOrWhiteSpace(request.InvoiceRef) ? request.Reference : request.InvoiceRef, 30);
         var details = PostingText(string.IsNullOrWhiteSpace(request.Details) ? (type == "PI" ? "Invoice " : "Credit ") + docRef : request.Details, 60);
         if (request.Lines == null || request.Lines.Count == 0)
@@ -314,6 +322,8 @@ public partial class SageSdoService
                     return RefusePosting($"Invalid payment amount '{request.Payment.Amount}' for a document of {gross:0.00}.", out error);
                 if (!string.IsNullOrWhiteSpace(request.Payment.Date) && !TryPostingDate(request.Payment.Date, out payDate))
                     return RefusePosting($"Invalid payment date '{request.Payment.Date}' (expected dd-MM-yyyy).", out error);
+                if (InClosedPeriod(payDate))
+                    return RefusePosting(ClosedPeriodMessage, out error);
             }
 
             // The document.
@@ -471,6 +481,8 @@ public partial class SageSdoService
             return RefusePosting($"Unknown invoice type '{request.Type}' (SI or SC).", out error);
         if (!TryPostingDate(request.Date, out var date))
             return RefusePosting($"Invalid invoice date '{request.Date}' (expected dd-MM-yyyy or yyyy-MM-dd).", out error);
+        if (InClosedPeriod(date))
+            return RefusePosting(ClosedPeriodMessage, out error);
         var account = (request.Account ?? "").Trim();
         var lines = request.Lines ?? new List<PostInvoiceLine>();
 
@@ -822,6 +834,19 @@ public partial class SageSdoService
         }, "allocate");
         return null;
     }
+
+    /// <summary>
+    /// True when the company's ledger is closed on <paramref name="date"/> (on or before its lock
+    /// date), as the engine would refuse it. Asked first, so the engine's refusal stays for a lock
+    /// set since the last read and an expected refusal is not counted against the session's health.
+    /// </summary>
+    private bool InClosedPeriod(DateTime date)
+    {
+        var state = GetLedgerState();
+        return state.Ok && state.ClosedLedgerEnabled == true && state.ClosedLedgerDate != null && date.Date <= state.ClosedLedgerDate.Value.Date;
+    }
+
+    private const string ClosedPeriodMessage = "The date is in a closed period";
 
     /// <summary>A posting date: dd-MM-yyyy, as the package shows it, or yyyy-MM-dd.</summary>
     private static bool TryPostingDate(string? text, out DateTime date)
