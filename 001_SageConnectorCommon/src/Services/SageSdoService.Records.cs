@@ -400,8 +400,6 @@ public partial class SageSdoService
         });
     }
 
-    public CreditAllocationResult AllocateCreditToInvoice(string accountRef, string creditNoteNumber, string invoiceNumber, decimal? amount, bool flag)
-        => throw new NotImplementedException("SageSdoService writes");
 
     // ─── Record write helpers ────────────────────────────────────────────────
 

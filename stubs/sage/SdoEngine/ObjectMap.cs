@@ -23,6 +23,7 @@ namespace SdoStandIn
             Pair("PriceListRecord", "PRICE_LIST"),
             Pair("NominalRecord", "NOMINAL_LEDGER"),
             Pair("HeaderData", "AUDIT_HEADER"),
+            Pair("UsageData", "AUDIT_USAGE"),
         };
 
         /// <summary>
