@@ -68,10 +68,16 @@ public partial class SageSdoService
     /// </summary>
     public sealed class LineDiscountScope : IDisposable
     {
+        private readonly SageSdoService _owner;
+
+        internal LineDiscountScope(SageSdoService owner) => _owner = owner;
+
         public List<Dictionary<string, object?>>? Mismatches { get; internal set; }
 
         public void Dispose()
         {
+            if (ReferenceEquals(_owner._discountScope, this))
+                _owner._discountScope = null;
         }
     }
 

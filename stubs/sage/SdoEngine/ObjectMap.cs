@@ -19,6 +19,12 @@ namespace SdoStandIn
             Pair("StockRecord", "STOCK"),
             Pair("NominalRecord", "NOMINAL_LEDGER"),
             Pair("HeaderData", "AUDIT_HEADER"),
+            Pair("SopData", "SALES_ORDER"),
+            Pair("SopItem", "SOP_ITEM"),
+            Pair("PopData", "PURCHASE_ORDER"),
+            Pair("PopItem", "POP_ITEM"),
+            Pair("InvoiceData", "INVOICE"),
+            Pair("InvoiceItem", "INVOICE_ITEM"),
         };
 
         /// <summary>
