@@ -39,6 +39,32 @@ public class OrderWriteTests
         return ack!;
     }
 
+    /// <summary>
+    /// Runs a command-line mode of the service's program, from a single-company copy of it, on the
+    /// running service's company, as SYNC.
+    /// </summary>
+    private string Mode(params string[] args)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "sagemode-" + Guid.NewGuid().ToString("N")[..8]);
+        var companies = Path.Combine(_svc.ProgramDir, "companies");
+        foreach (var file in Directory.GetFiles(_svc.ProgramDir, "*", SearchOption.AllDirectories).Where(f => !f.StartsWith(companies)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file.Replace(_svc.ProgramDir, dir))!);
+            File.Copy(file, file.Replace(_svc.ProgramDir, dir));
+        }
+        File.WriteAllText(Path.Combine(dir, "config.ini"), $"[Connector]\nConnectorId={RunningService.ConnectorId}\n[Sage]\nSageDataPath={Path.Combine(_svc.CompanyDir, "ACCDATA")}\n" +
+            $"SageUsername=SYNC\nSagePassword=manager\nSageOdbcDsn={DemoCompany.Dsn}\nSageVersion=34\n");
+        try
+        {
+            return DemoCompany.Run("env", new[] { "ODBCINI=" + Path.Combine(_svc.CompanyDir, "odbc.ini"), "dotnet",
+                Path.Combine(dir, "SageConnector.Service.dll") }.Concat(args).ToArray());
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
     private static object Line(string code, decimal qty, decimal price, decimal? expectedRate = null) => new
     {
         stock_code = code, description = code + " line", quantity = qty, unit_price = price,
@@ -141,5 +167,59 @@ public class OrderWriteTests
 
         var unknown = Write("create_purchase_order", new { order = new { sage_account_ref = "ABS001", order_date = "2025-06-24" } });
         Assert.Contains("Supplier account ABS001 not found", (string)unknown["error"]!);
+    }
+
+    [Fact]
+    public void PostSo_InvoicesTheOrderAndPostsItToTheLedger_Once()
+    {
+        var order = (string)Write("create_sales_order", new { order = new { sage_account_ref = "CAS003", order_number = "WEB-9004", order_date = "2025-06-25", items = new[] { Line("LAMP-LED", 2, 10m) } } })["result"]!;
+        var balance = decimal.Parse(Sql("SELECT BALANCE FROM SALES_LEDGER WHERE ACCOUNT_REF = 'CAS003';"));
+
+        // The mode prints the invoice number on a line of its own.
+        string Printed(string output) => output.Split('\n').Select(l => l.Trim()).Last(l => l.Length > 0 && l.All(char.IsDigit));
+        var invoice = Printed(Mode("--post-so", order));
+        Assert.Equal($"1|1|CAS003|{order}|WEB-9004|24.0", Sql($"SELECT INVOICE_TYPE_CODE, POSTED_CODE, ACCOUNT_REF, ORDER_NUMBER, CUSTOMER_ORDER_NUMBER, GROSS_AMOUNT FROM INVOICE WHERE INVOICE_NUMBER = {invoice};"));
+        Assert.Equal("SI|24.0|4000|20.0", Sql($"SELECT h.TYPE, h.GROSS_AMOUNT, s.NOMINAL_CODE, s.NET_AMOUNT FROM AUDIT_HEADER h JOIN AUDIT_SPLIT s ON s.HEADER_NUMBER = h.TRAN_NUMBER WHERE s.INV_REF = '{invoice}';"));
+        Assert.Equal(balance + 24m, decimal.Parse(Sql("SELECT BALANCE FROM SALES_LEDGER WHERE ACCOUNT_REF = 'CAS003';")));
+
+        // Posting it again finds the invoice already made from it.
+        Assert.Equal(invoice, Printed(Mode("--post-so", order)));
+        Assert.Equal("1", Sql($"SELECT COUNT(*) FROM INVOICE WHERE ORDER_NUMBER = '{order}';"));
+    }
+
+    [Fact]
+    public void DeleteInvoice_DeletesAnUnpostedInvoice_AndRefusesAPostedOne()
+    {
+        var invoice = (string)Write("create_invoice", new { invoice = new { sage_account_ref = "ABS001", invoice_date = "2025-06-26", items = new[] { Line("BOLT-M6", 1, 1m) } } })["result"]!;
+        var posted = Sql("SELECT MIN(INVOICE_NUMBER) FROM INVOICE WHERE POSTED_CODE = 1;");
+
+        var output = Mode("--delete-invoice", invoice, posted);
+        Assert.Contains($"Deleted invoice {invoice}", output);
+        Assert.Contains($"FAILED to delete {posted}: Invoice {posted} not deleted: Invoice {posted} is posted to the ledger", output);
+        Assert.Equal("0|0|1", Sql($"SELECT (SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER = {invoice}), (SELECT COUNT(*) FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice}), (SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER = {posted});"));
+    }
+
+    [Fact]
+    public void AmendInvoice_ChangesALinesTexts_AndRefusesALineTheInvoiceHasNot()
+    {
+        var invoice = int.Parse(Sql("SELECT MIN(INVOICE_NUMBER) FROM INVOICE WHERE POSTED_CODE = 1 AND INVOICE_TYPE_CODE = 1;"));
+        var account = Sql($"SELECT ACCOUNT_REF FROM INVOICE WHERE INVOICE_NUMBER = {invoice};");
+        JsonNode Amend(int id, int item)
+        {
+            _svc.Emit("amend_invoice", new { request_id = id, invoice_number = invoice, account, lines = new[] { new { item_number = item, comment_1 = "Box 3 of 4", text = "Left at the gate" } } });
+            JsonNode? result = null;
+            _svc.Await(() => (result = _svc.Events("invoice_amend_result").FirstOrDefault(e => (int?)e["request_id"] == id)) != null, "invoice_amend_result");
+            return result!;
+        }
+
+        var done = Amend(7201, 1);
+        Assert.True((bool)done["ok"]!, (string?)done["error"]);
+        Assert.Equal(2, (int)done["changed"]!);
+        Assert.True((bool)done["posted"]!);
+        Assert.Equal("Box 3 of 4|Left at the gate", Sql($"SELECT COMMENT_1, TEXT FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice} AND ITEM_NUMBER = 1;"));
+
+        var refused = Amend(7202, 99);
+        Assert.False((bool)refused["ok"]!);
+        Assert.Equal($"Invoice {invoice} has no line 99", (string)refused["error"]!);
     }
 }

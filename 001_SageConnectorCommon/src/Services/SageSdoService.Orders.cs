@@ -183,8 +183,74 @@ public partial class SageSdoService
         }
     }
 
+    /// <summary>
+    /// Changes the texts of an invoice's lines (description, text, comment_1, comment_2 of the
+    /// line with that item_number); the amounts of an invoice stay as posted.
+    /// </summary>
     public bool AmendSalesInvoice(InvoiceAmendRequest request, out AmendInvoiceOutcome outcome, out string error)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        var result = outcome = new AmendInvoiceOutcome { Invoice = request?.Invoice ?? 0 };
+        error = null!;
+        if (request == null || request.Invoice <= 0) { error = "The amendment names no invoice."; return false; }
+
+        var changes = new List<(int item, string column, string value)>();
+        foreach (var raw in request.Lines ?? new List<object>())
+        {
+            var line = raw as JObject ?? JObject.Parse(Convert.ToString(raw, CultureInfo.InvariantCulture) ?? "{}");
+            var item = line.Value<int?>("item_number") ?? 0;
+            if (item <= 0) { error = "Every amended line needs its item_number."; return false; }
+            foreach (var (key, column, width) in new[] { ("description", "DESCRIPTION", 60), ("text", "TEXT", 255), ("comment_1", "COMMENT_1", 60), ("comment_2", "COMMENT_2", 60) })
+                if (line[key] is JValue { Type: not JTokenType.Null } value)
+                    changes.Add((item, column, Cut(Convert.ToString(value.Value, CultureInfo.InvariantCulture) ?? "", width)));
+        }
+        var lines = Read("SELECT ITEM_ID, ITEM_NUMBER FROM INVOICE_ITEM WHERE INVOICE_NUMBER = ?",
+            r => (id: Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture), item: Convert.ToInt32(r.GetValue(1), CultureInfo.InvariantCulture)),
+            request.Invoice);
+        var report = new List<string>();
+
+        var refusal = SdoWrite(ws =>
+        {
+            dynamic inv = ws.CreateObject("InvoiceData");
+            inv.Fields.Item("INVOICE_NUMBER").Value = request.Invoice;
+            if (!(bool)inv.Find(false) || Convert.ToInt32(inv.Fields.Item("RECORD_DELETED").Value ?? 0) != 0)
+                return $"Invoice {request.Invoice} not found";
+            var account = Convert.ToString(inv.Fields.Item("ACCOUNT_REF").Value) ?? "";
+            if (!string.IsNullOrWhiteSpace(request.Account) && !string.Equals(account, request.Account.Trim(), StringComparison.OrdinalIgnoreCase))
+                return $"Invoice {request.Invoice} is on account {account}, not {request.Account}";
+            result.Posted = Convert.ToInt32(inv.Fields.Item("POSTED_CODE").Value ?? 0) != 0;
+            foreach (var group in changes.GroupBy(c => c.item))
+            {
+                var id = lines.Where(l => l.item == group.Key).Select(l => (int?)l.id).FirstOrDefault();
+                if (id == null) return $"Invoice {request.Invoice} has no line {group.Key}";
+                dynamic rec = ws.CreateObject("InvoiceItem");
+                rec.Fields.Item("ITEM_ID").Value = id.Value;
+                if (!(bool)rec.Find(false)) return $"Invoice {request.Invoice} has no line {group.Key}";
+                var changed = group.Where(c => !string.Equals(Convert.ToString(rec.Fields.Item(c.column).Value) ?? "", c.value, StringComparison.Ordinal)).ToList();
+                if (changed.Count == 0) continue;
+                rec.Edit();
+                foreach (var c in changed)
+                {
+                    rec.Fields.Item(c.column).Value = c.value;
+                    report.Add($"line {c.item} {c.column.ToLowerInvariant()} = '{c.value}'");
+                }
+                rec.Update();
+                result.Changed += changed.Count;
+            }
+            return null;
+        }, "amend invoice");
+
+        if (refusal != null)
+        {
+            error = refusal;
+            LastError = $"Invoice {request.Invoice} not amended: {refusal}";
+            _logger?.LogWarning("{Error}", LastError);
+            return false;
+        }
+        result.NothingToChange = result.Changed == 0;
+        result.Report = result.NothingToChange ? "Nothing to change." : string.Join("; ", report);
+        _logger?.LogInformation("Amended invoice {Invoice}: {Report}", request.Invoice, result.Report);
+        return true;
+    }
 
     public LineDiscountScope BeginLineDiscountScope()
     {
@@ -193,8 +259,17 @@ public partial class SageSdoService
         return scope;
     }
 
+    /// <summary>
+    /// Makes and posts the credit note for an RMA, once: the RMA number is its reference, and a
+    /// credit note already made for it is answered as done. resultText is the credit note's
+    /// number, or why not.
+    /// </summary>
     public bool CreateCreditNoteFromRma(SageInvoice invoice, string rmaNumber, out string resultText, out long transNo)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        invoice.InvoiceType = "SC";
+        invoice.Reference = rmaNumber;
+        return PostInvoiceDocument(invoice, "REFERENCE", rmaNumber, true, null, null, null, out resultText, out transNo);
+    }
 
     public string? CreateInvoiceWithSerials(SageInvoice invoice, Dictionary<string, string> serialsByStockCode)
     {
@@ -236,29 +311,239 @@ public partial class SageSdoService
     public bool DeletePurchaseOrder(string poNumber)
         => DeleteDocument("purchase order", "PopData", "PopItem", "POP_ITEM", "ORDER_NUMBER", poNumber);
 
+    /// <summary>
+    /// Books goods in against a purchase order: one GI movement per line under one GRN number,
+    /// the stock raised, and no line delivered beyond what was ordered.
+    /// </summary>
     public bool MarkPOItemsDelivered(string poNumber, List<(string stockCode, decimal quantity)> deltas)
-        => throw new NotImplementedException("SageSdoService writes");
+        => MoveOrderStock("purchase order", "POP_ITEM", poNumber, deltas, "GI", null, null, null, null);
 
+    /// <summary>
+    /// Books goods out against a sales order: one GO movement per line under one GDN number
+    /// (its details carry the tracking number and serials), the stock lowered, no line despatched
+    /// beyond what was ordered, and the order's despatch date set.
+    /// </summary>
     public bool MarkSOItemsDispatched(string soNumber, List<(string stockCode, decimal quantity)> deltas, string? refNumber, string? tracking, string? serialsNote, Dictionary<string, string>? serialsByStockCode, DateTime? despatchDate, DateTime? orderDate)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        var details = string.Join(" ", new[] { tracking, serialsNote }.Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t!.Trim()));
+        return MoveOrderStock("sales order", "SOP_ITEM", soNumber, deltas, "GO", details, serialsByStockCode, despatchDate, refNumber);
+    }
 
+    /// <summary>
+    /// Invoices a sales order and posts the invoice to the ledger, once: an invoice already made
+    /// from the order is answered as done. detail is the invoice number, or why not.
+    /// </summary>
     public bool PostSalesOrderToLedger(int orderNumber, out string detail, DateTime? invoiceDate = null, LedgerDateCheck? checker = null, string? closedTo = null)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        LastError = "";
+        var order = Read("SELECT ACCOUNT_REF, CUST_ORDER_NUMBER FROM SALES_ORDER WHERE ORDER_NUMBER = ? AND RECORD_DELETED = 0",
+            r => (account: r.IsDBNull(0) ? "" : r.GetString(0), customerOrder: r.IsDBNull(1) ? "" : r.GetString(1)), orderNumber).FirstOrDefault();
+        if (order.account == null)
+        {
+            detail = LastError = $"Sales order {orderNumber} not found";
+            return false;
+        }
+        var invoice = new SageInvoice
+        {
+            SageAccountRef = order.account,
+            InvoiceType = "SI",
+            InvoiceDate = (invoiceDate ?? DateTime.Today).Date,
+            OrderNumber = orderNumber.ToString(CultureInfo.InvariantCulture),
+            CustomerOrderNumber = order.customerOrder,
+            Notes = $"Sales order {orderNumber}",
+            Items = Read("SELECT STOCK_CODE, DESCRIPTION, QUANTITY, UNIT_PRICE, NET_AMOUNT, TAX_AMOUNT, TAX_CODE, NOMINAL_CODE FROM SOP_ITEM WHERE ORDER_NUMBER = ? ORDER BY ITEM_NUMBER",
+                r => new SageInvoiceItem
+                {
+                    StockCode = r.IsDBNull(0) ? "" : r.GetString(0),
+                    Description = r.IsDBNull(1) ? "" : r.GetString(1),
+                    Quantity = r.IsDBNull(2) ? 0m : Convert.ToDecimal(r.GetValue(2), CultureInfo.InvariantCulture),
+                    UnitPrice = r.IsDBNull(3) ? 0m : Convert.ToDecimal(r.GetValue(3), CultureInfo.InvariantCulture),
+                    NetAmount = r.IsDBNull(4) ? 0m : Convert.ToDecimal(r.GetValue(4), CultureInfo.InvariantCulture),
+                    TaxAmount = r.IsDBNull(5) ? 0m : Convert.ToDecimal(r.GetValue(5), CultureInfo.InvariantCulture),
+                    TaxCode = r.IsDBNull(6) ? "" : r.GetString(6),
+                    NominalCode = r.IsDBNull(7) ? "" : r.GetString(7),
+                }, orderNumber),
+        };
+        if (invoice.Items.Count == 0)
+        {
+            detail = LastError = $"Sales order {orderNumber} has no lines to invoice";
+            return false;
+        }
+        return PostInvoiceDocument(invoice, "ORDER_NUMBER", invoice.OrderNumber, true, checker, closedTo, null, out detail, out _);
+    }
 
+    /// <summary>
+    /// Makes an invoice from the web's data, once per reference (its ORDER_NUMBER), and posts it
+    /// to the ledger when updateLedgers. salesNumber is the invoice number, or why not.
+    /// </summary>
     public bool PostStandaloneInvoiceFromData(SageInvoice invoice, string reference, string tracking, Dictionary<string, string>? serialsByLine, bool updateLedgers, out string salesNumber, out long transNo, bool autoCorrectStock, decimal autoCorrectMaxQty, LedgerDateCheck? checker, string? closedTo)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        invoice.OrderNumber = reference;
+        if (!string.IsNullOrWhiteSpace(tracking))
+            invoice.Notes = Cut($"{invoice.Notes} Tracking {tracking.Trim()}".Trim(), 255);
+        return PostInvoiceDocument(invoice, "ORDER_NUMBER", reference, updateLedgers, checker, closedTo, serialsByLine, out salesNumber, out transNo);
+    }
 
+    /// <summary>Writes the web's reference onto a sales order as its customer order number.</summary>
     public bool StampSOHeader(string soNumber, string refNumber)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        LastError = "";
+        if (!int.TryParse((soNumber ?? "").Trim(), out var orderNumber))
+        {
+            LastError = $"Sales order number '{soNumber}' is not a number";
+            return false;
+        }
+        var refusal = SdoWrite(ws =>
+        {
+            dynamic rec = ws.CreateObject("SopData");
+            rec.Fields.Item("ORDER_NUMBER").Value = orderNumber;
+            if (!(bool)rec.Find(false)) return $"Sales order {orderNumber} not found";
+            rec.Edit();
+            rec.Fields.Item("CUST_ORDER_NUMBER").Value = Cut(refNumber.Trim(), 30);
+            return (bool)rec.Update() ? null : "Sage did not take the change";
+        }, "stamp sales order");
+        if (refusal == null) return true;
+        LastError = $"Sales order {orderNumber} not stamped: {refusal}";
+        _logger?.LogWarning("{Error}", LastError);
+        return false;
+    }
 
+    /// <summary>
+    /// Changes a purchase order's header from the keys given (order_date, sage_account_ref,
+    /// net_amount, tax_amount, gross_amount), and replaces its lines when items are given. Other
+    /// keys, the order's own number among them, are not written.
+    /// </summary>
     public bool UpdatePurchaseOrder(string poNumber, Dictionary<string, object> updates)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        LastError = "";
+        if (!int.TryParse((poNumber ?? "").Trim(), out var orderNumber))
+        {
+            LastError = $"Purchase order number '{poNumber}' is not a number";
+            return false;
+        }
+        var given = JObject.FromObject(updates ?? new Dictionary<string, object>());
+        var lines = given["items"] is JArray items ? items.ToObject<List<SageInvoiceItem>>() ?? new() : new List<SageInvoiceItem>();
+        var oldLines = lines.Count > 0 ? LineIds("POP_ITEM", "ORDER_NUMBER", orderNumber) : new List<int>();
+        var account = given.Value<string>("sage_account_ref");
 
+        var refusal = SdoWrite(ws =>
+        {
+            dynamic rec = ws.CreateObject("PopData");
+            rec.Fields.Item("ORDER_NUMBER").Value = orderNumber;
+            if (!(bool)rec.Find(false)) return $"Purchase order {orderNumber} not found";
+            if (!string.IsNullOrWhiteSpace(account))
+            {
+                var missing = MissingAccount(ws, "PurchaseRecord", account, "Supplier");
+                if (missing != null) return missing;
+            }
+            rec.Edit();
+            if (!string.IsNullOrWhiteSpace(account)) rec.Fields.Item("ACCOUNT_REF").Value = account;
+            if (given["order_date"] is JValue { Type: not JTokenType.Null } date)
+                rec.Fields.Item("ORDER_DATE").Value = date.ToObject<DateTime>().Date;
+            foreach (var (key, column) in new[] { ("net_amount", "NET_AMOUNT"), ("tax_amount", "TAX_AMOUNT"), ("gross_amount", "GROSS_AMOUNT") })
+                if (given[key] is JValue { Type: not JTokenType.Null } amount)
+                    rec.Fields.Item(column).Value = amount.ToObject<decimal>();
+            if (lines.Count > 0 && given["net_amount"] == null)
+            {
+                var (net, tax, gross) = Totals(lines, 0m, 0m, 0m);
+                rec.Fields.Item("NET_AMOUNT").Value = net;
+                rec.Fields.Item("TAX_AMOUNT").Value = tax;
+                rec.Fields.Item("GROSS_AMOUNT").Value = gross;
+            }
+            if (!(bool)rec.Update()) return "Sage did not take the change";
+            if (lines.Count > 0)
+            {
+                DeleteRows(ws, "PopItem", "ITEM_ID", oldLines);
+                var number = 1;
+                foreach (var line in lines)
+                {
+                    dynamic item = ws.CreateObject("PopItem");
+                    item.AddNew();
+                    item.Fields.Item("ORDER_NUMBER").Value = orderNumber;
+                    WriteLine(item.Fields, line, number++);
+                    item.Update();
+                }
+            }
+            return null;
+        }, "update purchase order");
+
+        if (refusal != null)
+        {
+            LastError = $"Purchase order {orderNumber} not updated: {refusal}";
+            _logger?.LogWarning("{Error}", LastError);
+            return false;
+        }
+        _logger?.LogInformation("Updated purchase order {OrderNumber}", orderNumber);
+        return true;
+    }
+
+    /// <summary>The company's discount settings (one row) from a discount_settings queue item.</summary>
     public (bool, string?, string?) ExecuteDiscountSettingsQueueItem(string operation, JObject payload)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        if (operation != "update" && operation != "upsert")
+            return (false, $"Unsupported discount_settings operation: {operation}", null);
+        var refusal = SdoWrite(ws =>
+        {
+            dynamic rec = ws.CreateObject("DiscountSettings");
+            if ((bool)rec.MoveFirst()) rec.Edit();
+            else { rec.AddNew(); rec.Fields.Item("SETTINGS_ID").Value = 1; }
+            foreach (var (key, column) in new[] { ("quantity_discounts", "QUANTITY_DISCOUNTS"), ("invoice_discounts", "INVOICE_DISCOUNTS") })
+                if (payload[key] is JValue { Type: not JTokenType.Null } flag)
+                    rec.Fields.Item(column).Value = flag.ToObject<bool>() ? 1 : 0;
+            if (payload["discount_decimals"] is JValue { Type: not JTokenType.Null } places)
+            {
+                var decimals = places.ToObject<int>();
+                if (decimals < 0 || decimals > 4) return $"discount_decimals must be 0 to 4 (got {decimals})";
+                rec.Fields.Item("DISCOUNT_DECIMALS").Value = decimals;
+            }
+            return (bool)rec.Update() ? null : "Sage did not take the settings";
+        }, "discount settings");
+        if (refusal != null) LastError = $"Discount settings not written: {refusal}";
+        return (refusal == null, refusal == null ? null : LastError, null);
+    }
 
+    /// <summary>
+    /// One product's quantity-discount table from a product_discounts queue item: upsert/update
+    /// replaces its levels with the payload's, delete removes them.
+    /// </summary>
     public (bool, string?, string?) ExecuteProductDiscountsQueueItem(string operation, JObject payload, string? entityCode)
-        => throw new NotImplementedException("SageSdoService writes");
+    {
+        var table = payload.ToObject<SageProductDiscounts>() ?? new SageProductDiscounts();
+        var stockCode = string.IsNullOrWhiteSpace(table.StockCode) ? entityCode ?? "" : table.StockCode;
+        if (string.IsNullOrWhiteSpace(stockCode))
+            return (false, "stock_code required for product_discounts", null);
+        if (operation != "delete" && operation != "update" && operation != "upsert" && operation != "insert")
+            return (false, $"Unsupported product_discounts operation: {operation}", null);
+        var levels = operation == "delete" ? new List<SageDiscountLevel>() : table.Levels ?? new List<SageDiscountLevel>();
+        var bad = levels.FirstOrDefault(l => l.Quantity < 0m || l.DiscountRate < 0m || l.DiscountRate > 100m);
+        if (bad != null)
+            return (false, $"product_discounts {stockCode}: level {bad.Level} has quantity {bad.Quantity} and rate {bad.DiscountRate}", null);
+        var oldRows = Read("SELECT DISCOUNT_ID FROM STOCK_DISCOUNT WHERE STOCK_CODE = ?",
+            r => Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture), stockCode);
+
+        var refusal = SdoWrite(ws =>
+        {
+            dynamic product = ws.CreateObject("StockRecord");
+            product.Fields.Item("STOCK_CODE").Value = stockCode;
+            if (!(bool)product.Find(false)) return $"Product {stockCode} not found";
+            DeleteRows(ws, "StockDiscount", "DISCOUNT_ID", oldRows);
+            var level = 1;
+            foreach (var l in levels.OrderBy(l => l.Quantity))
+            {
+                dynamic rec = ws.CreateObject("StockDiscount");
+                rec.AddNew();
+                rec.Fields.Item("STOCK_CODE").Value = stockCode;
+                rec.Fields.Item("LEVEL").Value = level++;
+                rec.Fields.Item("QUANTITY").Value = l.Quantity;
+                rec.Fields.Item("DISCOUNT_RATE").Value = l.DiscountRate;
+                rec.Update();
+            }
+            return null;
+        }, "product discounts");
+        if (refusal != null) LastError = $"Discounts of {stockCode} not written: {refusal}";
+        else _logger?.LogInformation("Wrote {Levels} discount levels for {StockCode}", levels.Count, stockCode);
+        return (refusal == null, refusal == null ? null : LastError, refusal == null ? stockCode : null);
+    }
 
     // ---- shared by the writes above ----
 
@@ -371,6 +656,226 @@ public partial class SageSdoService
         };
         foreach (var (column, value) in texts)
             if (!string.IsNullOrEmpty(value)) h.Item(column).Value = value;
+    }
+
+    /// <summary>
+    /// Makes an invoice or credit note through InvoicePost, unless one of its kind already holds
+    /// <paramref name="key"/> in <paramref name="keyColumn"/> (that one is the answer), and posts
+    /// it to the ledger when <paramref name="post"/>. result is the document's number, or why not.
+    /// </summary>
+    private bool PostInvoiceDocument(SageInvoice invoice, string keyColumn, string key, bool post, LedgerDateCheck? checker,
+        string? closedTo, Dictionary<string, string>? serials, out string result, out long transNo)
+    {
+        LastError = "";
+        transNo = 0;
+        var credit = string.Equals(invoice.InvoiceType, "SC", StringComparison.OrdinalIgnoreCase);
+        var what = credit ? "Credit note" : "Invoice";
+        var date = invoice.InvoiceDate == default ? DateTime.Today : invoice.InvoiceDate.Date;
+        invoice.InvoiceDate = date;
+
+        var existing = Read($"SELECT INVOICE_NUMBER FROM INVOICE WHERE {keyColumn} = ? AND INVOICE_TYPE_CODE = ? AND RECORD_DELETED = 0",
+            r => Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture), key, credit ? 2 : 1).FirstOrDefault();
+        if (existing > 0)
+        {
+            result = existing.ToString(CultureInfo.InvariantCulture);
+            transNo = Read("SELECT HEADER_NUMBER FROM AUDIT_SPLIT WHERE INV_REF = ? AND TYPE = ?",
+                r => Convert.ToInt64(r.GetValue(0), CultureInfo.InvariantCulture), result, credit ? "SC" : "SI").FirstOrDefault();
+            _logger?.LogInformation("{What} {Number} already holds {Key}; nothing new written", what, existing, key);
+            return true;
+        }
+        var denial = checker?.Check(date, closedTo);
+        if (denial != null)
+        {
+            result = LastError = denial;
+            return false;
+        }
+
+        var lines = invoice.Items ?? new List<SageInvoiceItem>();
+        NoteDiscountMismatches(lines);
+        string? number = null;
+        long tran = 0;
+        var refusal = SdoWrite(ws =>
+        {
+            var missing = MissingAccount(ws, "SalesRecord", invoice.SageAccountRef, "Customer");
+            if (missing != null) return missing;
+            dynamic doc = ws.CreateObject("InvoicePost");
+            WriteInvoiceHeader(doc.Header.Fields, invoice, credit, lines);
+            AddLines(doc, lines, serials);
+            if (!(bool)doc.Update()) return $"Sage did not take the {what.ToLowerInvariant()}";
+            number = Convert.ToString(doc.Header.Fields.Item("INVOICE_NUMBER").Value, CultureInfo.InvariantCulture);
+            if (post) tran = PostInvoiceToLedger(ws, doc.Header.Fields, invoice, number!, credit, lines);
+            return null;
+        }, credit ? "credit note" : "invoice");
+
+        if (refusal != null)
+        {
+            result = LastError = $"{what} for {invoice.SageAccountRef} not made: {refusal}";
+            _logger?.LogWarning("{Error}", LastError);
+            return false;
+        }
+        result = number!;
+        transNo = tran;
+        _logger?.LogInformation("Made {What} {Number} for {Account} ({Key}), ledger transaction {Tran}",
+            what, number, invoice.SageAccountRef, key, tran);
+        return true;
+    }
+
+    /// <summary>
+    /// Posts an invoice or credit note just made to the ledger: one SI or SC transaction with a
+    /// split per line (and one for carriage), the customer's balance moved by its gross, and the
+    /// document marked posted. Gives the transaction number.
+    /// </summary>
+    private static long PostInvoiceToLedger(dynamic ws, dynamic header, SageInvoice invoice, string number, bool credit, List<SageInvoiceItem> lines)
+    {
+        var type = credit ? "SC" : "SI";
+        var gross = Convert.ToDecimal(header.Item("GROSS_AMOUNT").Value ?? 0m, CultureInfo.InvariantCulture);
+        dynamic tran = ws.CreateObject("TransactionPost");
+        dynamic h = tran.Header.Fields;
+        h.Item("TYPE").Value = type;
+        h.Item("ACCOUNT_REF").Value = invoice.SageAccountRef;
+        h.Item("DATE").Value = invoice.InvoiceDate;
+        h.Item("DETAILS").Value = Cut(string.IsNullOrWhiteSpace(invoice.Notes) ? $"{type} {number}" : invoice.Notes, 60);
+        h.Item("NET_AMOUNT").Value = header.Item("NET_AMOUNT").Value;
+        h.Item("TAX_AMOUNT").Value = header.Item("TAX_AMOUNT").Value;
+        h.Item("GROSS_AMOUNT").Value = gross;
+        var splits = lines.Select(l => (nominal: string.IsNullOrWhiteSpace(l.NominalCode) ? "4000" : l.NominalCode, details: l.Description ?? "",
+            tax: l.TaxCode ?? "", net: LineNet(l), vat: l.TaxAmount)).ToList();
+        if (invoice.CarriageNet != 0m)
+            splits.Add((string.IsNullOrWhiteSpace(invoice.CarriageNominalCode) ? "4905" : invoice.CarriageNominalCode, "Carriage", "", invoice.CarriageNet, 0m));
+        foreach (var split in splits)
+        {
+            dynamic item = tran.Items.Add();
+            item.Fields.Item("TYPE").Value = type;
+            item.Fields.Item("ACCOUNT_REF").Value = invoice.SageAccountRef;
+            item.Fields.Item("NOMINAL_CODE").Value = split.nominal;
+            item.Fields.Item("DATE").Value = invoice.InvoiceDate;
+            item.Fields.Item("DETAILS").Value = Cut(split.details, 60);
+            item.Fields.Item("INV_REF").Value = number;
+            item.Fields.Item("TAX_CODE").Value = split.tax;
+            item.Fields.Item("NET_AMOUNT").Value = split.net;
+            item.Fields.Item("TAX_AMOUNT").Value = split.vat;
+        }
+        tran.Update();
+        var tranNo = Convert.ToInt64(tran.Header.Fields.Item("TRAN_NUMBER").Value, CultureInfo.InvariantCulture);
+
+        dynamic customer = ws.CreateObject("SalesRecord");
+        customer.Fields.Item("ACCOUNT_REF").Value = invoice.SageAccountRef;
+        if ((bool)customer.Find(false))
+        {
+            customer.Edit();
+            var balance = Convert.ToDecimal(customer.Fields.Item("BALANCE").Value ?? 0m, CultureInfo.InvariantCulture);
+            customer.Fields.Item("BALANCE").Value = balance + (credit ? -gross : gross);
+            customer.Update();
+        }
+        dynamic doc = ws.CreateObject("InvoiceData");
+        doc.Fields.Item("INVOICE_NUMBER").Value = Convert.ToInt32(number, CultureInfo.InvariantCulture);
+        if ((bool)doc.Find(false))
+        {
+            doc.Edit();
+            doc.Fields.Item("POSTED_CODE").Value = 1;
+            doc.Update();
+        }
+        return tranNo;
+    }
+
+    /// <summary>
+    /// The goods movements of a despatch (GO) or a delivery (GI) against an order. The order's
+    /// reference on each movement (SO n, PO n) is what later despatches and deliveries count.
+    /// </summary>
+    private bool MoveOrderStock(string what, string itemTable, string number, List<(string stockCode, decimal quantity)> deltas,
+        string type, string? details, Dictionary<string, string>? serials, DateTime? date, string? refNumber)
+    {
+        LastError = "";
+        if (!int.TryParse((number ?? "").Trim(), out var orderNumber))
+        {
+            LastError = $"The {what} number '{number}' is not a number";
+            return false;
+        }
+        var goodsIn = type == "GI";
+        var reference = (goodsIn ? "PO " : "SO ") + orderNumber.ToString(CultureInfo.InvariantCulture);
+        var ordered = Read($"SELECT STOCK_CODE, SUM(QUANTITY) FROM {itemTable} WHERE ORDER_NUMBER = ? GROUP BY STOCK_CODE",
+            r => (code: r.IsDBNull(0) ? "" : r.GetString(0), qty: Convert.ToDecimal(r.GetValue(1), CultureInfo.InvariantCulture)), orderNumber)
+            .ToDictionary(r => r.code, r => r.qty, StringComparer.OrdinalIgnoreCase);
+        var moved = Read("SELECT STOCK_CODE, SUM(QUANTITY) FROM STOCK_TRAN WHERE TYPE = ? AND REFERENCE = ? AND RECORD_DELETED = 0 GROUP BY STOCK_CODE",
+            r => (code: r.GetString(0), qty: Math.Abs(Convert.ToDecimal(r.GetValue(1), CultureInfo.InvariantCulture))), type, reference)
+            .ToDictionary(r => r.code, r => r.qty, StringComparer.OrdinalIgnoreCase);
+        string? problem = ordered.Count == 0 ? $"{char.ToUpperInvariant(what[0])}{what[1..]} {orderNumber} not found or has no lines" : null;
+        foreach (var group in deltas.GroupBy(d => d.stockCode, StringComparer.OrdinalIgnoreCase))
+        {
+            if (problem != null) break;
+            var qty = group.Sum(d => d.quantity);
+            if (!ordered.TryGetValue(group.Key, out var onOrder))
+                problem = $"{group.Key} is not on {what} {orderNumber}";
+            else if (group.Any(d => d.quantity <= 0m))
+                problem = $"{group.Key}: a quantity must be above 0";
+            else if (qty > onOrder - moved.GetValueOrDefault(group.Key))
+                problem = $"{group.Key}: {qty} is more than the {onOrder - moved.GetValueOrDefault(group.Key)} left on {what} {orderNumber}";
+        }
+        if (problem != null)
+        {
+            LastError = problem;
+            _logger?.LogWarning("Stock not moved for {What} {Number}: {Error}", what, orderNumber, problem);
+            return false;
+        }
+        var noteColumn = goodsIn ? "GRN_NUMBER" : "GDN_NUMBER";
+        var note = Read($"SELECT COALESCE(MAX({noteColumn}), 0) + 1 FROM STOCK_TRAN",
+            r => Convert.ToInt32(r.GetValue(0), CultureInfo.InvariantCulture)).First();
+        var day = (date ?? DateTime.Today).Date;
+
+        var refusal = SdoWrite(ws =>
+        {
+            foreach (var (stockCode, quantity) in deltas)
+            {
+                dynamic stock = ws.CreateObject("StockRecord");
+                stock.Fields.Item("STOCK_CODE").Value = stockCode;
+                if (!(bool)stock.Find(false)) return $"Product {stockCode} not found";
+                stock.Edit();
+                var level = Convert.ToDecimal(stock.Fields.Item("QTY_IN_STOCK").Value ?? 0m, CultureInfo.InvariantCulture);
+                stock.Fields.Item("QTY_IN_STOCK").Value = level + (goodsIn ? quantity : -quantity);
+                stock.Update();
+
+                var text = serials != null && serials.TryGetValue(stockCode, out var sn) && !string.IsNullOrWhiteSpace(sn)
+                    ? $"{details} SN: {sn.Trim()}".Trim() : details;
+                dynamic tran = ws.CreateObject("StockTranRecord");
+                tran.AddNew();
+                tran.Fields.Item("STOCK_CODE").Value = stockCode;
+                tran.Fields.Item("TYPE").Value = type;
+                tran.Fields.Item("DATE").Value = day;
+                tran.Fields.Item("REFERENCE").Value = reference;
+                tran.Fields.Item("REFERENCE_NUMERIC").Value = orderNumber;
+                tran.Fields.Item("DETAILS").Value = Cut(string.IsNullOrEmpty(text) ? $"{(goodsIn ? "GRN" : "GDN")} {note}" : text, 60);
+                tran.Fields.Item("QUANTITY").Value = goodsIn ? quantity : -quantity;
+                tran.Fields.Item("QTY_USED").Value = goodsIn ? 0m : quantity;
+                tran.Fields.Item("COST_PRICE").Value = stock.Fields.Item("COST_PRICE").Value ?? 0m;
+                tran.Fields.Item("SALES_PRICE").Value = stock.Fields.Item("SALES_PRICE").Value ?? 0m;
+                tran.Fields.Item(noteColumn).Value = note;
+                tran.Update();
+            }
+            if (!goodsIn)
+            {
+                dynamic order = ws.CreateObject("SopData");
+                order.Fields.Item("ORDER_NUMBER").Value = orderNumber;
+                if ((bool)order.Find(false))
+                {
+                    order.Edit();
+                    order.Fields.Item("DESPATCH_DATE").Value = day;
+                    if (!string.IsNullOrWhiteSpace(refNumber) && string.IsNullOrWhiteSpace(Convert.ToString(order.Fields.Item("CUST_ORDER_NUMBER").Value)))
+                        order.Fields.Item("CUST_ORDER_NUMBER").Value = Cut(refNumber!.Trim(), 30);
+                    order.Update();
+                }
+            }
+            return null;
+        }, goodsIn ? "purchase order delivery" : "sales order despatch");
+
+        if (refusal != null)
+        {
+            LastError = $"Stock not moved for {what} {orderNumber}: {refusal}";
+            _logger?.LogWarning("{Error}", LastError);
+            return false;
+        }
+        _logger?.LogInformation("Booked {Kind} {Note} for {What} {Number}: {Lines} lines",
+            goodsIn ? "GRN" : "GDN", note, what, orderNumber, deltas.Count);
+        return true;
     }
 
     /// <summary>

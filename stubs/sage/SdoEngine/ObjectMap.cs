@@ -25,6 +25,9 @@ namespace SdoStandIn
             Pair("PopItem", "POP_ITEM"),
             Pair("InvoiceData", "INVOICE"),
             Pair("InvoiceItem", "INVOICE_ITEM"),
+            Pair("DiscountSettings", "DISCOUNT_SETTINGS"),
+            Pair("StockDiscount", "STOCK_DISCOUNT"),
+            Pair("StockTranRecord", "STOCK_TRAN"),
         };
 
         /// <summary>
