@@ -278,7 +278,7 @@ public partial class SageSdoService
         var lines = invoice.Items ?? new List<SageInvoiceItem>();
         NoteDiscountMismatches(lines);
         var credit = string.Equals(invoice.InvoiceType, "SC", StringComparison.OrdinalIgnoreCase)
-            || invoice.InvoiceType.Contains("credit", StringComparison.OrdinalIgnoreCase);
+            || (invoice.InvoiceType ?? "").Contains("credit", StringComparison.OrdinalIgnoreCase);
 
         string? number = null;
         var refusal = SdoWrite(ws =>
