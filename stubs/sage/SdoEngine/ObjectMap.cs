@@ -24,6 +24,14 @@ namespace SdoStandIn
             Pair("NominalRecord", "NOMINAL_LEDGER"),
             Pair("HeaderData", "AUDIT_HEADER"),
             Pair("UsageData", "AUDIT_USAGE"),
+            Pair("SopData", "SALES_ORDER"),
+            Pair("SopItem", "SOP_ITEM"),
+            Pair("PopData", "PURCHASE_ORDER"),
+            Pair("PopItem", "POP_ITEM"),
+            Pair("InvoiceData", "INVOICE"),
+            Pair("InvoiceItem", "INVOICE_ITEM"),
+            Pair("DiscountSettings", "DISCOUNT_SETTINGS"),
+            Pair("StockDiscount", "STOCK_DISCOUNT"),
         };
 
         /// <summary>
