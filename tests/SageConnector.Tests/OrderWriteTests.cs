@@ -222,4 +222,84 @@ public class OrderWriteTests
         Assert.False((bool)refused["ok"]!);
         Assert.Equal($"Invoice {invoice} has no line 99", (string)refused["error"]!);
     }
+    [Fact]
+    public void Queue_SalesOrderDelete_RemovesTheOrderAndItsLines()
+    {
+        var number = (string)Write("create_sales_order", new { order = new { sage_account_ref = "CAS003", order_date = "2025-06-22", items = new[] { Line("BOLT-M6", 1, 1m) } } })["result"]!;
+        var ack = Queue("sales_order", "delete", number, new { });
+        Assert.Equal("complete", (string)ack["kind"]!);
+        Assert.Equal("0|0", Sql($"SELECT (SELECT COUNT(*) FROM SALES_ORDER WHERE ORDER_NUMBER = {number}), (SELECT COUNT(*) FROM SOP_ITEM WHERE ORDER_NUMBER = {number});"));
+    }
+
+    [Fact]
+    public void Queue_InvoiceWithSerials_StampsTheSerialsOnItsLines()
+    {
+        var ack = Queue("invoice_create", "insert", null, new
+        {
+            sage_account_ref = "BRI002", invoice_type = "SI", invoice_date = "2025-06-23",
+            items = new[] { Line("LAMP-LED", 1, 12m) }, serials_by_stock_code = new Dictionary<string, string> { ["LAMP-LED"] = "L-0001" },
+        });
+        Assert.Equal("complete", (string)ack["kind"]!);
+        Assert.Equal("SN: L-0001", Sql($"SELECT COMMENT_1 FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {ack["body"]!["sage_ref"]};"));
+    }
+
+    [Fact]
+    public void Queue_PurchaseOrderUpdateAndDelete()
+    {
+        var number = (string)Write("create_purchase_order", new { order = new { sage_account_ref = "TIM002", order_date = "2025-06-24", items = new[] { Line("BOLT-M6", 10, 0.2m) } } })["result"]!;
+        var updated = Queue("purchase_order", "update", number, new { order_date = "2025-06-27", items = new[] { Line("LAMP-LED", 5, 11m) } });
+        Assert.Equal("complete", (string)updated["kind"]!);
+        Assert.Equal("2025-06-27|55.0|LAMP-LED", Sql($"SELECT ORDER_DATE, NET_AMOUNT, (SELECT GROUP_CONCAT(STOCK_CODE) FROM POP_ITEM WHERE ORDER_NUMBER = {number}) FROM PURCHASE_ORDER WHERE ORDER_NUMBER = {number};"));
+
+        Assert.Equal("complete", (string)Queue("purchase_order", "delete", number, new { })["kind"]!);
+        Assert.Equal("0", Sql($"SELECT COUNT(*) FROM POP_ITEM WHERE ORDER_NUMBER = {number};"));
+    }
+
+    [Fact]
+    public void Queue_DespatchAndDelivery_MoveTheStock_AndRefuseMoreThanOrdered()
+    {
+        var so = (string)Write("create_sales_order", new { order = new { sage_account_ref = "ABS001", order_date = "2025-06-28", items = new[] { Line("LAMP-LED", 3, 24.95m) } } })["result"]!;
+        var po = (string)Write("create_purchase_order", new { order = new { sage_account_ref = "FAS001", order_date = "2025-06-28", items = new[] { Line("LAMP-LED", 10, 11.75m) } } })["result"]!;
+        var stock = decimal.Parse(Sql("SELECT QTY_IN_STOCK FROM STOCK WHERE STOCK_CODE = 'LAMP-LED';"));
+
+        var sent = Queue("so_dispatch", "insert", null, new { so_number = so, despatch_date = "2025-06-29", tracking_number = "TRK123", lines = new[] { new { stock_code = "LAMP-LED", quantity = 2 } } });
+        Assert.Equal("complete", (string)sent["kind"]!);
+        Assert.Equal("GO|-2.0|TRK123", Sql($"SELECT TYPE, QUANTITY, DETAILS FROM STOCK_TRAN WHERE REFERENCE = 'SO {so}';"));
+        Assert.Equal("2025-06-29", Sql($"SELECT DESPATCH_DATE FROM SALES_ORDER WHERE ORDER_NUMBER = {so};"));
+        var more = Queue("so_dispatch", "insert", null, new { so_number = so, lines = new[] { new { stock_code = "LAMP-LED", quantity = 2 } } });
+        Assert.Equal("failed", (string)more["kind"]!);
+        Assert.Contains("LAMP-LED: 2 is more than the 1 left", (string)more["body"]!["error"]!);
+
+        Assert.Equal("complete", (string)Queue("po_delivery", "insert", null, new { po_number = po, lines = new[] { new { stock_code = "LAMP-LED", quantity = 10 } } })["kind"]!);
+        Assert.Equal(stock - 2 + 10, decimal.Parse(Sql("SELECT QTY_IN_STOCK FROM STOCK WHERE STOCK_CODE = 'LAMP-LED';")));
+    }
+
+    [Fact]
+    public void Queue_CreditNoteAndStandaloneInvoice_ArePostedOncePerReference()
+    {
+        var credit = new { rma_number = "RMA-77", sage_account_ref = "BRI002", details = "Damaged lamp", items = new[] { Line("LAMP-LED", 1, 24.95m) } };
+        var first = Queue("credit_note", "insert", null, credit);
+        Assert.Equal("complete", (string)first["kind"]!);
+        Assert.Equal("2|1|29.94", Sql("SELECT INVOICE_TYPE_CODE, POSTED_CODE, GROSS_AMOUNT FROM INVOICE WHERE REFERENCE = 'RMA-77';"));
+        Assert.Equal("SC", Sql($"SELECT TYPE FROM AUDIT_HEADER WHERE TRAN_NUMBER = {first["body"]!["sage_ref"]};"));
+        Assert.Equal((string?)first["body"]!["sage_ref"], (string?)Queue("credit_note", "insert", null, credit)["body"]!["sage_ref"]);
+
+        var web = new { web_order_ref = "WEB-5005", sage_account_ref = "CAS003", invoice_date = "2025-06-30", items = new[] { Line("BOLT-M6", 2, 8.5m) } };
+        Assert.Equal("complete", (string)Queue("invoice_post_standalone", "insert", null, web)["kind"]!);
+        Assert.Equal("complete", (string)Queue("invoice_post_standalone", "insert", null, web)["kind"]!);
+        Assert.Equal("1|1", Sql("SELECT COUNT(*), MAX(POSTED_CODE) FROM INVOICE WHERE ORDER_NUMBER = 'WEB-5005';"));
+    }
+
+    [Fact]
+    public void Queue_DiscountSettingsAndAProductsTable_AreWritten()
+    {
+        Assert.Equal("complete", (string)Queue("discount_settings", "update", null, new { invoice_discounts = true, discount_decimals = 3 })["kind"]!);
+        Assert.Equal("1|3", Sql("SELECT INVOICE_DISCOUNTS, DISCOUNT_DECIMALS FROM DISCOUNT_SETTINGS;"));
+
+        var levels = new[] { new { level = 1, quantity = 100, discount_rate = 12.5 } };
+        Assert.Equal("complete", (string)Queue("product_discounts", "upsert", "LAMP-LED", new { levels })["kind"]!);
+        Assert.Equal("1|100.0|12.5", Sql("SELECT LEVEL, QUANTITY, DISCOUNT_RATE FROM STOCK_DISCOUNT WHERE STOCK_CODE = 'LAMP-LED';"));
+        var unknown = Queue("product_discounts", "upsert", "NO-SUCH", new { levels });
+        Assert.Contains("Product NO-SUCH not found", (string)unknown["body"]!["error"]!);
+    }
 }
