@@ -288,6 +288,27 @@ public class OrderWriteTests
         Assert.Equal("complete", (string)Queue("invoice_post_standalone", "insert", null, web)["kind"]!);
         Assert.Equal("complete", (string)Queue("invoice_post_standalone", "insert", null, web)["kind"]!);
         Assert.Equal("1|1", Sql("SELECT COUNT(*), MAX(POSTED_CODE) FROM INVOICE WHERE ORDER_NUMBER = 'WEB-5005';"));
+        Assert.Equal("GO|-2.0", Sql("SELECT TYPE, QUANTITY FROM STOCK_TRAN WHERE REFERENCE = (SELECT CAST(INVOICE_NUMBER AS TEXT) FROM INVOICE WHERE ORDER_NUMBER = 'WEB-5005');"));
+    }
+
+    [Fact]
+    public void Queue_StandaloneInvoice_BeyondTheStockHeld_IsRefused_UnlessTheAutoCorrectionMayCountItIn()
+    {
+        var held = decimal.Parse(Sql("SELECT QTY_IN_STOCK FROM STOCK WHERE STOCK_CODE = 'DESK-120';"));
+        object Web(string reference, bool autoCorrect) => new
+        {
+            web_order_ref = reference, sage_account_ref = "ABS001", invoice_date = "2025-06-30", auto_correct_stock = autoCorrect, auto_correct_max_qty = 5,
+            items = new[] { Line("DESK-120", held + 3, 179.99m) },
+        };
+
+        var refused = Queue("invoice_post_standalone", "insert", null, Web("WEB-5006", false));
+        Assert.Contains($"Not enough DESK-120 in stock: {held:0.##} held, {held + 3:0.##} invoiced", (string)refused["body"]!["error"]!);
+        Assert.Equal("0", Sql("SELECT COUNT(*) FROM INVOICE WHERE ORDER_NUMBER = 'WEB-5006';"));
+
+        Assert.Equal("complete", (string)Queue("invoice_post_standalone", "insert", null, Web("WEB-5007", true))["kind"]!);
+        Assert.Equal("AI|3.0\nGO|" + (-(held + 3)).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture),
+            Sql("SELECT TYPE, QUANTITY FROM STOCK_TRAN WHERE DETAILS LIKE '%' || (SELECT INVOICE_NUMBER FROM INVOICE WHERE ORDER_NUMBER = 'WEB-5007') ORDER BY TRAN_NUMBER;"));
+        Assert.Equal("0.0", Sql("SELECT QTY_IN_STOCK FROM STOCK WHERE STOCK_CODE = 'DESK-120';"));
     }
 
     [Fact]

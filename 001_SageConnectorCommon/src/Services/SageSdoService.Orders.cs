@@ -381,7 +381,10 @@ public partial class SageSdoService
         invoice.OrderNumber = reference;
         if (!string.IsNullOrWhiteSpace(tracking))
             invoice.Notes = Cut($"{invoice.Notes} Tracking {tracking.Trim()}".Trim(), 255);
-        return PostInvoiceDocument(invoice, "ORDER_NUMBER", reference, updateLedgers, checker, closedTo, serialsByLine, out salesNumber, out transNo);
+        // Updating the ledgers books the goods out; a shortfall is first counted in up to the
+        // auto-correction's cap per line when that is on, else the invoice is refused.
+        return PostInvoiceDocument(invoice, "ORDER_NUMBER", reference, updateLedgers, checker, closedTo, serialsByLine, out salesNumber, out transNo,
+            updateLedgers ? (autoCorrectStock ? autoCorrectMaxQty : 0m) : null);
     }
 
     /// <summary>Writes the web's reference onto a sales order as its customer order number.</summary>
@@ -664,7 +667,7 @@ public partial class SageSdoService
     /// it to the ledger when <paramref name="post"/>. result is the document's number, or why not.
     /// </summary>
     private bool PostInvoiceDocument(SageInvoice invoice, string keyColumn, string key, bool post, LedgerDateCheck? checker,
-        string? closedTo, Dictionary<string, string>? serials, out string result, out long transNo)
+        string? closedTo, Dictionary<string, string>? serials, out string result, out long transNo, decimal? stockCap = null)
     {
         LastError = "";
         transNo = 0;
@@ -691,6 +694,28 @@ public partial class SageSdoService
         }
 
         var lines = invoice.Items ?? new List<SageInvoiceItem>();
+        // With stockCap, the stock lines' goods go out (GO) and a shortfall up to the cap is
+        // counted in (AI) first; a larger one refuses the invoice before anything is written.
+        var outgoing = new List<(string code, decimal qty, decimal shortBy)>();
+        if (stockCap.HasValue)
+        {
+            foreach (var group in lines.Where(l => !string.IsNullOrEmpty(l.StockCode) && l.Quantity > 0m).GroupBy(l => l.StockCode))
+            {
+                var held = Read("SELECT QTY_IN_STOCK FROM STOCK WHERE STOCK_CODE = ? AND RECORD_DELETED = 0",
+                    r => r.IsDBNull(0) ? 0m : Convert.ToDecimal(r.GetValue(0), CultureInfo.InvariantCulture), group.Key);
+                if (held.Count == 0) continue; // not a stock item
+                var qty = group.Sum(l => l.Quantity);
+                var shortBy = Math.Max(0m, qty - held[0]);
+                if (shortBy > stockCap.Value)
+                {
+                    result = LastError = $"Not enough {group.Key} in stock: {held[0]:0.##} held, {qty:0.##} invoiced" +
+                        (stockCap.Value > 0m ? $", more than the {stockCap.Value:0.##} the auto-correction may add" : "");
+                    _logger?.LogWarning("{Error}", LastError);
+                    return false;
+                }
+                outgoing.Add((group.Key, qty, shortBy));
+            }
+        }
         NoteDiscountMismatches(lines);
         string? number = null;
         long tran = 0;
@@ -704,6 +729,11 @@ public partial class SageSdoService
             if (!(bool)doc.Update()) return $"Sage did not take the {what.ToLowerInvariant()}";
             number = Convert.ToString(doc.Header.Fields.Item("INVOICE_NUMBER").Value, CultureInfo.InvariantCulture);
             if (post) tran = PostInvoiceToLedger(ws, doc.Header.Fields, invoice, number!, credit, lines);
+            foreach (var (code, qty, shortBy) in outgoing)
+            {
+                if (shortBy > 0m) BookStock(ws, code, "AI", shortBy, date, "Auto-correct", $"Stock for invoice {number}");
+                BookStock(ws, code, "GO", qty, date, number!, $"Invoice {number}");
+            }
             return null;
         }, credit ? "credit note" : "invoice");
 
@@ -718,6 +748,30 @@ public partial class SageSdoService
         _logger?.LogInformation("Made {What} {Number} for {Account} ({Key}), ledger transaction {Tran}",
             what, number, invoice.SageAccountRef, key, tran);
         return true;
+    }
+
+    /// <summary>One stock movement in STOCK_TRAN and the product's stock moved by it.</summary>
+    private static void BookStock(dynamic ws, string stockCode, string type, decimal quantity, DateTime date, string reference, string details)
+    {
+        var signed = type.EndsWith("O", StringComparison.Ordinal) ? -quantity : quantity;
+        dynamic stock = ws.CreateObject("StockRecord");
+        stock.Fields.Item("STOCK_CODE").Value = stockCode;
+        if (!(bool)stock.Find(false)) return;
+        stock.Edit();
+        stock.Fields.Item("QTY_IN_STOCK").Value = Convert.ToDecimal(stock.Fields.Item("QTY_IN_STOCK").Value ?? 0m, CultureInfo.InvariantCulture) + signed;
+        stock.Update();
+        dynamic tran = ws.CreateObject("StockTranRecord");
+        tran.AddNew();
+        tran.Fields.Item("STOCK_CODE").Value = stockCode;
+        tran.Fields.Item("TYPE").Value = type;
+        tran.Fields.Item("DATE").Value = date;
+        tran.Fields.Item("REFERENCE").Value = Cut(reference, 30);
+        tran.Fields.Item("DETAILS").Value = Cut(details, 60);
+        tran.Fields.Item("QUANTITY").Value = signed;
+        tran.Fields.Item("QTY_USED").Value = signed < 0m ? quantity : 0m;
+        tran.Fields.Item("COST_PRICE").Value = stock.Fields.Item("COST_PRICE").Value ?? 0m;
+        tran.Fields.Item("SALES_PRICE").Value = stock.Fields.Item("SALES_PRICE").Value ?? 0m;
+        tran.Update();
     }
 
     /// <summary>
