@@ -46,7 +46,7 @@ public class LedgerWriteTests
     {
         var before = Sql("SELECT COUNT(*) FROM AUDIT_HEADER;");
         // The demo company's ledger is closed to 2025-03-31.
-        Assert.Equal("The date is in a closed period", (string?)JournalResult(9102, "2025-03-31")["error"]);
+        Assert.Equal("The date is in a closed period", (string?)JournalResult(9102, "2025-03-30")["error"]);
         Assert.Equal("Unknown nominal code 9990", (string?)JournalResult(9103, "2025-06-30", creditCode: "9990")["error"]);
         Assert.StartsWith("The journal does not balance", (string?)JournalResult(9104, "2025-06-30", credit: "39.99")["error"]);
         Assert.Equal(before, Sql("SELECT COUNT(*) FROM AUDIT_HEADER;"));
@@ -157,7 +157,7 @@ public class LedgerWriteTests
         Assert.Equal($"SI|240.0|{number}", Sql($"SELECT h.TYPE, h.GROSS_AMOUNT, s.INV_REF FROM AUDIT_HEADER h JOIN AUDIT_SPLIT s ON s.HEADER_NUMBER = h.TRAN_NUMBER WHERE h.DETAILS = 'Invoice {number}';"));
 
         // In the closed period nothing is made.
-        Assert.Equal("The date is in a closed period", (string?)Result("post_invoice", Invoice(9602, "31-03-2025"), "invoice_post_result", 9602)["error"]);
+        Assert.Equal("The date is in a closed period", (string?)Result("post_invoice", Invoice(9602, "30-03-2025"), "invoice_post_result", 9602)["error"]);
         Assert.Equal("0", Sql($"SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER > {number};"));
     }
 }

@@ -836,14 +836,14 @@ public partial class SageSdoService
     }
 
     /// <summary>
-    /// True when the company's ledger is closed on <paramref name="date"/> (on or before its lock
-    /// date), as the engine would refuse it. Asked first, so the engine's refusal stays for a lock
+    /// True when the company's ledger is closed on <paramref name="date"/> (before its lock date,
+    /// as LedgerDateCheck reads it), as the engine would refuse it. Asked first, so the engine's refusal stays for a lock
     /// set since the last read and an expected refusal is not counted against the session's health.
     /// </summary>
     private bool InClosedPeriod(DateTime date)
     {
         var state = GetLedgerState();
-        return state.Ok && state.ClosedLedgerEnabled == true && state.ClosedLedgerDate != null && date.Date <= state.ClosedLedgerDate.Value.Date;
+        return state.Ok && state.ClosedLedgerEnabled == true && state.ClosedLedgerDate != null && date.Date < state.ClosedLedgerDate.Value.Date;
     }
 
     private const string ClosedPeriodMessage = "The date is in a closed period";

@@ -2,7 +2,7 @@
 // A posting object: a header and its items, written together by one Update in one database
 // transaction. The header key, when not set, is the next number of the header table; each item's
 // link column takes it (and ITEM_NUMBER, where the item table has it and it is unset, the item's
-// place). A header dated on or before the company's lock date (COMPANY.LOCK_DATE with
+// place). A header dated before the company's lock date (COMPANY.LOCK_DATE with
 // CLOSED_LEDGER_ENABLED = 1) is refused. The tables are named in ObjectMap.Postings.
 using System;
 using System.Collections;
@@ -80,7 +80,7 @@ namespace SdoStandIn
             if (company == null || Convert.ToInt32(company[1] ?? 0, CultureInfo.InvariantCulture) != 1)
                 return;
             var lockDate = AsDate(company[0]);
-            if (lockDate != null && date.Value <= lockDate.Value)
+            if (lockDate != null && date.Value < lockDate.Value)
                 throw new SdoException("The date is in a closed period");
         }
 
