@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -24,6 +25,20 @@ public class RecordWriteTests
             "write_result " + requestId);
         return found!;
     }
+
+    /// <summary>Queues one write and returns the service's report on it (complete, failed, ...).</summary>
+    private JsonNode Queue(string entityType, string operation, string? entityCode, object payload)
+    {
+        var response = _svc.Admin.PostAsJsonAsync("admin/queue",
+            new { entity_type = entityType, operation, entity_code = entityCode, payload }).Result;
+        var id = (int)JsonNode.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result)!["id"]!;
+        JsonNode? ack = null;
+        _svc.Await(() => (ack = _svc.Get("admin/store/acks")!.AsArray().FirstOrDefault(a => (int?)a!["id"] == id)) != null,
+            $"the report on queue item {id} ({entityType} {operation})", 120);
+        return ack!;
+    }
+
+    private static void Completed(JsonNode ack) => Assert.True((string?)ack["kind"] == "complete", ack.ToJsonString());
 
     [Fact]
     public void CreateAndUpdateProduct_AreAnsweredAndReadBack()
@@ -96,6 +111,41 @@ public class RecordWriteTests
         _svc.Emit("adjust_stock", new { request_id = "rw-adjust-2", stock_code = "LAMP-LED", quantity_change = 1, reason = "Closed", closed_to = $"{DateTime.Today:yyyy-MM-dd}" });
         Assert.StartsWith("ledger_period_closed", (string?)WriteResult("rw-adjust-2")["error"]);
         Assert.Equal("0", Sql("SELECT COUNT(*) FROM STOCK_TRAN WHERE REFERENCE = 'Closed';"));
+
+        // A queued adjustment with its own cost price; an unknown product is refused.
+        Completed(Queue("stock_adjustment", "insert", null,
+            new { stock_code = "LAMP-LED", quantity = 10, adjustment_type = "in", reference = "Count 7", cost_price = 9.5 }));
+        Assert.Equal("AI|10.0|9.5", Sql("SELECT TYPE, QUANTITY, COST_PRICE FROM STOCK_TRAN WHERE REFERENCE = 'Count 7';"));
+        var unknown = Queue("stock_movement", "insert", null, new { stock_code = "NO-SUCH", quantity = 1, reference = "x" });
+        Assert.Equal("failed", (string?)unknown["kind"]);
+        Assert.Contains("Product NO-SUCH not found", (string?)unknown["body"]!["error"]);
+    }
+
+    [Fact]
+    public void CustomerUpdate_WritesOnlyTheFieldsTheItemCarried()
+    {
+        Completed(Queue("customer", "update", "BRI002", new { telephone = "01604 999000", credit_limit = 4000 }));
+        // The name, absent from the item, is kept rather than blanked.
+        Assert.Equal("Bright Interiors|01604 999000|4000.0|tom@bright.example",
+            Sql("SELECT NAME, TELEPHONE, CREDIT_LIMIT, EMAIL FROM SALES_LEDGER WHERE ACCOUNT_REF = 'BRI002';"));
+
+        Completed(Queue("customer", "insert", "NEW100", new { name = "New Account Ltd", email = "a@new.example", on_hold = true }));
+        Assert.Equal("New Account Ltd|1|0.0", Sql("SELECT NAME, ON_HOLD, BALANCE FROM SALES_LEDGER WHERE ACCOUNT_REF = 'NEW100';"));
+    }
+
+    [Fact]
+    public void Suppliers_AreCreatedAndDeleted_AndOneWithABalanceIsKept()
+    {
+        Completed(Queue("supplier", "insert", "RWS001", new { name = "Record Write Supplies", sage_memo = "via queue" }));
+        Assert.Equal("Record Write Supplies|via queue", Sql("SELECT NAME, MEMO FROM PURCHASE_LEDGER WHERE ACCOUNT_REF = 'RWS001';"));
+
+        Completed(Queue("supplier", "delete", "RWS001", new { }));
+        Assert.Equal("1", Sql("SELECT RECORD_DELETED FROM PURCHASE_LEDGER WHERE ACCOUNT_REF = 'RWS001';"));
+
+        var refused = Queue("supplier", "delete", "FAS001", new { });
+        Assert.Equal("failed", (string?)refused["kind"]);
+        Assert.Contains("has a balance of 420.00", (string?)refused["body"]!["error"]);
+        Assert.Equal("0", Sql("SELECT RECORD_DELETED FROM PURCHASE_LEDGER WHERE ACCOUNT_REF = 'FAS001';"));
     }
 
     [Fact]
@@ -122,5 +172,37 @@ public class RecordWriteTests
         _svc.Emit("nominal_write", new { request_id = 7103, action = "delete", nominal_code = "1240" });
         Assert.True((bool)Answer(7103)["ok"]!);
         Assert.Equal("1|", Sql("SELECT RECORD_DELETED, (SELECT NAME FROM BANK WHERE ACCOUNT_REF = '1240') FROM NOMINAL_LEDGER WHERE ACCOUNT_REF = '1240';"));
+    }
+
+    [Fact]
+    public void PriceLists_TheirRecordsAndTheCustomersOnThem()
+    {
+        // A record that names its list brings the list in first; only the fields given are
+        // written over an existing record.
+        Completed(Queue("price_record", "upsert", "0100", new
+        {
+            ext_ref = "WEB", list_currency_sdo = 1, type = "C", pricing_ref = "WEB", stock_code = "LAMP-LED", calc_method = 0, stored_price = 20,
+        }));
+        Completed(Queue("price_line", "upsert", "0100", new { stored_price = 21.5 }));
+        Assert.Equal("WEB|1|C|LAMP-LED|21.5", Sql("SELECT L.DESCRIPTION, L.CURRENCY, P.TYPE, P.STOCK_CODE, P.STORED_PRICE " +
+            "FROM PRICE P JOIN PRICE_LIST L ON L.PRICE_LIST_REF = P.PRICING_REF WHERE P.PRICE_ID = '0100';"));
+        Completed(Queue("price_list", "update", "WEB", new { description = "Web shop prices", has_static_prices = true }));
+        Assert.Equal("Web shop prices|1", Sql("SELECT DESCRIPTION, STATIC_PRICES FROM PRICE_LIST WHERE PRICE_LIST_REF = 'WEB';"));
+
+        Completed(Queue("customer_price_list", "update", "CAS003", new { price_list_ref = "WEB" }));
+        Assert.Equal("WEB", Sql("SELECT PRICE_LIST_REF FROM SALES_LEDGER WHERE ACCOUNT_REF = 'CAS003';"));
+        Assert.Contains("Price list NOPE not found", (string?)Queue("customer_price_list", "update", "CAS003", new { price_list_ref = "NOPE" })["body"]!["error"]);
+
+        // A list a customer is on stays; its lines can go.
+        Assert.Contains("in use by CAS003", (string?)Queue("price_list", "delete", "WEB", new { })["body"]!["error"]);
+        Completed(Queue("price_list", "delete", "WEB", new { lines = new[] { "0100" } }));
+        Assert.Equal("0|1", Sql("SELECT (SELECT COUNT(*) FROM PRICE WHERE PRICE_ID = '0100'), COUNT(*) FROM PRICE_LIST WHERE PRICE_LIST_REF = 'WEB';"));
+
+        Completed(Queue("customer_price_list", "update", "CAS003", new { price_list_ref = "" }));
+        Completed(Queue("price_list", "delete", "WEB", new { }));
+        Assert.Equal("ND|0", Sql("SELECT PRICE_LIST_REF, (SELECT COUNT(*) FROM PRICE_LIST WHERE PRICE_LIST_REF = 'WEB') FROM SALES_LEDGER WHERE ACCOUNT_REF = 'CAS003';"));
+
+        Completed(Queue("price_record", "delete", "0003", new { }));
+        Assert.Equal("0", Sql("SELECT COUNT(*) FROM PRICE WHERE PRICE_ID = '0003';"));
     }
 }
