@@ -112,7 +112,17 @@ public partial class SageSdoService
                     return $"The stock movement of {stockCode} was not written";
                 }
                 stock.Fields.Item("QTY_IN_STOCK").Value = onHand + quantity;
-                return (bool)stock.Update() ? null : $"The quantity in stock of {stockCode} was not written";
+                var moved = false;
+                try
+                {
+                    moved = (bool)stock.Update();
+                }
+                finally
+                {
+                    // A movement whose quantity did not land is taken back, so the two stay together.
+                    if (!moved) tran.Delete();
+                }
+                return moved ? null : $"The quantity in stock of {stockCode} was not written";
             }
             catch
             {
