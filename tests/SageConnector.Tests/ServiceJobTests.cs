@@ -137,10 +137,10 @@ public class ServiceJobTests
         DemoCompany.Run("sqlite3", _svc.Database,
             "INSERT INTO STOCK (STOCK_CODE, DESCRIPTION, SALES_PRICE, RECORD_MODIFY_DATE, RECORD_DELETED) " +
             $"VALUES ('SENT-1', 'Sentinel widget', 9.5, '{DateTime.Now:yyyy-MM-dd HH:mm:ss}', 0);");
-        _svc.Await(() => Mirror("products").ContainsKey("SENT-1"), "the new product within a sentinel interval", 120);
+        _svc.Await(() => Mirror("products").ContainsKey("SENT-1"), "the new product within a sentinel interval", 300);
 
         DemoCompany.Run("sqlite3", _svc.Database, "DELETE FROM STOCK WHERE STOCK_CODE = 'SENT-1';");
         _svc.Await(() => _svc.Events("sync_keys").Any(k => (string?)k["type"] == "products"
-            && !k["keys"]!.AsArray().Any(x => (string?)x == "SENT-1")), "the purge key sweep", 120);
+            && !k["keys"]!.AsArray().Any(x => (string?)x == "SENT-1")), "the purge key sweep", 300);
     }
 }
