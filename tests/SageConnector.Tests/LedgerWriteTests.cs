@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -159,5 +160,28 @@ public class LedgerWriteTests
         // In the closed period nothing is made.
         Assert.Equal("The date is in a closed period", (string?)Result("post_invoice", Invoice(9602, "30-03-2025"), "invoice_post_result", 9602)["error"]);
         Assert.Equal("0", Sql($"SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER > {number};"));
+    }
+
+    [Fact]
+    public void CreditAllocate_FromTheQueue_PutsAPostedCreditNoteAgainstItsInvoice()
+    {
+        int Document(int id, string type, string price) => (int)Result("post_invoice", new
+        {
+            request_id = id, date = "06-08-2025", type, account = "CAS003", post = true,
+            lines = new[] { new { description = "Chair", quantity = "1", unit_price = price, tax_code = "T0", vat = "0" } },
+        }, "invoice_post_result", id)["invoice_number"]!;
+        var (invoice, credit) = (Document(9701, "SI", "80.00"), Document(9702, "SC", "30.00"));
+
+        var queued = _svc.Admin.PostAsJsonAsync("admin/queue", new
+        {
+            entity_type = "credit_allocate", operation = "create", entity_code = credit.ToString(),
+            payload = new { account_ref = "CAS003", credit_note_number = credit.ToString(), invoice_number = invoice.ToString() },
+        }).Result.Content.ReadFromJsonAsync<JsonObject>().Result!;
+        JsonNode? ack = null;
+        RunningService.WaitFor(() => (ack = _svc.Get("admin/store/acks")!.AsArray().LastOrDefault(a => (int?)a!["id"] == (int)queued["id"]!)) != null,
+            "the credit allocation's ack");
+        Assert.True((string?)ack!["kind"] == "complete", ack.ToJsonString());
+        Assert.Equal("applied|30.00|50.00", (string?)ack["body"]!["sage_ref"]);
+        Assert.StartsWith($"Credit note {credit} (transaction", (string?)ack["body"]!["verification"]);
     }
 }
