@@ -64,7 +64,7 @@ public partial class SageSdoService
                 TranNumber = r.GetInt32Safe("TRAN_NUMBER"),
                 Type = r.GetStringSafe("TYPE"),
                 AccountRef = r.GetStringSafe("ACCOUNT_REF"),
-                Date = AuditDay(r, "DATE"),
+                Date = ReferenceDate(r, "DATE"),
                 NominalCode = r.GetStringSafe("NOMINAL_CODE"),
                 Details = r.GetStringSafe("DETAILS"),
                 InvRef = r.GetStringSafe("INV_REF"),
@@ -98,7 +98,7 @@ public partial class SageSdoService
                 TranNumber = r.GetInt32Safe("TRAN_NUMBER"),
                 StockCode = r.GetStringSafe("STOCK_CODE"),
                 Type = r.GetStringSafe("TYPE"),
-                Date = AuditDay(r, "DATE"),
+                Date = ReferenceDate(r, "DATE"),
                 Reference = r.GetStringSafe("REFERENCE"),
                 ReferenceNumeric = r.GetInt32Safe("REFERENCE_NUMERIC"),
                 Details = r.GetStringSafe("DETAILS"),
@@ -122,8 +122,8 @@ public partial class SageSdoService
             {
                 Amount = r.GetDoubleSafe("AMOUNT"),
                 ForeignAmount = r.GetDoubleSafe("FOREIGN_AMOUNT"),
-                Date = AuditDay(r, "DATE"),
-                DateEntered = AuditDay(r, "DATE_ENTERED"),
+                Date = ReferenceDate(r, "DATE"),
+                DateEntered = ReferenceDate(r, "DATE_ENTERED"),
                 DeptNumber = r.GetInt32Safe("DEPT_NUMBER"),
                 FundId = r.GetInt32Safe("FUND_ID"),
                 HeaderNumber = r.GetInt32Safe("HEADER_NUMBER"),
@@ -266,10 +266,6 @@ public partial class SageSdoService
                 return null;
         }
     }
-
-    /// <summary>A date column as yyyy-MM-dd text; null when the row has none.</summary>
-    private static string? AuditDay(OdbcDataReader reader, string column)
-        => reader.GetDateTimeSafe(column)?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// An amount column as decimal. The amounts are DOUBLE columns, which OdbcDataReader.GetDecimal

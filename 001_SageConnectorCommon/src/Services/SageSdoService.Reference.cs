@@ -867,5 +867,5 @@ public partial class SageSdoService
 
     /// <summary>A TIMESTAMP column as yyyy-MM-ddTHH:mm:ss text, as the bulk sender writes stamps.</summary>
     private static string? ReferenceStamp(OdbcDataReader r, string column)
-        => r.GetDateTimeSafe(column)?.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+        => AuditStamp(r.GetDateTimeSafe(column));
 }
