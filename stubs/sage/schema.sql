@@ -76,7 +76,7 @@ CREATE TABLE ENGINE_LOCKS (
 
 -- ---------------------------------------------------------------------------------------------
 -- Products. Object StockRecord. Read as products (SageProduct: sage_stock_code = STOCK_CODE,
--- sale_price = SALES_PRICE).
+-- sale_price = SALES_PRICE). NOMINAL_CODE and TAX_CODE are the codes its sales lines take.
 -- ---------------------------------------------------------------------------------------------
 CREATE TABLE STOCK (
     STOCK_CODE                  VARCHAR(30) NOT NULL PRIMARY KEY,
@@ -86,7 +86,9 @@ CREATE TABLE STOCK (
     QTY_IN_STOCK                DOUBLE DEFAULT 0,
     REORDER_LEVEL               DOUBLE DEFAULT 0,
     RECORD_MODIFY_DATE          TIMESTAMP,
-    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0
+    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0,
+    NOMINAL_CODE                VARCHAR(8),
+    TAX_CODE                    VARCHAR(4)
 );
 
 -- ---------------------------------------------------------------------------------------------
@@ -324,6 +326,7 @@ CREATE TABLE AUDIT_HEADER (
 -- Sales orders and their lines. Read as sales_orders (SageSalesOrder: sage_order_number =
 -- ORDER_NUMBER; order_number, the sender's own number, = CUST_ORDER_NUMBER; items from SOP_ITEM).
 -- A change to a line alone stamps only the line, and still brings its order into a delta.
+-- NAME is the customer's name, as on INVOICE; COMMENT_1 is a line's comment (a serial number).
 -- ---------------------------------------------------------------------------------------------
 CREATE TABLE SALES_ORDER (
     ORDER_NUMBER                INTEGER NOT NULL PRIMARY KEY,
@@ -335,7 +338,8 @@ CREATE TABLE SALES_ORDER (
     TAX_AMOUNT                  DOUBLE DEFAULT 0,
     GROSS_AMOUNT                DOUBLE DEFAULT 0,
     RECORD_MODIFY_DATE          TIMESTAMP,
-    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0
+    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0,
+    NAME                        VARCHAR(60)
 );
 
 -- Order and invoice lines share the columns of SageInvoiceItem (its JSON names); ITEM_NUMBER
@@ -355,7 +359,8 @@ CREATE TABLE SOP_ITEM (
     FULL_NET                    DOUBLE,
     DISCOUNT_AMOUNT             DOUBLE,
     ADD_DISC_RATE               DOUBLE,
-    RECORD_MODIFY_DATE          TIMESTAMP
+    RECORD_MODIFY_DATE          TIMESTAMP,
+    COMMENT_1                   VARCHAR(60)
 );
 
 -- ---------------------------------------------------------------------------------------------
@@ -432,7 +437,8 @@ CREATE TABLE INVOICE (
     EORI_NUMBER                 VARCHAR(20),
     FINANCE_REFERENCE           VARCHAR(30),
     RECORD_MODIFY_DATE          TIMESTAMP,
-    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0
+    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0,
+    NAME                        VARCHAR(60)
 );
 
 -- TEXT, COMMENT_1 and COMMENT_2 are the line's own texts (invoice_line_texts).
