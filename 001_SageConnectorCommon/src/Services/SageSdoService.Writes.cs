@@ -40,7 +40,7 @@ public partial class SageSdoService
         var belongs = report.Step("invoice", () =>
         {
             var invoice = Read("SELECT ACCOUNT_REF, ORDER_NUMBER, POSTED_CODE FROM INVOICE WHERE INVOICE_NUMBER = ? AND INVOICE_TYPE_CODE = 1 AND RECORD_DELETED = 0",
-                r => (account: r.IsDBNull(0) ? "" : r.GetString(0), order: r.IsDBNull(1) ? "" : r.GetString(1), posted: !r.IsDBNull(2) && Convert.ToInt32(r.GetValue(2)) != 0),
+                r => (account: r.IsDBNull(0) ? "" : r.GetString(0), order: r.IsDBNull(1) ? "" : r.GetString(1), posted: !r.IsDBNull(2) && Convert.ToInt32(r.GetValue(2), CultureInfo.InvariantCulture) != 0),
                 invoiceNumber);
             if (invoice.Count == 0) throw new InvalidOperationException($"Invoice {invoiceNumber} not found");
             var (account, reference, posted) = invoice[0];
