@@ -45,7 +45,7 @@ public class StatusForm : Form
     private void InitializeComponent()
     {
         Text = "Sage Connector Status";
-        Size = new Size(450, 400);
+        Size = new Size(450, 480);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;

@@ -17,6 +17,7 @@ public sealed class TrayDemo : IDisposable
     public const string Dsn = "SageLine50v34";
 
     private Process? _backend;
+    private Process? _xvfb;
 
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "traydemo-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     public string ConfigPath => Path.Combine(Dir, "program", "config.ini");
@@ -57,6 +58,14 @@ public sealed class TrayDemo : IDisposable
 
     private string? BackendUrl { get; set; }
 
+    /// <summary>An X display for the tray's windows: DISPLAY when set, else an Xvfb started on first use.</summary>
+    public void Display()
+    {
+        if (_xvfb != null || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+        _xvfb = Process.Start(Info("Xvfb", "-displayfd", "1", "-screen", "0", "1024x768x24"))!;
+        setenv("DISPLAY", ":" + _xvfb.StandardOutput.ReadLine(), 1);
+    }
+
     public static string Run(string file, params string[] args)
     {
         using var p = Process.Start(Info(file, args))!;
@@ -84,6 +93,7 @@ public sealed class TrayDemo : IDisposable
     public void Dispose()
     {
         try { _backend?.Kill(); } catch (Exception) { }
+        try { _xvfb?.Kill(); } catch (Exception) { }
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 namespace SageConnector.Tray.Tests;
 
 /// <summary>The tray's jobs that run without a person: its command-line modes, the config form's
-/// connection test and the setup wizard's pairing.</summary>
+/// connection test, the setup wizard's pairing and the status window's layout.</summary>
 public class TrayJobTests : IClassFixture<TrayDemo>
 {
     private readonly TrayDemo _demo;
@@ -49,6 +49,15 @@ public class TrayJobTests : IClassFixture<TrayDemo>
         using var bad = new SageDataService(config, null);
         Assert.False(bad.TestConnection());
         Assert.Contains("NoSuchCompany", bad.LastError);
+    }
+
+    [Fact]
+    public void Status_window_keeps_its_refresh_and_close_buttons_inside()
+    {
+        _demo.Display();
+        using var form = new StatusForm(new ConnectionStatus());
+        foreach (System.Windows.Forms.Control c in form.Controls)
+            Assert.True(c.Bottom <= form.ClientSize.Height, $"{c.Text} ends at {c.Bottom}, below {form.ClientSize.Height}");
     }
 
     [Fact]
