@@ -148,8 +148,7 @@ public class ConnectorPairing
             Config.CertificatePath = path;
             if (!string.IsNullOrWhiteSpace(push.ConnectorId))
                 Config.ConnectorId = push.ConnectorId;
-            if (string.IsNullOrWhiteSpace(Config.WebSocketUrl))
-                Config.WebSocketUrl = ToWebSocketUrl(serverUrl) + "/ws/sage";
+            Config.WebSocketUrl = ToWebSocketUrl(serverUrl) + "/ws/sage";
             Config.Save(ConfigPath);
 
             CertificateFile = file;

@@ -76,6 +76,7 @@ public class TrayJobTests : IClassFixture<TrayDemo>
 
         var saved = ConnectorConfig.Load(_demo.ConfigPath);
         Assert.Equal("paired-tray", saved.ConnectorId);
+        Assert.Equal("ws" + server.Substring(4) + "/ws/sage", saved.WebSocketUrl);
         var auth = new CertificateAuth(null);
         Assert.True(auth.LoadFromFile(saved.CertificatePath), auth.LoadError);
         Assert.Contains("paired-tray", auth.GetInfo()!.Subject);
