@@ -347,9 +347,10 @@ namespace SageConnector.Service
 
         private async Task ActivityLoopAsync(CancellationToken stoppingToken)
         {
-            // Version and process id are set once when the loop starts.
+            // Version, process id and connector id are set once when the loop starts.
             _status.Version = ConnectorVersion.Current;
             _status.ProcessId = Environment.ProcessId;
+            _status.ConnectorId = _config.ConnectorId;
             while (!stoppingToken.IsCancellationRequested)
             {
                 try

@@ -23,8 +23,10 @@ public class ServiceJobTests
         RunningService.WaitFor(() => _svc.Events("connector_register").Count > 0, "connector_register");
         RunningService.WaitFor(() => _svc.Events("heartbeat").Count > 0, "a heartbeat");
         var statusFile = Path.Combine(ConnectorConfig.AppDataDirectory, $"status.{_svc.Key}.json");
-        RunningService.WaitFor(() => JsonNode.Parse(File.ReadAllText(statusFile))!["IsSageConnected"]!.GetValue<bool>(),
+        JsonNode? status = null;
+        RunningService.WaitFor(() => (status = JsonNode.Parse(File.ReadAllText(statusFile)))!["IsSageConnected"]!.GetValue<bool>(),
             "the status file to show Sage connected");
+        Assert.Equal(RunningService.ConnectorId, (string?)status!["ConnectorId"]);
         Assert.Equal(RunningService.ConnectorId, (string?)_svc.Events("connector_register")[0]["connectorId"]);
     }
 
