@@ -8,7 +8,7 @@ using Xunit;
 namespace SageConnector.Tray.Tests;
 
 /// <summary>The tray's jobs that run without a person: its command-line modes, the config form's
-/// connection test and the setup wizard's pairing.</summary>
+/// connection test, the setup wizard's pairing and the status window's layout.</summary>
 public class TrayJobTests : IClassFixture<TrayDemo>
 {
     private readonly TrayDemo _demo;
@@ -52,6 +52,15 @@ public class TrayJobTests : IClassFixture<TrayDemo>
     }
 
     [Fact]
+    public void Status_window_keeps_its_refresh_and_close_buttons_inside()
+    {
+        _demo.Display();
+        using var form = new StatusForm(new ConnectionStatus());
+        foreach (System.Windows.Forms.Control c in form.Controls)
+            Assert.True(c.Bottom <= form.ClientSize.Height, $"{c.Text} ends at {c.Bottom}, below {form.ClientSize.Height}");
+    }
+
+    [Fact]
     public async Task Setup_wizard_pairs_with_a_token_and_saves_the_pushed_certificate()
     {
         var server = _demo.Backend();
@@ -67,6 +76,7 @@ public class TrayJobTests : IClassFixture<TrayDemo>
 
         var saved = ConnectorConfig.Load(_demo.ConfigPath);
         Assert.Equal("paired-tray", saved.ConnectorId);
+        Assert.Equal("ws" + server.Substring(4) + "/ws/sage", saved.WebSocketUrl);
         var auth = new CertificateAuth(null);
         Assert.True(auth.LoadFromFile(saved.CertificatePath), auth.LoadError);
         Assert.Contains("paired-tray", auth.GetInfo()!.Subject);
