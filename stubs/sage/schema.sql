@@ -335,7 +335,11 @@ CREATE TABLE SALES_ORDER (
     TAX_AMOUNT                  DOUBLE DEFAULT 0,
     GROSS_AMOUNT                DOUBLE DEFAULT 0,
     RECORD_MODIFY_DATE          TIMESTAMP,
-    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0
+    RECORD_DELETED              INTEGER NOT NULL DEFAULT 0,
+    -- The amounts in the order's currency; the base currency's order carries its base amounts.
+    FOREIGN_NET_AMOUNT          DOUBLE DEFAULT 0,
+    FOREIGN_TAX_AMOUNT          DOUBLE DEFAULT 0,
+    FOREIGN_GROSS_AMOUNT        DOUBLE DEFAULT 0
 );
 
 -- Order and invoice lines share the columns of SageInvoiceItem (its JSON names); ITEM_NUMBER
@@ -355,7 +359,10 @@ CREATE TABLE SOP_ITEM (
     FULL_NET                    DOUBLE,
     DISCOUNT_AMOUNT             DOUBLE,
     ADD_DISC_RATE               DOUBLE,
-    RECORD_MODIFY_DATE          TIMESTAMP
+    RECORD_MODIFY_DATE          TIMESTAMP,
+    FOREIGN_UNIT_PRICE          DOUBLE DEFAULT 0,
+    FOREIGN_NET_AMOUNT          DOUBLE DEFAULT 0,
+    FOREIGN_TAX_AMOUNT          DOUBLE DEFAULT 0
 );
 
 -- ---------------------------------------------------------------------------------------------

@@ -40,7 +40,10 @@ public partial class SageSdoService
             header.Item("NET_AMOUNT").Value = net;
             header.Item("TAX_AMOUNT").Value = tax;
             header.Item("GROSS_AMOUNT").Value = gross;
+            MirrorForeign(header, "NET_AMOUNT", "TAX_AMOUNT", "GROSS_AMOUNT");
             AddLines(post, lines);
+            for (int i = 1; i <= (int)post.Items.Count; i++)
+                MirrorForeign(post.Items.Item(i).Fields, "UNIT_PRICE", "NET_AMOUNT", "TAX_AMOUNT");
             if (!(bool)post.Update()) return "Sage did not post the sales order";
             number = Convert.ToString(post.Header.Fields.Item("ORDER_NUMBER").Value, CultureInfo.InvariantCulture);
             return null;
@@ -92,6 +95,7 @@ public partial class SageSdoService
                 rec.Fields.Item("NET_AMOUNT").Value = net;
                 rec.Fields.Item("TAX_AMOUNT").Value = tax;
                 rec.Fields.Item("GROSS_AMOUNT").Value = gross;
+                MirrorForeign(rec.Fields, "NET_AMOUNT", "TAX_AMOUNT", "GROSS_AMOUNT");
             }
             if (!(bool)rec.Update()) return $"Sage did not take the change to sales order {orderNumber}";
             if (lines.Count > 0)
@@ -104,6 +108,7 @@ public partial class SageSdoService
                     item.AddNew();
                     item.Fields.Item("ORDER_NUMBER").Value = orderNumber;
                     WriteLine(item.Fields, line, number++);
+                    MirrorForeign(item.Fields, "UNIT_PRICE", "NET_AMOUNT", "TAX_AMOUNT");
                     item.Update();
                 }
             }
@@ -625,6 +630,16 @@ public partial class SageSdoService
         if (line.FullNet.HasValue) fields.Item("FULL_NET").Value = line.FullNet.Value;
         if (line.DiscountAmount.HasValue) fields.Item("DISCOUNT_AMOUNT").Value = line.DiscountAmount.Value;
         if (line.AddDiscRate.HasValue) fields.Item("ADD_DISC_RATE").Value = line.AddDiscRate.Value;
+    }
+
+    /// <summary>
+    /// Sets each FOREIGN_ amount of a sales order's header or line to its base amount: the orders
+    /// written here are in the company's base currency.
+    /// </summary>
+    private static void MirrorForeign(dynamic fields, params string[] columns)
+    {
+        foreach (var column in columns)
+            fields.Item("FOREIGN_" + column).Value = fields.Item(column).Value;
     }
 
     private static void WriteInvoiceHeader(dynamic h, SageInvoice invoice, bool credit, List<SageInvoiceItem> lines)
