@@ -460,11 +460,11 @@ public partial class SageSdoService
         {
             var order = int.Parse(number, CultureInfo.InvariantCulture);
             var lines = LineIds("SOP_ITEM", "ORDER_NUMBER", order);
-            Sdo<object?>(ws =>
+            var refusal = SdoWrite(ws =>
             {
                 dynamic header = ws.CreateObject("SopData");
                 header.Fields.Item("ORDER_NUMBER").Value = order;
-                if (!(bool)header.Find(false)) throw new InvalidOperationException($"Sales order {number} not found");
+                if (!(bool)header.Find(false)) return $"Sales order {number} not found";
                 ForeignPairs(pairs, "header", header.Fields);
                 for (var i = 0; i < lines.Count; i++)
                 {
@@ -472,10 +472,9 @@ public partial class SageSdoService
                     item.Fields.Item("ITEM_ID").Value = lines[i];
                     if ((bool)item.Find(false)) ForeignPairs(pairs, $"line {i + 1}", item.Fields);
                 }
-                return null;
-            }, "foreign amounts");
-            return pairs.Count > 0 ? $"{pairs.Count} FOREIGN_ amount(s) on sales order {number}"
-                : throw new InvalidOperationException($"Sales order {number} has no FOREIGN_ amounts");
+                return pairs.Count > 0 ? null : $"Sales order {number} has no FOREIGN_ amounts";
+            }, "read foreign amounts");
+            return refusal == null ? $"{pairs.Count} FOREIGN_ amount(s) on sales order {number}" : throw new InvalidOperationException(refusal);
         });
         if (!read) return;
         foreach (var (where, column, foreign, amount) in pairs)
