@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -129,7 +128,7 @@ public partial class SageSdoService
             var lines = Enumerable.Range(1, 3).Select(n => TestLine(product, n, edit + 1)).ToList();
             report.Step($"edit {edit}", () =>
             {
-                var clock = Stopwatch.StartNew();
+                var clock = System.Diagnostics.Stopwatch.StartNew();
                 var ok = UpdateSalesOrderFull(TestOrder(customer, lines, number));
                 return Checked(ok, $"{lines.Count} line(s) to quantity {edit + 1} in {clock.ElapsedMilliseconds} ms");
             });
