@@ -221,11 +221,11 @@ public partial class SageSdoService
                     return Checked(ok, $"transaction {receipt.TranNumber} into {bank}, splits {string.Join(", ", SplitNumbers(receipt.TranNumber))}");
                 }))
             {
-                var allocation = receipt.Allocations.First();
-                if (allocation.Ok)
+                var allocation = receipt.Allocations.FirstOrDefault();
+                if (allocation?.Ok == true)
                     report.Ok("allocate receipt", $"{allocation.Amount:0.00} against invoice {invoice} (transaction {allocation.InvoiceTranNumber})");
                 else
-                    report.Fail("allocate receipt", allocation.Error ?? "not allocated");
+                    report.Fail("allocate receipt", allocation?.Error ?? receipt.Note ?? "not allocated");
             }
         }
         report.Step("balance after", () => CustomerBalance(customer.SageAccountRef));
