@@ -27,14 +27,14 @@ public class RecordWriteTests
     }
 
     /// <summary>Queues one write and returns the service's report on it (complete, failed, ...).</summary>
-    private JsonNode Queue(string entityType, string operation, string? entityCode, object payload)
+    private JsonNode Queue(string entityType, string operation, string? entityCode, object payload, int seconds = 120)
     {
         var response = _svc.Admin.PostAsJsonAsync("admin/queue",
             new { entity_type = entityType, operation, entity_code = entityCode, payload }).Result;
         var id = (int)JsonNode.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result)!["id"]!;
         JsonNode? ack = null;
         _svc.Await(() => (ack = _svc.Get("admin/store/acks")!.AsArray().FirstOrDefault(a => (int?)a!["id"] == id)) != null,
-            $"the report on queue item {id} ({entityType} {operation})", 120);
+            $"the report on queue item {id} ({entityType} {operation})", seconds);
         return ack!;
     }
 
@@ -131,6 +131,18 @@ public class RecordWriteTests
 
         Completed(Queue("customer", "insert", "NEW100", new { name = "New Account Ltd", email = "a@new.example", on_hold = true }));
         Assert.Equal("New Account Ltd|1|0.0", Sql("SELECT NAME, ON_HOLD, BALANCE FROM SALES_LEDGER WHERE ACCOUNT_REF = 'NEW100';"));
+    }
+
+    [Fact]
+    public void QueueItemReady_AfterAQuietRound_HasTheItemTakenAtOnce()
+    {
+        // The queue's first poll follows the start-up delay; the one after it ends a round on its timer.
+        string? LastPoll() => (string?)_svc.Get("admin/connectors")!["polls"]![RunningService.ConnectorId]?["at"];
+        _svc.Await(() => LastPoll() != null, "the write queue's first poll");
+        var seen = LastPoll();
+        _svc.Await(() => LastPoll() != seen, "a round of the write queue that ended on its timer", 90);
+        // Queuing announces the item; it is taken at once rather than at the next round's timer.
+        Completed(Queue("customer", "update", "CAS003", new { telephone = "01632 960001" }, 15));
     }
 
     [Fact]

@@ -213,13 +213,9 @@ public class SageWriteService : IDisposable
             // Wait for next poll or immediate trigger
             try
             {
-                // Whichever finishes first starts the next round: the interval or a TriggerPoll.
-                // WhenAny does not throw for a cancelled inner task, so after cancellation the
-                // while condition is what ends the loop.
-                await Task.WhenAny(
-                    Task.Delay(TimeSpan.FromSeconds(_pollIntervalSeconds), ct),
-                    _triggerSignal.WaitAsync(ct)
-                );
+                // Whichever comes first starts the next round: the interval or a TriggerPoll. A
+                // wait that times out leaves no waiter behind to swallow the next trigger.
+                await _triggerSignal.WaitAsync(TimeSpan.FromSeconds(_pollIntervalSeconds), ct);
             }
             catch (OperationCanceledException) { break; }
         }
