@@ -1,3 +1,4 @@
+using SageConnector.Common.Models;
 using SageConnector.Common.Services;
 using Xunit;
 
@@ -61,6 +62,16 @@ public class SageConnectionTests
         Assert.True(second.Connect(), second.LastError);
         Assert.True(second.ConnectedOnFallback);
         Assert.Equal("SYNC", second.ConnectedAsUser);
+    }
+
+    [Fact]
+    public void LastError_IsTheCallersOwn_WhenAnotherCallerIsRefusedMeanwhile()
+    {
+        using var sdo = new SageSdoService(_company.Config());
+        Assert.False(sdo.CreateProduct(new SageProduct { SageStockCode = "BOLT-M6", Description = "Again" }));
+        // Another socket handler's call, refused between this caller's call and its reading of the error.
+        Task.Run(() => Assert.False(sdo.AdjustStock("NOPE-1", 1m))).Wait();
+        Assert.Equal("Product BOLT-M6 already exists", sdo.LastError);
     }
 
     [Fact]

@@ -43,7 +43,9 @@ public partial class SageSdoService : ISageService
     }
 
     public bool IsConnected => _connected;
-    public string LastError { get; private set; } = "";
+    // Socket handlers call side by side; each caller's flow keeps the error of its own call.
+    private readonly AsyncLocal<string?> _lastError = new();
+    public string LastError { get => _lastError.Value ?? ""; private set => _lastError.Value = value; }
     public int ReferenceReadFailures { get; private set; }
 
     /// <summary>The kind of the last failed login (see ClassifyLoginFailure), null after a good one.</summary>
