@@ -204,23 +204,25 @@ public class OrderWriteTests
     {
         var invoice = int.Parse(Sql("SELECT MIN(INVOICE_NUMBER) FROM INVOICE WHERE POSTED_CODE = 1 AND INVOICE_TYPE_CODE = 1;"));
         var account = Sql($"SELECT ACCOUNT_REF FROM INVOICE WHERE INVOICE_NUMBER = {invoice};");
-        JsonNode Amend(int id, int item)
+        JsonNode Amend(int id, string comment, params int[] items)
         {
-            _svc.Emit("amend_invoice", new { request_id = id, invoice_number = invoice, account, lines = new[] { new { item_number = item, comment_1 = "Box 3 of 4", text = "Left at the gate" } } });
+            _svc.Emit("amend_invoice", new { request_id = id, invoice_number = invoice, account, lines = items.Select(item => new { item_number = item, comment_1 = comment, text = "Left at the gate" }) });
             JsonNode? result = null;
             _svc.Await(() => (result = _svc.Events("invoice_amend_result").FirstOrDefault(e => (int?)e["request_id"] == id)) != null, "invoice_amend_result");
             return result!;
         }
 
-        var done = Amend(7201, 1);
+        var done = Amend(7201, "Box 3 of 4", 1);
         Assert.True((bool)done["ok"]!, (string?)done["error"]);
         Assert.Equal(2, (int)done["changed"]!);
         Assert.True((bool)done["posted"]!);
         Assert.Equal("Box 3 of 4|Left at the gate", Sql($"SELECT COMMENT_1, TEXT FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice} AND ITEM_NUMBER = 1;"));
 
-        var refused = Amend(7202, 99);
+        // Refused for line 99, the amendment leaves line 1 as it was too.
+        var refused = Amend(7202, "Box 4 of 4", 1, 99);
         Assert.False((bool)refused["ok"]!);
         Assert.Equal($"Invoice {invoice} has no line 99", (string)refused["error"]!);
+        Assert.Equal("Box 3 of 4", Sql($"SELECT COMMENT_1 FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice} AND ITEM_NUMBER = 1;"));
     }
     [Fact]
     public void Queue_SalesOrderDelete_RemovesTheOrderAndItsLines()

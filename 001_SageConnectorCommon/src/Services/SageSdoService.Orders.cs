@@ -218,6 +218,9 @@ public partial class SageSdoService
             if (!string.IsNullOrWhiteSpace(request.Account) && !string.Equals(account, request.Account.Trim(), StringComparison.OrdinalIgnoreCase))
                 return $"Invoice {request.Invoice} is on account {account}, not {request.Account}";
             result.Posted = Convert.ToInt32(inv.Fields.Item("POSTED_CODE").Value ?? 0) != 0;
+            // Every line is checked before any is written, so a refused amendment writes nothing.
+            var absent = changes.FirstOrDefault(c => lines.All(l => l.item != c.item)).item;
+            if (absent != 0) return $"Invoice {request.Invoice} has no line {absent}";
             foreach (var group in changes.GroupBy(c => c.item))
             {
                 var id = lines.Where(l => l.item == group.Key).Select(l => (int?)l.id).FirstOrDefault();
