@@ -133,13 +133,16 @@ public class OrderWriteTests
         Assert.True((bool)updated["success"]!, (string?)updated["error"]);
         Assert.Equal("WEB-9002|2025-06-25|30.0", Sql($"SELECT CUST_ORDER_NUMBER, DESPATCH_DATE, NET_AMOUNT FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
         Assert.Equal("LAMP-LED|3.0", Sql($"SELECT STOCK_CODE, QUANTITY FROM SOP_ITEM WHERE ORDER_NUMBER = {number};"));
+        // A header-only update keeps what it does not send.
+        Assert.True((bool)Write("update_sales_order", new { order = new { sage_order_number = number, order_number = "WEB-9012" } })["success"]!);
+        Assert.Equal("WEB-9012|2025-06-25|2025-06-21", Sql($"SELECT CUST_ORDER_NUMBER, DESPATCH_DATE, ORDER_DATE FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
 
         // Another user, in a process still running on this machine, has the order open.
         Sql($"INSERT INTO ENGINE_LOCKS (TABLE_NAME, RECORD_KEY, WORKSPACE_ID, PID, HOST, LOCKED_AT) VALUES ('SALES_ORDER', '{number}', 'other', {Environment.ProcessId}, '{Environment.MachineName}', '2025-06-21 10:00:00');");
         var locked = Write("update_sales_order", new { order = new { sage_order_number = number, order_number = "WEB-LOCKED", order_date = "2025-06-21" } });
         Assert.False((bool)locked["success"]!);
         Assert.Contains("Record is locked by another user", (string)locked["error"]!);
-        Assert.Equal("WEB-9002", Sql($"SELECT CUST_ORDER_NUMBER FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
+        Assert.Equal("WEB-9012", Sql($"SELECT CUST_ORDER_NUMBER FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
         Sql($"DELETE FROM ENGINE_LOCKS WHERE WORKSPACE_ID = 'other';");
     }
 

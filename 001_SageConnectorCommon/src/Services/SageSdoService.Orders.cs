@@ -85,7 +85,7 @@ public partial class SageSdoService
             if (!string.IsNullOrWhiteSpace(order.SageAccountRef)) rec.Fields.Item("ACCOUNT_REF").Value = order.SageAccountRef;
             if (!string.IsNullOrEmpty(order.OrderNumber)) rec.Fields.Item("CUST_ORDER_NUMBER").Value = order.OrderNumber;
             if (order.OrderDate != default) rec.Fields.Item("ORDER_DATE").Value = order.OrderDate.Date;
-            rec.Fields.Item("DESPATCH_DATE").Value = order.DespatchDate?.Date;
+            if (order.DespatchDate.HasValue) rec.Fields.Item("DESPATCH_DATE").Value = order.DespatchDate.Value.Date;
             if (lines.Count > 0)
             {
                 var (net, tax, gross) = Totals(lines, order.NetAmount, order.TaxAmount, order.GrossAmount);
