@@ -196,9 +196,10 @@ public class OrderWriteTests
         var invoice = (string)Write("create_invoice", new { invoice = new { sage_account_ref = "ABS001", invoice_date = "2025-06-26", items = new[] { Line("BOLT-M6", 1, 1m) } } })["result"]!;
         var posted = Sql("SELECT MIN(INVOICE_NUMBER) FROM INVOICE WHERE POSTED_CODE = 1;");
 
-        var output = Mode("--delete-invoice", invoice, posted);
+        var output = Mode("--delete-invoice", invoice, posted, "9999");
         Assert.Contains($"Deleted invoice {invoice}", output);
         Assert.Contains($"FAILED to delete {posted}: Invoice {posted} not deleted: Invoice {posted} is posted to the ledger", output);
+        Assert.Contains("FAILED to delete 9999: Invoice 9999 not found", output);
         Assert.Equal("0|0|1", Sql($"SELECT (SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER = {invoice}), (SELECT COUNT(*) FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice}), (SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER = {posted});"));
     }
 

@@ -307,9 +307,12 @@ public partial class SageSdoService
         return number;
     }
 
+    /// <summary>The console's delete: an invoice it names that is not there is refused, not counted as deleted.</summary>
     public bool DeleteInvoiceByNumber(int invoiceNumber)
-        => DeleteDocument("invoice", "InvoiceData", "InvoiceItem", "INVOICE_ITEM", "INVOICE_NUMBER",
-            invoiceNumber.ToString(CultureInfo.InvariantCulture));
+        => Read("SELECT INVOICE_NUMBER FROM INVOICE WHERE INVOICE_NUMBER = ?", r => r.GetValue(0), invoiceNumber).Count == 0
+            ? Refuse($"Invoice {invoiceNumber} not found")
+            : DeleteDocument("invoice", "InvoiceData", "InvoiceItem", "INVOICE_ITEM", "INVOICE_NUMBER",
+                invoiceNumber.ToString(CultureInfo.InvariantCulture));
 
     public bool DeletePurchaseOrder(string poNumber)
         => DeleteDocument("purchase order", "PopData", "PopItem", "POP_ITEM", "ORDER_NUMBER", poNumber);
