@@ -31,6 +31,8 @@ public class LedgerWriteTests
 
     private string Sql(string sql) => DemoCompany.Run("sqlite3", _svc.Database, sql).Trim();
 
+    private decimal Balance(string account) => decimal.Parse(Sql($"SELECT BALANCE FROM SALES_LEDGER WHERE ACCOUNT_REF = '{account}';"));
+
     [Fact]
     public void PostJournal_PostsTheTransactionAndAnswersWithItsNumber()
     {
@@ -94,11 +96,13 @@ public class LedgerWriteTests
     public void PostReceipt_PostsTheReceiptAndAllocatesItToTheInvoicesItCan()
     {
         // Invoice 1001 (transaction 1, 1250.40) has 474.00 allocated already.
+        var balance = Balance("ABS001");
         var result = Result("post_receipt", Receipt(9301, "ABS001", "100.00",
             new { invoice_number = "1001", amount = "60.00" }, new { invoice_number = "1999", amount = "" }), "receipt_post_result", 9301);
         Assert.True((bool)result["ok"]!, (string?)result["error"]);
         var tran = (long)result["tran_number"]!;
         Assert.Equal("SR|ABS001|1200|100.0", Sql($"SELECT TYPE, ACCOUNT_REF, BANK_CODE, GROSS_AMOUNT FROM AUDIT_HEADER WHERE TRAN_NUMBER = {tran};"));
+        Assert.Equal(balance - 100m, Balance("ABS001"));
         var lines = result["allocations"]!.AsArray();
         Assert.True((bool)lines[0]!["ok"]!, (string?)lines[0]!["error"]);
         Assert.Equal(1, (long)lines[0]!["tran_number"]!);
@@ -150,12 +154,14 @@ public class LedgerWriteTests
                 new { text = "Delivered to site", description = "" },
             },
         };
+        var balance = Balance("BRI002");
         var result = Result("post_invoice", Invoice(9601, "05-08-2025"), "invoice_post_result", 9601);
         Assert.True((bool)result["ok"]!, (string?)result["error"]);
         var number = (int)result["invoice_number"]!;
         Assert.Equal(("240.00", 1), ((string?)result["gross_value"], (int)result["texts_written"]!));
         Assert.Equal("1|1|BRI002|240.0|2", Sql($"SELECT INVOICE_TYPE_CODE, POSTED_CODE, ACCOUNT_REF, GROSS_AMOUNT, (SELECT COUNT(*) FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {number}) FROM INVOICE WHERE INVOICE_NUMBER = {number};"));
         Assert.Equal($"SI|240.0|{number}", Sql($"SELECT h.TYPE, h.GROSS_AMOUNT, s.INV_REF FROM AUDIT_HEADER h JOIN AUDIT_SPLIT s ON s.HEADER_NUMBER = h.TRAN_NUMBER WHERE h.DETAILS = 'Invoice {number}';"));
+        Assert.Equal(balance + 240m, Balance("BRI002"));
 
         // In the closed period nothing is made.
         Assert.Equal("The date is in a closed period", (string?)Result("post_invoice", Invoice(9602, "30-03-2025"), "invoice_post_result", 9602)["error"]);
@@ -170,7 +176,9 @@ public class LedgerWriteTests
             request_id = id, date = "06-08-2025", type, account = "CAS003", post = true,
             lines = new[] { new { description = "Chair", quantity = "1", unit_price = price, tax_code = "T0", vat = "0" } },
         }, "invoice_post_result", id)["invoice_number"]!;
+        var balance = Balance("CAS003");
         var (invoice, credit) = (Document(9701, "SI", "80.00"), Document(9702, "SC", "30.00"));
+        Assert.Equal(balance + 50m, Balance("CAS003"));
 
         var queued = _svc.Admin.PostAsJsonAsync("admin/queue", new
         {

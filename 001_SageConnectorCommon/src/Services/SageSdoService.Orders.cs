@@ -782,8 +782,8 @@ public partial class SageSdoService
 
     /// <summary>
     /// Posts an invoice or credit note just made to the ledger: one SI or SC transaction with a
-    /// split per line (and one for carriage), the customer's balance moved by its gross, and the
-    /// document marked posted. Gives the transaction number.
+    /// split per line (and one for carriage), which moves the customer's balance by its gross, and
+    /// the document marked posted. Gives the transaction number.
     /// </summary>
     private static long PostInvoiceToLedger(dynamic ws, dynamic header, SageInvoice invoice, string number, bool credit, List<SageInvoiceItem> lines)
     {
@@ -818,15 +818,6 @@ public partial class SageSdoService
         tran.Update();
         var tranNo = Convert.ToInt64(tran.Header.Fields.Item("TRAN_NUMBER").Value, CultureInfo.InvariantCulture);
 
-        dynamic customer = ws.CreateObject("SalesRecord");
-        customer.Fields.Item("ACCOUNT_REF").Value = invoice.SageAccountRef;
-        if ((bool)customer.Find(false))
-        {
-            customer.Edit();
-            var balance = Convert.ToDecimal(customer.Fields.Item("BALANCE").Value ?? 0m, CultureInfo.InvariantCulture);
-            customer.Fields.Item("BALANCE").Value = balance + (credit ? -gross : gross);
-            customer.Update();
-        }
         dynamic doc = ws.CreateObject("InvoiceData");
         doc.Fields.Item("INVOICE_NUMBER").Value = Convert.ToInt32(number, CultureInfo.InvariantCulture);
         if ((bool)doc.Find(false))

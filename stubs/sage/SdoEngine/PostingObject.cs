@@ -3,7 +3,8 @@
 // transaction. The header key, when not set, is the next number of the header table; each item's
 // link column takes it (and ITEM_NUMBER, where the item table has it and it is unset, the item's
 // place). A header dated before the company's lock date (COMPANY.LOCK_DATE with
-// CLOSED_LEDGER_ENABLED = 1) is refused. The tables are named in ObjectMap.Postings.
+// CLOSED_LEDGER_ENABLED = 1) is refused. A transaction on a customer or supplier moves that
+// account's balance, as the package's posting does. The tables are named in ObjectMap.Postings.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -66,9 +67,27 @@ namespace SdoStandIn
                         itemNumber.Value = number;
                     item.Update();
                 }
+                MoveAccountBalance();
             });
             _posted = true;
             return true;
+        }
+
+        /// <summary>
+        /// A transaction on a customer (type S..) or supplier (P..) moves that account's balance by its
+        /// gross: up for an invoice, down for a credit, receipt or payment.
+        /// </summary>
+        private void MoveAccountBalance()
+        {
+            if (_entry.HeaderTable != "AUDIT_HEADER")
+                return;
+            var type = Convert.ToString(Header.Fields.Item("TYPE").Value, CultureInfo.InvariantCulture) ?? "";
+            var ledger = type.StartsWith("S") ? "SALES_LEDGER" : type.StartsWith("P") ? "PURCHASE_LEDGER" : null;
+            if (ledger == null)
+                return;
+            var gross = Convert.ToDouble(Header.Fields.Item("GROSS_AMOUNT").Value ?? 0, CultureInfo.InvariantCulture);
+            _workspace.Execute($"UPDATE {ledger} SET BALANCE = BALANCE + ?, RECORD_MODIFY_DATE = ? WHERE ACCOUNT_REF = ?",
+                type.EndsWith("I") ? gross : -gross, Workspace.Now(), Header.Fields.Item("ACCOUNT_REF").Value);
         }
 
         private void RefuseClosedPeriod()
