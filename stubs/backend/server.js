@@ -280,7 +280,6 @@ async function sageQueue(req, res, parts) {
     item.attempts++;
     item.error = body.error ?? null;
   } else if (kind === 'wait') {
-    item.attempts++;
     item.note = body.note ?? null;
     const after = Number(body.retry_after_seconds);
     item.retry_at = new Date(Date.now() + (Number.isFinite(after) && after > 0 ? after : 30) * 1000).toISOString();

@@ -169,27 +169,36 @@ public class LedgerWriteTests
     }
 
     [Fact]
-    public void CreditAllocate_FromTheQueue_PutsAPostedCreditNoteAgainstItsInvoice()
+    public void CreditAllocate_FromTheQueue_PutsAPostedCreditNoteAgainstItsInvoice_AndWaitsForAnUnpostedOne()
     {
-        int Document(int id, string type, string price) => (int)Result("post_invoice", new
+        int Document(int id, string type, string price, bool post = true) => (int)Result("post_invoice", new
         {
-            request_id = id, date = "06-08-2025", type, account = "CAS003", post = true,
+            request_id = id, date = "06-08-2025", type, account = "CAS003", post,
             lines = new[] { new { description = "Chair", quantity = "1", unit_price = price, tax_code = "T0", vat = "0" } },
         }, "invoice_post_result", id)["invoice_number"]!;
         var balance = Balance("CAS003");
         var (invoice, credit) = (Document(9701, "SI", "80.00"), Document(9702, "SC", "30.00"));
         Assert.Equal(balance + 50m, Balance("CAS003"));
 
-        var queued = _svc.Admin.PostAsJsonAsync("admin/queue", new
+        // Queues the allocation of a credit note to the invoice, and gives its first reports.
+        List<JsonNode> Acks(int creditNote, int count, int maxAttempts = 3)
         {
-            entity_type = "credit_allocate", operation = "create", entity_code = credit.ToString(),
-            payload = new { account_ref = "CAS003", credit_note_number = credit.ToString(), invoice_number = invoice.ToString() },
-        }).Result.Content.ReadFromJsonAsync<JsonObject>().Result!;
-        JsonNode? ack = null;
-        RunningService.WaitFor(() => (ack = _svc.Get("admin/store/acks")!.AsArray().LastOrDefault(a => (int?)a!["id"] == (int)queued["id"]!)) != null,
-            "the credit allocation's ack");
-        Assert.True((string?)ack!["kind"] == "complete", ack.ToJsonString());
+            var queued = _svc.Admin.PostAsJsonAsync("admin/queue", new
+            {
+                entity_type = "credit_allocate", operation = "create", entity_code = creditNote.ToString(), max_attempts = maxAttempts,
+                payload = new { account_ref = "CAS003", credit_note_number = creditNote.ToString(), invoice_number = invoice.ToString() },
+            }).Result.Content.ReadFromJsonAsync<JsonObject>().Result!;
+            var acks = new List<JsonNode>();
+            _svc.Await(() => (acks = _svc.Get("admin/store/acks")!.AsArray().Where(a => (int?)a!["id"] == (int)queued["id"]!).ToList()!).Count >= count,
+                $"{count} report(s) on the credit allocation", 150);
+            return acks;
+        }
+        var ack = Acks(credit, 1)[0];
+        Assert.True((string?)ack["kind"] == "complete", ack.ToJsonString());
         Assert.Equal("applied|30.00|50.00", (string?)ack["body"]!["sage_ref"]);
         Assert.StartsWith($"Credit note {credit} (transaction", (string?)ack["body"]!["verification"]);
+
+        // A credit note not posted yet: the item waits for it round after round, using up no attempt.
+        Assert.All(Acks(Document(9703, "SC", "10.00", post: false), 2, maxAttempts: 1), a => Assert.Equal("wait", (string?)a["kind"]));
     }
 }
