@@ -31,6 +31,8 @@ public class LedgerWriteTests
 
     private string Sql(string sql) => DemoCompany.Run("sqlite3", _svc.Database, sql).Trim();
 
+    private decimal Balance(string account) => decimal.Parse(Sql($"SELECT BALANCE FROM SALES_LEDGER WHERE ACCOUNT_REF = '{account}';"));
+
     [Fact]
     public void PostJournal_PostsTheTransactionAndAnswersWithItsNumber()
     {
@@ -94,11 +96,13 @@ public class LedgerWriteTests
     public void PostReceipt_PostsTheReceiptAndAllocatesItToTheInvoicesItCan()
     {
         // Invoice 1001 (transaction 1, 1250.40) has 474.00 allocated already.
+        var balance = Balance("ABS001");
         var result = Result("post_receipt", Receipt(9301, "ABS001", "100.00",
             new { invoice_number = "1001", amount = "60.00" }, new { invoice_number = "1999", amount = "" }), "receipt_post_result", 9301);
         Assert.True((bool)result["ok"]!, (string?)result["error"]);
         var tran = (long)result["tran_number"]!;
         Assert.Equal("SR|ABS001|1200|100.0", Sql($"SELECT TYPE, ACCOUNT_REF, BANK_CODE, GROSS_AMOUNT FROM AUDIT_HEADER WHERE TRAN_NUMBER = {tran};"));
+        Assert.Equal(balance - 100m, Balance("ABS001"));
         var lines = result["allocations"]!.AsArray();
         Assert.True((bool)lines[0]!["ok"]!, (string?)lines[0]!["error"]);
         Assert.Equal(1, (long)lines[0]!["tran_number"]!);
@@ -150,12 +154,14 @@ public class LedgerWriteTests
                 new { text = "Delivered to site", description = "" },
             },
         };
+        var balance = Balance("BRI002");
         var result = Result("post_invoice", Invoice(9601, "05-08-2025"), "invoice_post_result", 9601);
         Assert.True((bool)result["ok"]!, (string?)result["error"]);
         var number = (int)result["invoice_number"]!;
         Assert.Equal(("240.00", 1), ((string?)result["gross_value"], (int)result["texts_written"]!));
         Assert.Equal("1|1|BRI002|240.0|2", Sql($"SELECT INVOICE_TYPE_CODE, POSTED_CODE, ACCOUNT_REF, GROSS_AMOUNT, (SELECT COUNT(*) FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {number}) FROM INVOICE WHERE INVOICE_NUMBER = {number};"));
         Assert.Equal($"SI|240.0|{number}", Sql($"SELECT h.TYPE, h.GROSS_AMOUNT, s.INV_REF FROM AUDIT_HEADER h JOIN AUDIT_SPLIT s ON s.HEADER_NUMBER = h.TRAN_NUMBER WHERE h.DETAILS = 'Invoice {number}';"));
+        Assert.Equal(balance + 240m, Balance("BRI002"));
 
         // In the closed period nothing is made.
         Assert.Equal("The date is in a closed period", (string?)Result("post_invoice", Invoice(9602, "30-03-2025"), "invoice_post_result", 9602)["error"]);
@@ -163,25 +169,36 @@ public class LedgerWriteTests
     }
 
     [Fact]
-    public void CreditAllocate_FromTheQueue_PutsAPostedCreditNoteAgainstItsInvoice()
+    public void CreditAllocate_FromTheQueue_PutsAPostedCreditNoteAgainstItsInvoice_AndWaitsForAnUnpostedOne()
     {
-        int Document(int id, string type, string price) => (int)Result("post_invoice", new
+        int Document(int id, string type, string price, bool post = true) => (int)Result("post_invoice", new
         {
-            request_id = id, date = "06-08-2025", type, account = "CAS003", post = true,
+            request_id = id, date = "06-08-2025", type, account = "CAS003", post,
             lines = new[] { new { description = "Chair", quantity = "1", unit_price = price, tax_code = "T0", vat = "0" } },
         }, "invoice_post_result", id)["invoice_number"]!;
+        var balance = Balance("CAS003");
         var (invoice, credit) = (Document(9701, "SI", "80.00"), Document(9702, "SC", "30.00"));
+        Assert.Equal(balance + 50m, Balance("CAS003"));
 
-        var queued = _svc.Admin.PostAsJsonAsync("admin/queue", new
+        // Queues the allocation of a credit note to the invoice, and gives its first reports.
+        List<JsonNode> Acks(int creditNote, int count, int maxAttempts = 3)
         {
-            entity_type = "credit_allocate", operation = "create", entity_code = credit.ToString(),
-            payload = new { account_ref = "CAS003", credit_note_number = credit.ToString(), invoice_number = invoice.ToString() },
-        }).Result.Content.ReadFromJsonAsync<JsonObject>().Result!;
-        JsonNode? ack = null;
-        RunningService.WaitFor(() => (ack = _svc.Get("admin/store/acks")!.AsArray().LastOrDefault(a => (int?)a!["id"] == (int)queued["id"]!)) != null,
-            "the credit allocation's ack");
-        Assert.True((string?)ack!["kind"] == "complete", ack.ToJsonString());
+            var queued = _svc.Admin.PostAsJsonAsync("admin/queue", new
+            {
+                entity_type = "credit_allocate", operation = "create", entity_code = creditNote.ToString(), max_attempts = maxAttempts,
+                payload = new { account_ref = "CAS003", credit_note_number = creditNote.ToString(), invoice_number = invoice.ToString() },
+            }).Result.Content.ReadFromJsonAsync<JsonObject>().Result!;
+            var acks = new List<JsonNode>();
+            _svc.Await(() => (acks = _svc.Get("admin/store/acks")!.AsArray().Where(a => (int?)a!["id"] == (int)queued["id"]!).ToList()!).Count >= count,
+                $"{count} report(s) on the credit allocation", 150);
+            return acks;
+        }
+        var ack = Acks(credit, 1)[0];
+        Assert.True((string?)ack["kind"] == "complete", ack.ToJsonString());
         Assert.Equal("applied|30.00|50.00", (string?)ack["body"]!["sage_ref"]);
         Assert.StartsWith($"Credit note {credit} (transaction", (string?)ack["body"]!["verification"]);
+
+        // A credit note not posted yet: the item waits for it round after round, using up no attempt.
+        Assert.All(Acks(Document(9703, "SC", "10.00", post: false), 2, maxAttempts: 1), a => Assert.Equal("wait", (string?)a["kind"]));
     }
 }

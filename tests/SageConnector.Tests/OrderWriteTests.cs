@@ -133,13 +133,16 @@ public class OrderWriteTests
         Assert.True((bool)updated["success"]!, (string?)updated["error"]);
         Assert.Equal("WEB-9002|2025-06-25|30.0", Sql($"SELECT CUST_ORDER_NUMBER, DESPATCH_DATE, NET_AMOUNT FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
         Assert.Equal("LAMP-LED|3.0", Sql($"SELECT STOCK_CODE, QUANTITY FROM SOP_ITEM WHERE ORDER_NUMBER = {number};"));
+        // A header-only update keeps what it does not send.
+        Assert.True((bool)Write("update_sales_order", new { order = new { sage_order_number = number, order_number = "WEB-9012" } })["success"]!);
+        Assert.Equal("WEB-9012|2025-06-25|2025-06-21", Sql($"SELECT CUST_ORDER_NUMBER, DESPATCH_DATE, ORDER_DATE FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
 
         // Another user, in a process still running on this machine, has the order open.
         Sql($"INSERT INTO ENGINE_LOCKS (TABLE_NAME, RECORD_KEY, WORKSPACE_ID, PID, HOST, LOCKED_AT) VALUES ('SALES_ORDER', '{number}', 'other', {Environment.ProcessId}, '{Environment.MachineName}', '2025-06-21 10:00:00');");
         var locked = Write("update_sales_order", new { order = new { sage_order_number = number, order_number = "WEB-LOCKED", order_date = "2025-06-21" } });
         Assert.False((bool)locked["success"]!);
         Assert.Contains("Record is locked by another user", (string)locked["error"]!);
-        Assert.Equal("WEB-9002", Sql($"SELECT CUST_ORDER_NUMBER FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
+        Assert.Equal("WEB-9012", Sql($"SELECT CUST_ORDER_NUMBER FROM SALES_ORDER WHERE ORDER_NUMBER = {number};"));
         Sql($"DELETE FROM ENGINE_LOCKS WHERE WORKSPACE_ID = 'other';");
     }
 
@@ -193,9 +196,10 @@ public class OrderWriteTests
         var invoice = (string)Write("create_invoice", new { invoice = new { sage_account_ref = "ABS001", invoice_date = "2025-06-26", items = new[] { Line("BOLT-M6", 1, 1m) } } })["result"]!;
         var posted = Sql("SELECT MIN(INVOICE_NUMBER) FROM INVOICE WHERE POSTED_CODE = 1;");
 
-        var output = Mode("--delete-invoice", invoice, posted);
+        var output = Mode("--delete-invoice", invoice, posted, "9999");
         Assert.Contains($"Deleted invoice {invoice}", output);
         Assert.Contains($"FAILED to delete {posted}: Invoice {posted} not deleted: Invoice {posted} is posted to the ledger", output);
+        Assert.Contains("FAILED to delete 9999: Invoice 9999 not found", output);
         Assert.Equal("0|0|1", Sql($"SELECT (SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER = {invoice}), (SELECT COUNT(*) FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice}), (SELECT COUNT(*) FROM INVOICE WHERE INVOICE_NUMBER = {posted});"));
     }
 
@@ -204,23 +208,25 @@ public class OrderWriteTests
     {
         var invoice = int.Parse(Sql("SELECT MIN(INVOICE_NUMBER) FROM INVOICE WHERE POSTED_CODE = 1 AND INVOICE_TYPE_CODE = 1;"));
         var account = Sql($"SELECT ACCOUNT_REF FROM INVOICE WHERE INVOICE_NUMBER = {invoice};");
-        JsonNode Amend(int id, int item)
+        JsonNode Amend(int id, string comment, params int[] items)
         {
-            _svc.Emit("amend_invoice", new { request_id = id, invoice_number = invoice, account, lines = new[] { new { item_number = item, comment_1 = "Box 3 of 4", text = "Left at the gate" } } });
+            _svc.Emit("amend_invoice", new { request_id = id, invoice_number = invoice, account, lines = items.Select(item => new { item_number = item, comment_1 = comment, text = "Left at the gate" }) });
             JsonNode? result = null;
             _svc.Await(() => (result = _svc.Events("invoice_amend_result").FirstOrDefault(e => (int?)e["request_id"] == id)) != null, "invoice_amend_result");
             return result!;
         }
 
-        var done = Amend(7201, 1);
+        var done = Amend(7201, "Box 3 of 4", 1);
         Assert.True((bool)done["ok"]!, (string?)done["error"]);
         Assert.Equal(2, (int)done["changed"]!);
         Assert.True((bool)done["posted"]!);
         Assert.Equal("Box 3 of 4|Left at the gate", Sql($"SELECT COMMENT_1, TEXT FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice} AND ITEM_NUMBER = 1;"));
 
-        var refused = Amend(7202, 99);
+        // Refused for line 99, the amendment leaves line 1 as it was too.
+        var refused = Amend(7202, "Box 4 of 4", 1, 99);
         Assert.False((bool)refused["ok"]!);
         Assert.Equal($"Invoice {invoice} has no line 99", (string)refused["error"]!);
+        Assert.Equal("Box 3 of 4", Sql($"SELECT COMMENT_1 FROM INVOICE_ITEM WHERE INVOICE_NUMBER = {invoice} AND ITEM_NUMBER = 1;"));
     }
     [Fact]
     public void Queue_SalesOrderDelete_RemovesTheOrderAndItsLines()

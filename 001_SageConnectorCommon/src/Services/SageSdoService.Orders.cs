@@ -88,7 +88,7 @@ public partial class SageSdoService
             if (!string.IsNullOrWhiteSpace(order.SageAccountRef)) rec.Fields.Item("ACCOUNT_REF").Value = order.SageAccountRef;
             if (!string.IsNullOrEmpty(order.OrderNumber)) rec.Fields.Item("CUST_ORDER_NUMBER").Value = order.OrderNumber;
             if (order.OrderDate != default) rec.Fields.Item("ORDER_DATE").Value = order.OrderDate.Date;
-            rec.Fields.Item("DESPATCH_DATE").Value = order.DespatchDate?.Date;
+            if (order.DespatchDate.HasValue) rec.Fields.Item("DESPATCH_DATE").Value = order.DespatchDate.Value.Date;
             if (lines.Count > 0)
             {
                 var (net, tax, gross) = Totals(lines, order.NetAmount, order.TaxAmount, order.GrossAmount);
@@ -223,6 +223,9 @@ public partial class SageSdoService
             if (!string.IsNullOrWhiteSpace(request.Account) && !string.Equals(account, request.Account.Trim(), StringComparison.OrdinalIgnoreCase))
                 return $"Invoice {request.Invoice} is on account {account}, not {request.Account}";
             result.Posted = Convert.ToInt32(inv.Fields.Item("POSTED_CODE").Value ?? 0) != 0;
+            // Every line is checked before any is written, so a refused amendment writes nothing.
+            var absent = changes.FirstOrDefault(c => lines.All(l => l.item != c.item)).item;
+            if (absent != 0) return $"Invoice {request.Invoice} has no line {absent}";
             foreach (var group in changes.GroupBy(c => c.item))
             {
                 var id = lines.Where(l => l.item == group.Key).Select(l => (int?)l.id).FirstOrDefault();
@@ -309,9 +312,12 @@ public partial class SageSdoService
         return number;
     }
 
+    /// <summary>The console's delete: an invoice it names that is not there is refused, not counted as deleted.</summary>
     public bool DeleteInvoiceByNumber(int invoiceNumber)
-        => DeleteDocument("invoice", "InvoiceData", "InvoiceItem", "INVOICE_ITEM", "INVOICE_NUMBER",
-            invoiceNumber.ToString(CultureInfo.InvariantCulture));
+        => Read("SELECT INVOICE_NUMBER FROM INVOICE WHERE INVOICE_NUMBER = ?", r => r.GetValue(0), invoiceNumber).Count == 0
+            ? Refuse($"Invoice {invoiceNumber} not found")
+            : DeleteDocument("invoice", "InvoiceData", "InvoiceItem", "INVOICE_ITEM", "INVOICE_NUMBER",
+                invoiceNumber.ToString(CultureInfo.InvariantCulture));
 
     public bool DeletePurchaseOrder(string poNumber)
         => DeleteDocument("purchase order", "PopData", "PopItem", "POP_ITEM", "ORDER_NUMBER", poNumber);
@@ -791,8 +797,8 @@ public partial class SageSdoService
 
     /// <summary>
     /// Posts an invoice or credit note just made to the ledger: one SI or SC transaction with a
-    /// split per line (and one for carriage), the customer's balance moved by its gross, and the
-    /// document marked posted. Gives the transaction number.
+    /// split per line (and one for carriage), which moves the customer's balance by its gross, and
+    /// the document marked posted. Gives the transaction number.
     /// </summary>
     private static long PostInvoiceToLedger(dynamic ws, dynamic header, SageInvoice invoice, string number, bool credit, List<SageInvoiceItem> lines)
     {
@@ -827,15 +833,6 @@ public partial class SageSdoService
         tran.Update();
         var tranNo = Convert.ToInt64(tran.Header.Fields.Item("TRAN_NUMBER").Value, CultureInfo.InvariantCulture);
 
-        dynamic customer = ws.CreateObject("SalesRecord");
-        customer.Fields.Item("ACCOUNT_REF").Value = invoice.SageAccountRef;
-        if ((bool)customer.Find(false))
-        {
-            customer.Edit();
-            var balance = Convert.ToDecimal(customer.Fields.Item("BALANCE").Value ?? 0m, CultureInfo.InvariantCulture);
-            customer.Fields.Item("BALANCE").Value = balance + (credit ? -gross : gross);
-            customer.Update();
-        }
         dynamic doc = ws.CreateObject("InvoiceData");
         doc.Fields.Item("INVOICE_NUMBER").Value = Convert.ToInt32(number, CultureInfo.InvariantCulture);
         if ((bool)doc.Find(false))
