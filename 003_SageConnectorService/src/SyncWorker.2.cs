@@ -498,6 +498,7 @@ public partial class SyncWorker : BackgroundService
         if (_writeService.IsWriteInProgress)
         {
             _logger.LogInformation("Deferring {Type} purge key sweep — a Sage write is in flight, and a key read taken under write pressure cannot be trusted to be complete", syncType);
+            lock (_deferredLock) _purgeSweepsOwed.Add(syncType);
             return;
         }
 
