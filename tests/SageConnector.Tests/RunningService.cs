@@ -21,6 +21,8 @@ public sealed class RunningService : IDisposable
     private readonly string[] _backendArgs;
     private Process? _service;
     private readonly List<string> _serviceOutput = new();
+    /// <summary>The collection's service, whose log a timed-out wait in one of its tests ends with.</summary>
+    private static RunningService? _shared;
 
     public string Key { get; } = "t" + Guid.NewGuid().ToString("N")[..8];
     public string ProgramDir => Path.Combine(_root, "program");
@@ -79,6 +81,7 @@ public sealed class RunningService : IDisposable
             UpdateFeedUrl=http://127.0.0.1:{Port}/updates/
             """);
         StartService();
+        _shared ??= this;
     }
 
     private int StartBackend()
@@ -104,7 +107,7 @@ public sealed class RunningService : IDisposable
     public void Zebra(string line, string flag, bool value)
     {
         _zebra.StandardInput.WriteLine(line);
-        WaitFor(() => (bool)ZebraState()[flag]! == value, line);
+        Await(() => (bool)ZebraState()[flag]! == value, line);
     }
 
     public JsonNode ZebraState() => JsonNode.Parse(File.ReadAllText(Path.Combine(ZebraData, "state.json")))!;
@@ -124,7 +127,7 @@ public sealed class RunningService : IDisposable
             Path.Combine(CompanyDir, "odbc.ini"));
         _service.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_serviceOutput) _serviceOutput.Add(e.Data); };
         _service.BeginOutputReadLine();
-        WaitFor(() => Get("admin/connectors")!["connected"]!.AsArray().Count > 0, "the service to connect");
+        Await(() => Get("admin/connectors")!["connected"]!.AsArray().Count > 0, "the service to connect");
     }
 
     /// <summary>Stops the service as Ctrl-C would, and returns its exit code.</summary>
@@ -153,26 +156,38 @@ public sealed class RunningService : IDisposable
     public List<JsonNode> Events(string name) =>
         Get("admin/store/events/" + name)?.AsArray().Select(e => e!["payload"]!).ToList() ?? new List<JsonNode>();
 
-    /// <summary>As the static WaitFor, with the end of the service's log in the failure.</summary>
+    /// <summary>As the static WaitFor, with the end of this service's log in the failure.</summary>
     public void Await(Func<bool> condition, string what, int seconds = 60)
     {
-        try { WaitFor(condition, what, seconds); }
-        catch (TimeoutException ex)
-        {
-            var log = ServiceOutput().Split('\n');
-            throw new TimeoutException(ex.Message + "\n" + string.Join("\n", log.Skip(Math.Max(0, log.Length - 60))));
-        }
+        if (!Poll(condition, seconds)) throw new TimeoutException("Timed out waiting for " + what + Tail());
     }
 
+    /// <summary>On a timeout in a test of the "Running service" collection, the end of its service's log is shown too.</summary>
     public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
+    {
+        if (Poll(condition, seconds)) return;
+        var inCollection = new StackTrace().GetFrames().Any(f => f.GetMethod()?.DeclaringType is { } t
+            && (t.DeclaringType ?? t).GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(RunningService))));
+        throw new TimeoutException("Timed out waiting for " + what + (inCollection ? _shared?.Tail() : ""));
+    }
+
+    private static bool Poll(Func<bool> condition, int seconds)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)
         {
-            try { if (condition()) return; } catch (Exception) { }
+            try { if (condition()) return true; } catch (Exception) { }
             Thread.Sleep(250);
         }
-        throw new TimeoutException("Timed out waiting for " + what);
+        return false;
+    }
+
+    /// <summary>The service's last 60 lines at the moment of a timeout, and whether it still runs.</summary>
+    private string Tail()
+    {
+        var log = ServiceOutput().Split('\n');
+        return $"\nat {DateTime.Now:HH:mm:ss}; the service {(_service!.HasExited ? "exited with " + _service.ExitCode : "runs")}, its output ends:\n"
+            + string.Join("\n", log.Skip(Math.Max(0, log.Length - 60)));
     }
 
     private static Process Start(string file, string[] args, string? odbcIni, bool stdin = false)
@@ -194,6 +209,7 @@ public sealed class RunningService : IDisposable
 
     public void Dispose()
     {
+        if (_shared == this) _shared = null;
         try { if (_service is { HasExited: false }) _service.Kill(true); } catch (Exception) { }
         try { _backend.Kill(true); } catch (Exception) { }
         try { _zebra.Kill(true); } catch (Exception) { }

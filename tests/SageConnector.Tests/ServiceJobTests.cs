@@ -134,13 +134,24 @@ public class ServiceJobTests
     [Fact]
     public void TheSentinel_SendsAChangedRow_AndAKeySweepAfterADelete()
     {
-        DemoCompany.Run("sqlite3", _svc.Database,
+        // A service of its own: in the shared one, a write another test has refused as "in use"
+        // backs Sage off for ten minutes, and the sweep is owed until then.
+        using var svc = new RunningService();
+        var count = DemoCompany.Run("sqlite3", svc.Database,
             "INSERT INTO STOCK (STOCK_CODE, DESCRIPTION, SALES_PRICE, RECORD_MODIFY_DATE, RECORD_DELETED) " +
-            $"VALUES ('SENT-1', 'Sentinel widget', 9.5, '{DateTime.Now:yyyy-MM-dd HH:mm:ss}', 0);");
-        _svc.Await(() => Mirror("products").ContainsKey("SENT-1"), "the new product within a sentinel interval", 300);
+            $"VALUES ('SENT-1', 'Sentinel widget', 9.5, '{DateTime.Now:yyyy-MM-dd HH:mm:ss}', 0); SELECT COUNT(*) FROM STOCK;").Trim();
+        svc.Await(() => svc.Get($"admin/store/mirror/{RunningService.ConnectorId}/products/rows")!.AsObject().ContainsKey("SENT-1"),
+            "the new product within a sentinel interval", 300);
+        // A row that comes and goes between two checks leaves the count where it was: the first
+        // pass may send SENT-1 after counting without it, so the delete waits for a count with it.
+        var state = Path.Combine(ConnectorConfig.AppDataDirectory, $"sentinel_state.{svc.Key}.json");
+        svc.Await(() => JsonNode.Parse(File.ReadAllText(state))!["Snapshots"]!["products"]!["RecordCount"]!.ToString() == count,
+            "the sentinel to count SENT-1");
 
-        DemoCompany.Run("sqlite3", _svc.Database, "DELETE FROM STOCK WHERE STOCK_CODE = 'SENT-1';");
-        _svc.Await(() => _svc.Events("sync_keys").Any(k => (string?)k["type"] == "products"
+        // Only keys sent after the delete: a full sync's list from before it lacks SENT-1 as well.
+        var sent = svc.Events("sync_keys").Count;
+        DemoCompany.Run("sqlite3", svc.Database, "DELETE FROM STOCK WHERE STOCK_CODE = 'SENT-1';");
+        svc.Await(() => svc.Events("sync_keys").Skip(sent).Any(k => (string?)k["type"] == "products"
             && !k["keys"]!.AsArray().Any(x => (string?)x == "SENT-1")), "the purge key sweep", 300);
     }
 }
