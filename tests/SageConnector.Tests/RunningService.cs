@@ -162,13 +162,10 @@ public sealed class RunningService : IDisposable
         if (!Poll(condition, seconds)) throw new TimeoutException("Timed out waiting for " + what + Tail());
     }
 
-    /// <summary>On a timeout in a test of the "Running service" collection, the end of its service's log is shown too.</summary>
+    /// <summary>On a timeout while the "Running service" collection's service runs, the end of its log is shown too.</summary>
     public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
     {
-        if (Poll(condition, seconds)) return;
-        var inCollection = new StackTrace().GetFrames().Any(f => f.GetMethod()?.DeclaringType is { } t
-            && (t.DeclaringType ?? t).GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(RunningService))));
-        throw new TimeoutException("Timed out waiting for " + what + (inCollection ? _shared?.Tail() : ""));
+        if (!Poll(condition, seconds)) throw new TimeoutException("Timed out waiting for " + what + _shared?.Tail());
     }
 
     private static bool Poll(Func<bool> condition, int seconds)
