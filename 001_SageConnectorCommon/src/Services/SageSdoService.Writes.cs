@@ -134,9 +134,9 @@ public partial class SageSdoService
         var original = order.OrderNumber;
         // Without lines the order update changes the header alone.
         order.Items = new List<SageInvoiceItem>();
-        order.OrderNumber = EditProbeMark;
-        report.Step("change", () => Checked(UpdateSalesOrderFull(order), $"customer order number set to '{EditProbeMark}'"));
-        report.Step("read back", () => CustOrderNumberCheck(number, EditProbeMark));
+        order.OrderNumber = TestReference;
+        report.Step("change", () => Checked(UpdateSalesOrderFull(order), $"customer order number set to '{TestReference}'"));
+        report.Step("read back", () => CustOrderNumberCheck(number, TestReference));
         // The order update leaves an empty number unwritten, so an empty original goes back through the stamp.
         order.OrderNumber = original;
         report.Step("restore", () => Checked(original.Length > 0 ? UpdateSalesOrderFull(order) : StampSOHeader(order.SageOrderNumber, ""),
@@ -203,14 +203,14 @@ public partial class SageSdoService
         });
         if (held != null)
         {
-            report.Step("edit while locked", () => second.StampSOHeader(orderNumber, EditProbeMark)
+            report.Step("edit while locked", () => second.StampSOHeader(orderNumber, TestReference)
                 ? throw new InvalidOperationException($"The second workspace changed order {number} while it was locked")
                 : $"refused: {second.LastError}");
             // Update with nothing changed ends the edit and frees the record.
             report.Step("release", () => Sdo(_ => (bool)held.Update(), "release sales order") ? "lock released" : throw new InvalidOperationException("The edit did not end"));
         }
-        report.Step("edit after release", () => second.Checked(second.StampSOHeader(orderNumber, EditProbeMark), $"customer order number set to '{EditProbeMark}'"));
-        report.Step("read back", () => CustOrderNumberCheck(number, EditProbeMark));
+        report.Step("edit after release", () => second.Checked(second.StampSOHeader(orderNumber, TestReference), $"customer order number set to '{TestReference}'"));
+        report.Step("read back", () => CustOrderNumberCheck(number, TestReference));
         report.Step("undo", () => second.Checked(second.StampSOHeader(orderNumber, original!), $"customer order number set back to '{original}'"));
         report.Step("read back original", () => CustOrderNumberCheck(number, original!));
         return report.Finish();
@@ -233,9 +233,6 @@ public partial class SageSdoService
     }
 
     // ---- shared by the probes and repairs above ----
-
-    /// <summary>The text a probe or test writes into the records it edits, to mark it as test data.</summary>
-    private const string EditProbeMark = "TEST-PROBE";
 
     /// <summary>The record and posting objects the writes create, in the order --probe-sdo makes them.</summary>
     private static readonly string[] WriteObjectNames =
@@ -282,7 +279,7 @@ public partial class SageSdoService
         var stamped = new List<(int id, int item, string? comment)>();
         foreach (var line in lines)
         {
-            var stamp = Cut($"SN: {EditProbeMark}-{line.item}", 60);
+            var stamp = Cut($"SN: {TestReference}-{line.item}", 60);
             if (!report.Step($"stamp line {line.item}", () => Checked(WriteSopLineComment(line.id, stamp), $"comment '{stamp}'"))) continue;
             stamped.Add(line);
             report.Step($"read back line {line.item}", () => LineCommentCheck(line.id, stamp));
