@@ -47,6 +47,8 @@ public sealed class DemoCompany : IDisposable
     public static string Run(string file, params string[] args)
     {
         var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        // The running service holds the company's write lock for a moment now and then; wait for it, as its driver does.
+        if (file == "sqlite3") { psi.ArgumentList.Add("-cmd"); psi.ArgumentList.Add(".timeout 10000"); }
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         var output = p.StandardOutput.ReadToEnd();
