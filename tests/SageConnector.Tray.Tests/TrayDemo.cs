@@ -14,6 +14,9 @@ public sealed class TrayDemo : IDisposable
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
+    [DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(string? name);
+
     public const string Dsn = "SageLine50v34";
 
     private Process? _backend;
@@ -64,6 +67,8 @@ public sealed class TrayDemo : IDisposable
         if (_xvfb != null || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
         _xvfb = Process.Start(Info("Xvfb", "-displayfd", "1", "-screen", "0", "1024x768x24"))!;
         setenv("DISPLAY", ":" + _xvfb.StandardOutput.ReadLine(), 1);
+        // A client held open from the start: without it, Mono's first window on a loaded machine at times can't open the display.
+        while (XOpenDisplay(null) == IntPtr.Zero && !_xvfb.HasExited) { }
     }
 
     public static string Run(string file, params string[] args)
@@ -93,7 +98,8 @@ public sealed class TrayDemo : IDisposable
     public void Dispose()
     {
         try { _backend?.Kill(); } catch (Exception) { }
-        try { _xvfb?.Kill(); } catch (Exception) { }
+        // SIGTERM, not Kill's SIGKILL: Xvfb then removes its socket, which a next run's Xvfb would take over and fail on.
+        if (_xvfb != null) try { Run("kill", _xvfb.Id.ToString()); _xvfb.WaitForExit(10000); } catch (Exception) { }
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }
