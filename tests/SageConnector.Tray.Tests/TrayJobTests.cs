@@ -1,4 +1,7 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using SageConnector.Common.Auth;
 using SageConnector.Common.Config;
@@ -85,5 +88,21 @@ public class TrayJobTests : IClassFixture<TrayDemo>
         var again = new ConnectorPairing(_demo.ConfigPath) { Timeout = TimeSpan.FromSeconds(30) };
         Assert.False(await again.PairAsync(server, token));
         Assert.Contains("already used", again.LastError);
+    }
+
+    [Fact]
+    public void A_pushed_key_whose_private_exponent_starts_with_a_zero_byte_loads_and_signs()
+    {
+        // A certificate the backend stand-in issued, whose RSA private exponent is a byte shorter than the modulus.
+        var pem = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "short-exponent.pem");
+        var auth = new CertificateAuth(null);
+        Assert.True(auth.LoadFromFile(pem), auth.LoadError);
+
+        var token = auth.CreateAuthToken("c81", "").Split('.');
+        var signature = token[1].Replace('-', '+').Replace('_', '/');
+        signature += new string('=', (4 - signature.Length % 4) % 4);
+        var publicKey = new X509Certificate2(File.ReadAllBytes(pem)).GetRSAPublicKey();
+        Assert.True(publicKey.VerifyData(Encoding.ASCII.GetBytes(token[0]), Convert.FromBase64String(signature),
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
     }
 }

@@ -1,4 +1,5 @@
 #if NETFRAMEWORK
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -20,9 +21,23 @@ internal static class PemFile
         var pkcs1 = pkcs8 != null ? new Der(pkcs8).Pkcs8RsaKey() : Block(text, "RSA PRIVATE KEY");
         if (pkcs1 == null) return cert;
 
+        var key = new Der(pkcs1).RsaPrivateKey();
+        // Mono's CopyWithPrivateKey drops a key whose D, padded to the modulus's length, starts with a zero byte
+        // and one below 0x80; d + k·lcm(p-1, q-1) signs alike, so the first of them with a non-zero top byte is taken.
+        if (key.D[0] == 0) key.D = FullLengthExponent(key);
         var rsa = RSA.Create();
-        rsa.ImportParameters(new Der(pkcs1).RsaPrivateKey());
+        rsa.ImportParameters(key);
         return cert.CopyWithPrivateKey(rsa);
+    }
+
+    private static byte[] FullLengthExponent(RSAParameters key)
+    {
+        static BigInteger Unsigned(byte[] bigEndian) => new(bigEndian.Reverse().Concat(new byte[] { 0 }).ToArray());
+        BigInteger p = Unsigned(key.P) - 1, q = Unsigned(key.Q) - 1, d = Unsigned(key.D);
+        var lambda = p * q / BigInteger.GreatestCommonDivisor(p, q);
+        var top = BigInteger.One << (8 * (key.Modulus.Length - 1));
+        while (d < top) d += lambda;
+        return d.ToByteArray().Take(key.Modulus.Length).Reverse().ToArray();
     }
 
     /// <summary>The bytes of the first "-----BEGIN label-----" block, null when there is none.</summary>
