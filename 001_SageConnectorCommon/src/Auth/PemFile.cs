@@ -1,5 +1,4 @@
 #if NETFRAMEWORK
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -22,22 +21,30 @@ internal static class PemFile
         if (pkcs1 == null) return cert;
 
         var key = new Der(pkcs1).RsaPrivateKey();
-        // Mono's CopyWithPrivateKey drops a key whose D, padded to the modulus's length, starts with a zero byte
-        // and one below 0x80; d + k·lcm(p-1, q-1) signs alike, so the first of them with a non-zero top byte is taken.
-        if (key.D[0] == 0) key.D = FullLengthExponent(key);
         var rsa = RSA.Create();
         rsa.ImportParameters(key);
-        return cert.CopyWithPrivateKey(rsa);
+        var withKey = cert.CopyWithPrivateKey(rsa);
+        // Mono's certificate store writes the key's parts as DER integers just as RSA exports them, zero-padded, and
+        // drops the key when a part then starts 00 and a byte under 0x80, which is not DER; it gets them unpadded.
+        return withKey.HasPrivateKey ? withKey : cert.CopyWithPrivateKey(new UnpaddedKey(key));
     }
 
-    private static byte[] FullLengthExponent(RSAParameters key)
+    /// <summary>An RSA key that only hands on its parts, without the zero bytes that pad them.</summary>
+    private sealed class UnpaddedKey : RSA
     {
-        static BigInteger Unsigned(byte[] bigEndian) => new(bigEndian.Reverse().Concat(new byte[] { 0 }).ToArray());
-        BigInteger p = Unsigned(key.P) - 1, q = Unsigned(key.Q) - 1, d = Unsigned(key.D);
-        var lambda = p * q / BigInteger.GreatestCommonDivisor(p, q);
-        var top = BigInteger.One << (8 * (key.Modulus.Length - 1));
-        while (d < top) d += lambda;
-        return d.ToByteArray().Take(key.Modulus.Length).Reverse().ToArray();
+        private readonly RSAParameters _key;
+
+        public UnpaddedKey(RSAParameters key) { _key = key; }
+
+        public override RSAParameters ExportParameters(bool includePrivateParameters) => new()
+        {
+            Modulus = Trim(_key.Modulus), Exponent = Trim(_key.Exponent), D = Trim(_key.D), P = Trim(_key.P),
+            Q = Trim(_key.Q), DP = Trim(_key.DP), DQ = Trim(_key.DQ), InverseQ = Trim(_key.InverseQ),
+        };
+
+        public override void ImportParameters(RSAParameters parameters) => throw new NotSupportedException();
+
+        private static byte[] Trim(byte[] value) => value.SkipWhile(b => b == 0).ToArray();
     }
 
     /// <summary>The bytes of the first "-----BEGIN label-----" block, null when there is none.</summary>
