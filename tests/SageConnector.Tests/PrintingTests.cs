@@ -1,6 +1,10 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using SageConnector.Common.Config;
+using SageConnector.Common.Models;
 using SageConnector.Common.Services;
 using Xunit;
 
@@ -127,6 +131,103 @@ public class PrintingTests
         Assert.Equal("127.0.0.1", (string?)device["ipAddress"]);
         Assert.Equal(_svc.ZebraPort, (int)device["port"]!);
         Assert.False(string.IsNullOrEmpty((string?)device["name"]));
+    }
+
+    /// <summary>A confirmed-print queue of the test's own on the printer stand-in (or the port given), its events logged.</summary>
+    private PrinterService Queue(List<string> log, int? port = null)
+    {
+        var printer = new PrinterService(new ConnectorConfig { PrinterEnabled = true, PrinterIp = "127.0.0.1", PrinterPort = port ?? _svc.ZebraPort });
+        printer.PrintingStatusChanged += (_, e) => { if (e.Printing) lock (log) log.Add("taken " + e.StockCode); };
+        printer.PrintCompleted += (_, r) => { lock (log) log.Add("done " + r.JobId + " " + (r.ErrorCode ?? "printed")); };
+        return printer;
+    }
+
+    private static PrintJob Label(string code) => new() { StockItemId = 1, StockCode = code, JobId = code, Zpl = $"^XA^FD{code}^FS^XZ" };
+
+    private static bool Logged(List<string> log, string line) { lock (log) return log.Contains(line); }
+
+    [Fact]
+    public void PrintQueue_OutlivesAThrowingResultHandler_AndAfterStopAndStartTakesNoJobBeforeTheOneInHandIsDone()
+    {
+        var log = new List<string>();
+        var printer = Queue(log);
+        var thrown = false;
+        printer.PrintCompleted += (_, _) => { if (!thrown) { thrown = true; throw new InvalidOperationException("handler"); } };
+        printer.Start();
+        printer.EnqueuePrintJob(Label("Q-1"));
+        printer.EnqueuePrintJob(Label("Q-2"));
+        RunningService.WaitFor(() => Logged(log, "done Q-2 printed"), "Q-2 printed after Q-1's handler threw");
+
+        printer.EnqueuePrintJob(Label("Q-3"));
+        RunningService.WaitFor(() => Logged(log, "taken Q-3"), "Q-3 taken");
+        printer.Stop();
+        printer.Start();
+        printer.EnqueuePrintJob(Label("Q-4"));
+        RunningService.WaitFor(() => Logged(log, "done Q-4 printed"), "Q-4 printed");
+        printer.Stop();
+        lock (log) Assert.True(log.IndexOf("done Q-3 printed") < log.IndexOf("taken Q-4"), string.Join(", ", log));
+    }
+
+    [Fact]
+    public async Task PrintQueue_CancelAllWhileATakenJobWaitsForThePrinter_LeavesItUnprinted()
+    {
+        var log = new List<string>();
+        var printer = Queue(log);
+        printer.Start();
+        var release = new TaskCompletionSource<bool>();
+        var held = PrinterGate.RunAsync("127.0.0.1", _svc.ZebraPort, () => release.Task, null, "the test");
+        printer.EnqueuePrintJob(Label("G-1"));
+        RunningService.WaitFor(() => Logged(log, "taken G-1"), "G-1 taken");
+
+        var cancel = printer.CancelAllJobsAsync();
+        release.SetResult(true);
+        await held;
+        Assert.True((await cancel).Success);
+        RunningService.WaitFor(() => Logged(log, "done G-1 buffer_cleared") || Logged(log, "done G-1 printed"), "G-1's result");
+        printer.Stop();
+        Assert.Contains("done G-1 buffer_cleared", log);
+    }
+
+    [Fact]
+    public void PrintQueue_ReadsAnRfidReadbackSplitAcrossReadsToTheEndOfItsLine()
+    {
+        const string idle = "\u0002030,0,0,1218,000,0,0,0,000,0,0,0\u0003\r\n\u0002000,0,0,0,1,4,0,0,00000000,0,000\u0003\r\n\u00021234,0\u0003\r\n";
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // A printer that answers ~HS idle and reads an encoded tag back in two parts.
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var buffer = new byte[4096];
+                int n;
+                while ((n = await stream.ReadAsync(buffer)) > 0)
+                {
+                    var text = Encoding.ASCII.GetString(buffer, 0, n);
+                    if (text.Contains("~HS")) await stream.WriteAsync(Encoding.ASCII.GetBytes(idle));
+                    if (!text.Contains("^XZ")) continue;
+                    await stream.WriteAsync(Encoding.ASCII.GetBytes("RFV:3034"));
+                    await Task.Delay(300);
+                    await stream.WriteAsync(Encoding.ASCII.GetBytes("ABCD,1\r\n"));
+                }
+            }
+        });
+        try
+        {
+            var log = new List<string>();
+            var printer = Queue(log, ((IPEndPoint)listener.LocalEndpoint).Port);
+            printer.Start();
+            printer.EnqueuePrintJob(new PrintJob { StockItemId = 2, JobId = "R-1", Epc = "3034ABCD", Zpl = "^XA^RFW,H^FD3034ABCD^FS^HV1,,RFV:^XZ" });
+            RunningService.WaitFor(() => log.Any(l => l.StartsWith("done R-1")), "R-1's result");
+            printer.Stop();
+            Assert.Contains("done R-1 printed", log);
+        }
+        finally
+        {
+            listener.Stop();
+        }
     }
 }
 

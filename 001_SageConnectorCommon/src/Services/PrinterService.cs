@@ -14,6 +14,7 @@ public class PrinterService {
     private readonly ILogger? _logger;
     private readonly Channel<PrintJob> _queue;
     private Task? _consumerTask;
+    private Task? _stoppedConsumer;
     private CancellationTokenSource? _cts;
 
     private const int PollMilliseconds = 150;
@@ -53,10 +54,13 @@ public class PrinterService {
     }
 
     public void Start() {
-        // Start does nothing while a consumer task is set. Stop clears it so Start can run again.
+        // Start does nothing while a consumer task is set. Stop clears it so Start can run again;
+        // the new consumer then begins once the stopped one has finished the job in its hands.
         if (_consumerTask != null) return;
         _cts = new CancellationTokenSource();
-        _consumerTask = Task.Run(() => ConsumeAsync(_cts.Token));
+        var token = _cts.Token;
+        var stopped = _stoppedConsumer ?? Task.CompletedTask;
+        _consumerTask = Task.Run(async () => { await stopped; await ConsumeAsync(token); });
         _logger?.LogInformation("PrinterService started (printer: {Ip}:{Port}, enabled: {Enabled})",
             _config.PrinterIp, _config.PrinterPort, _config.PrinterEnabled);
     }
@@ -77,13 +81,14 @@ public class PrinterService {
     /// <summary>Drain the local queue AND send a Cancel-All (~JA) to the printer
     /// so any job already sitting in its memory buffer is dropped.</summary>
     public async Task<(bool Success, int Drained, string Message)> CancelAllJobsAsync() {
-        // Bump the generation first so any in-flight job loop sees the wipe.
-        Interlocked.Increment(ref _bufferClearedGeneration);
         var drained = 0;
         while (_queue.Reader.TryRead(out _)) drained++;
         // Also drain any jobs we've already pulled off the channel into the print
         // gather buffer but not printed yet.
         lock (_gathered) {
+            // Bumped under the lock the consumer takes a job under, so a job taken before the wipe
+            // sees it and one taken after it was queued after it.
+            Interlocked.Increment(ref _bufferClearedGeneration);
             // Jobs the consumer has already removed from _gathered are not counted here. They are
             // stopped through the generation check instead.
             drained += _gathered.Count;
@@ -403,18 +408,18 @@ public class PrinterService {
     internal static bool IsIdle(PrinterStatus st) =>
         st.FormatsInBuffer == 0 && st.LabelsRemaining == 0 && !st.PartialFormat;
 
-    private async Task<PrintJobResult> ProcessJobAsync(PrintJob job) {
+    // generation is the Cancel All generation captured when the job was taken from the buffer. It
+    // is checked again after every slice and before the label is sent, so a Cancel All while this
+    // job waits stops it from printing into the wiped buffer.
+    private async Task<PrintJobResult> ProcessJobAsync(PrintJob job, int generation) {
         // Without print confirmation (disabled, no printer, or a printer without ~HS)
         // the job goes through the fire-and-forget legacy path.
         if (!_config.PrinterConfirmPrinted
             || string.IsNullOrWhiteSpace(_config.PrinterIp)
             || DateTime.UtcNow < _hostStatusUnsupportedUntil) {
-            return await ProcessJobLegacyAsync(job);
+            return await ProcessJobLegacyAsync(job, generation);
         }
         var what = $"label for {job.StockCode ?? job.StockItemId.ToString()}";
-        // Captured before the first slice and checked again after every slice, so a
-        // Cancel All while this job waits stops it from printing into the wiped buffer.
-        var generation = Volatile.Read(ref _bufferClearedGeneration);
         var sent = false;
         var reason = "";
         var reasonSince = DateTime.UtcNow;
@@ -425,29 +430,27 @@ public class PrinterService {
         for (; ;) {
             // After a Cancel-All this job must NOT print.
             if (Volatile.Read(ref _bufferClearedGeneration) != generation) {
-                return Failed(job, "buffer_cleared",
-                    "The printer buffer was cleared while this label was waiting - it was not printed.");
+                return BufferCleared(job);
             }
             SliceOutcome slice;
             try {
                 var alreadySent = sent; // a ref local cannot be captured inside the slice lambda
                 slice = await PrinterGate.RunAsync(_config.PrinterIp, _config.PrinterPort,
-                    () => PrintSliceAsync(job, alreadySent), _logger, what);
+                    () => PrintSliceAsync(job, alreadySent, generation), _logger, what);
             }
             catch (TimeoutException) {
                 // The session stayed with someone else for the whole slice — the label waits its turn.
                 slice = Wait("busy", sent);
             }
             if (slice.Step == SliceStep.Legacy) {
-                return await ProcessJobLegacyAsync(job);
+                return await ProcessJobLegacyAsync(job, generation);
             }
             // This check uses the value of sent from before this slice, so it covers only a label
             // sent in an earlier slice. A label sent within this slice is folded in at the next
             // line and caught by the check at the top of the loop.
             if (sent && Volatile.Read(ref _bufferClearedGeneration) != generation) {
                 // Cancelled while the label was already at the printer — report it as not printed.
-                return Failed(job, "buffer_cleared",
-                    "The printer buffer was cleared while this label was waiting - it was not printed.");
+                return BufferCleared(job);
             }
             // This must follow the cancel check above. Folding slice.Sent in first would make a
             // label sent in this very slice count as already at the printer.
@@ -505,7 +508,7 @@ public class PrinterService {
     /// label is in it polls ~HS until two idle reads in a row confirm the print. RFID labels
     /// have their readback verified on the same connection.
     /// </summary>
-    private async Task<SliceOutcome> PrintSliceAsync(PrintJob job, bool alreadySent) {
+    private async Task<SliceOutcome> PrintSliceAsync(PrintJob job, bool alreadySent, int generation) {
         using var client = new TcpClient();
         try {
             using (var connectCts = new CancellationTokenSource(TimeSpan.FromSeconds(5))) {
@@ -555,6 +558,10 @@ public class PrinterService {
                 if (st == null) return Wait("unreachable", sent: false);
                 wait = StopReason(st);
                 if (wait != null) return Wait(wait, sent: false, st);
+            }
+            // A Cancel All while this slice waited for the gate or for the printer: nothing is sent.
+            if (Volatile.Read(ref _bufferClearedGeneration) != generation) {
+                return new SliceOutcome { Step = SliceStep.Done, Result = BufferCleared(job) };
             }
             // Known ready and idle — now send the label.
             var zplBytes = Encoding.UTF8.GetBytes(job.Zpl);
@@ -649,9 +656,9 @@ public class PrinterService {
                 catch (IOException) { break; }
                 if (n <= 0) break;
                 responseBuilder.Append(Encoding.ASCII.GetString(buffer, 0, n));
-                // Reading stops at the first "RFV:" seen, or after 8000 characters or 5 s. A line
-                // split across reads may therefore end before its hex digits arrive.
-                if (responseBuilder.ToString().Contains("RFV:", StringComparison.Ordinal)
+                // Reading stops once an "RFV:" line has ended, or after 8000 characters or 5 s, so a
+                // line split across reads is read to its end before its hex digits are taken.
+                if (Regex.IsMatch(responseBuilder.ToString(), "RFV:[^\n]*\n")
                     || responseBuilder.Length > 8000) break;
             }
         }
@@ -692,6 +699,9 @@ public class PrinterService {
         return result;
     }
 
+    private PrintJobResult BufferCleared(PrintJob job) =>
+        Failed(job, "buffer_cleared", "The printer buffer was cleared while this label was waiting - it was not printed.");
+
     private PrintJobResult Failed(PrintJob job, string code, string message) {
         _logger?.LogWarning("Label {JobId}/{Sub} failed: {Code} - {Message}",
             job.JobId ?? "n/a", job.SubIndex, code, message);
@@ -700,6 +710,16 @@ public class PrinterService {
         result.ErrorCode = code;
         result.Error = message;
         return result;
+    }
+
+    private void RaiseStatus(PrintingStatusEventArgs e) {
+        try {
+            // Swallowed like a progress handler's, so a status subscriber cannot end the consumer.
+            PrintingStatusChanged?.Invoke(this, e);
+        }
+        catch (Exception ex) {
+            _logger?.LogDebug(ex, "printing_status handler threw");
+        }
     }
 
     private void RaiseProgress(PrintJob job, string state, string reason, bool sent, int formats, int waitingSeconds) {
@@ -723,12 +743,14 @@ public class PrinterService {
     /// </summary>
     private DateTime _hostStatusUnsupportedUntil = DateTime.MinValue;
 
-    private async Task<PrintJobResult> ProcessJobLegacyAsync(PrintJob job) {
+    private async Task<PrintJobResult> ProcessJobLegacyAsync(PrintJob job, int generation) {
         try {
-            // All printer access goes through the same gate
+            // All printer access goes through the same gate. A Cancel All while the job waited for
+            // it leaves the label unsent.
             return await PrinterGate.RunAsync(
                 _config.PrinterIp, _config.PrinterPort,
-                () => ProcessJobUngatedAsync(job), _logger,
+                () => Volatile.Read(ref _bufferClearedGeneration) != generation
+                    ? Task.FromResult(BufferCleared(job)) : ProcessJobUngatedAsync(job), _logger,
                 $"label for {job.StockCode ?? job.StockItemId.ToString()}");
         }
         catch (TimeoutException ex) {
@@ -892,6 +914,7 @@ public class PrinterService {
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
+        _stoppedConsumer = _consumerTask;
         _consumerTask = null;
     }
 
@@ -918,7 +941,10 @@ public class PrinterService {
                 // (LogId, SubIndex, EnqueuedAt) order; jobs without a LogId
                 // or SubIndex sort last.
                 PrintJob? job;
+                int generation;
                 lock (pending) {
+                    // Read under the lock Cancel All bumps it under, so a wipe after this take is seen.
+                    generation = Volatile.Read(ref _bufferClearedGeneration);
                     while (_queue.Reader.TryRead(out var more)) {
                         pending.Add(more);
                     }
@@ -936,7 +962,7 @@ public class PrinterService {
                 // loop goes back and waits again.
                 if (job == null) continue;
                 var depth = _queue.Reader.Count + GatheredCount;
-                PrintingStatusChanged?.Invoke(this, new PrintingStatusEventArgs {
+                RaiseStatus(new PrintingStatusEventArgs {
                     Printing = true,
                     QueueDepth = depth,
                     StockCode = job.StockCode,
@@ -946,8 +972,17 @@ public class PrinterService {
                 try {
                     // ProcessJobAsync is not given the token, so a job already underway after Stop
                     // runs to the end of its own ceilings.
-                    var result = await ProcessJobAsync(job);
+                    PrintJobResult result;
+                    try { result = await ProcessJobAsync(job, generation); }
+                    catch (Exception ex) {
+                        // A failed write to the printer ends this job as failed, not the consumer
+                        _logger?.LogError(ex, "Print job failed for stock item {StockItemId}", job.StockItemId);
+                        result = Failed(job, "exception", ex.Message);
+                    }
                     PrintCompleted?.Invoke(this, result);
+                }
+                catch (Exception ex) {
+                    _logger?.LogError(ex, "print_completed handler threw");
                 }
                 finally {
                     Interlocked.Decrement(ref _jobsInHand);
@@ -955,7 +990,7 @@ public class PrinterService {
                     _lastJobFinishedUtc = DateTime.UtcNow;
                 }
                 // Re-emit the busy state after the job's done — "printing" only when there's more queued.
-                PrintingStatusChanged?.Invoke(this, new PrintingStatusEventArgs {
+                RaiseStatus(new PrintingStatusEventArgs {
                     Printing = (_queue.Reader.Count + GatheredCount) > 0,
                     QueueDepth = _queue.Reader.Count + GatheredCount,
                 });
