@@ -1,4 +1,5 @@
 using SageConnector.Common.Services;
+using SageConnector.Common.Update;
 using Xunit;
 
 namespace SageConnector.Tests;
@@ -42,5 +43,17 @@ public class SyncRuleTests
         coverage.MarkNotRead();
         Assert.DoesNotContain("all", coverage.Covered);
         Assert.Equal(new[] { "customers" }, deferred.TakeAfterRecon(coverage.Covered, reconSucceeded: false));
+    }
+}
+
+/// <summary>The rules the update check chooses a release from the feed by.</summary>
+public class ReleaseFeedRuleTests
+{
+    [Fact]
+    public void Choose_TakesAVersionWrittenWithALeadingV()
+    {
+        var manifest = new ReleaseManifest();
+        manifest.Releases.Add(new Release { Version = "v2.1.0", File = "sageconnector-2.1.0.zip", Sha256 = new string('a', 64), Size = 10, Channels = { "stable" } });
+        Assert.Same(manifest.Releases[0], ReleaseFeed.Choose(manifest, "V2.0.3", "stable", new[] { "c1" }, new List<string>()));
     }
 }

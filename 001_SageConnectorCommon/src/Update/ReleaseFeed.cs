@@ -121,7 +121,7 @@ public static class ReleaseFeed
     public static Version? ParseVersion(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        var core = text.Trim();
+        var core = text.Trim().TrimStart('v', 'V');
         var cut = core.IndexOfAny(['+', '-', ' ']);
         if (cut >= 0) core = core[..cut];   // drop prerelease/build suffix
         if (!Version.TryParse(core, out var v)) return null;
