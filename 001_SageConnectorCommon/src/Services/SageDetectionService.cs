@@ -118,7 +118,8 @@ public class SageDetectionService
 
         try
         {
-            foreach (var basePath in searchPaths)
+            // On a default setup the second and third search roots are the same folder, searched once.
+            foreach (var basePath in searchPaths.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 if (!Directory.Exists(basePath))
                     continue;
@@ -140,9 +141,6 @@ public class SageDetectionService
                             File.Exists(Path.Combine(companyDir, "ACCDATA")) ||
                             Directory.GetFiles(companyDir, "*.DTA").Any())
                         {
-                            // DataPaths is not deduplicated here. On a default setup the second
-                            // and third search roots are the same folder, so one data folder can
-                            // be added twice.
                             installation.DataPaths.Add(companyDir);
                             _logger?.LogDebug("Found Sage data path: {Path}", companyDir);
                         }

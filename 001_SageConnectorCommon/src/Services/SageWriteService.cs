@@ -457,11 +457,11 @@ public class SageWriteService : IDisposable
                     discountMismatches = mismatches;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!IsTransientSageError(ex))
         {
             // An exception thrown by the write is caught here and reported as a failure carrying
-            // its message. It never reaches the batch loop, so its transient-error handler does
-            // not see it.
+            // its message. A transient one (Sage locked or gone) goes on to the batch loop, which
+            // defers this item and the rest.
             ok = false;
             error = ex.Message;
         }

@@ -1009,8 +1009,8 @@ public class SocketService : IDisposable
                     string? portStr = payload?.GetValueOrDefault("port")?.ToString();
                     // Stays 9100 when the frame carries no port.
                     int port = 9100;
-                    if (!string.IsNullOrEmpty(portStr))
-                        int.TryParse(portStr, out port);
+                    if (!string.IsNullOrEmpty(portStr) && int.TryParse(portStr, out var parsedPort))
+                        port = parsedPort;
                     // Without an ip nothing is raised.
                     if (!string.IsNullOrEmpty(ip))
                     {

@@ -367,14 +367,14 @@ public class SyncSentinel
         var readFullWindow = SentinelDates.FullScanDue(lastScan, DateTime.UtcNow);
 
         // The delta window reads from the remembered stamp onwards. Once a day the column is
-        // read in full, which can also correct the stamp downward.
+        // read in full, which can also correct the stamp downward, so that read goes first.
         var windows = new List<bool>();
-        if (rememberedModified != null) windows.Add(true);
         if (readFullWindow) windows.Add(false);
+        if (rememberedModified != null) windows.Add(true);
 
-        // Each window returns on its first successful read, so the next window is tried only after
-        // a failed one. With no remembered stamp and no full scan due, the list is empty and null
-        // is returned.
+        // Each window returns on its first successful read, so the delta window is tried only
+        // after a failed full read. With no remembered stamp and no full scan due, the list is
+        // empty and null is returned.
         foreach (var deltaWindow in windows)
         {
             var conditions = new List<string>();
