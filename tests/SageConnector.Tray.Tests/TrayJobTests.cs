@@ -11,7 +11,7 @@ using Xunit;
 namespace SageConnector.Tray.Tests;
 
 /// <summary>The tray's jobs that run without a person: its command-line modes, the config form's
-/// connection test, the setup wizard's pairing and the status window's layout.</summary>
+/// connection test, the setup wizard's pairing and the status and configuration windows' layout.</summary>
 public class TrayJobTests : IClassFixture<TrayDemo>
 {
     private readonly TrayDemo _demo;
@@ -61,6 +61,19 @@ public class TrayJobTests : IClassFixture<TrayDemo>
         using var form = new StatusForm(new ConnectionStatus());
         foreach (System.Windows.Forms.Control c in form.Controls)
             Assert.True(c.Bottom <= form.ClientSize.Height, $"{c.Text} ends at {c.Bottom}, below {form.ClientSize.Height}");
+    }
+
+    [Fact]
+    public void Configuration_form_keeps_save_and_cancel_inside_and_in_front_of_its_tabs()
+    {
+        _demo.Display();
+        using var form = new ConfigForm();
+        var tabs = form.Controls.OfType<System.Windows.Forms.Panel>().Single();
+        foreach (var button in form.Controls.OfType<System.Windows.Forms.Button>())
+        {
+            Assert.True(button.Bottom <= form.ClientSize.Height, $"{button.Text} ends at {button.Bottom}, below {form.ClientSize.Height}");
+            Assert.True(form.Controls.GetChildIndex(button) < form.Controls.GetChildIndex(tabs), $"{button.Text} is behind the tabs");
+        }
     }
 
     [Fact]
