@@ -150,7 +150,16 @@ public partial class SyncWorker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing create invoice request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false, null, ex.Message, null, dateCheck?.Note);
+            // The failure report has its own try, because an exception escaping an async void
+            // handler would not be caught anywhere.
+            try
+            {
+                await _socketService.SendWriteResultAsync("create_invoice", request.RequestId, false, null, ex.Message, null, dateCheck?.Note);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report create_invoice failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 
@@ -209,7 +218,14 @@ public partial class SyncWorker : BackgroundService
             _logger.LogError(ex, "Error processing create sales order request: {RequestId}", request.RequestId);
             // The date check is local to the try, so no ledger note is sent here even if it was
             // built.
-            await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, false, null, ex.Message, null, null);
+            try
+            {
+                await _socketService.SendWriteResultAsync("create_sales_order", request.RequestId, false, null, ex.Message, null, null);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report create_sales_order failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 }

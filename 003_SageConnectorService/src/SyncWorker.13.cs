@@ -147,8 +147,15 @@ public partial class SyncWorker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing update sales order request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null,
-                ex.Message, null, null);
+            try
+            {
+                await _socketService.SendWriteResultAsync("update_sales_order", request.RequestId, false, null,
+                    ex.Message, null, null);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report update_sales_order failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 }
