@@ -39,7 +39,14 @@ namespace SageConnector.Service
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error handling discover_printers request");
-                await _socketService.SendDiscoveryResultAsync(new List<DiscoveredPrinter>(), ex.Message);
+                try
+                {
+                    await _socketService.SendDiscoveryResultAsync(new List<DiscoveredPrinter>(), ex.Message);
+                }
+                catch (Exception sendEx)
+                {
+                    _logger.LogError(sendEx, "Could not report discover_printers failure");
+                }
             }
         }
 
@@ -141,7 +148,14 @@ namespace SageConnector.Service
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error processing print_label request for stock item {StockItemId}", request.StockItemId);
-                await _socketService.SendPrintResultAsync(request.StockItemId, false, null, ex.Message);
+                try
+                {
+                    await _socketService.SendPrintResultAsync(request.StockItemId, false, null, ex.Message);
+                }
+                catch (Exception sendEx)
+                {
+                    _logger.LogError(sendEx, "Could not report print_label failure for stock item {StockItemId}", request.StockItemId);
+                }
             }
         }
 
