@@ -269,7 +269,14 @@ public partial class SyncWorker : BackgroundService
             _logger.LogWarning(ex, "Could not read ledger state");
             // The failure still answers the request, with a LedgerState holding only a Note, so
             // the caller gets a reply to its RequestId rather than nothing.
-            await _socketService.SendLedgerStateResultAsync(request.RequestId, new LedgerState { Note = "Sage ledger state could not be read" });
+            try
+            {
+                await _socketService.SendLedgerStateResultAsync(request.RequestId, new LedgerState { Note = "Sage ledger state could not be read" });
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report read_ledger_state failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 
@@ -320,7 +327,14 @@ public partial class SyncWorker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing create purchase order request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("create_purchase_order", request.RequestId, false, null, ex.Message, note: checker?.Note);
+            try
+            {
+                await _socketService.SendWriteResultAsync("create_purchase_order", request.RequestId, false, null, ex.Message, note: checker?.Note);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report create_purchase_order failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 
@@ -370,7 +384,14 @@ public partial class SyncWorker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing update product request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("update_product", request.RequestId, false, null, ex.Message);
+            try
+            {
+                await _socketService.SendWriteResultAsync("update_product", request.RequestId, false, null, ex.Message);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report update_product failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 
@@ -410,7 +431,14 @@ public partial class SyncWorker : BackgroundService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error processing create product request: {RequestId}", request.RequestId);
-            await _socketService.SendWriteResultAsync("create_product", request.RequestId, false, null, ex.Message);
+            try
+            {
+                await _socketService.SendWriteResultAsync("create_product", request.RequestId, false, null, ex.Message);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report create_product failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 
@@ -470,8 +498,15 @@ public partial class SyncWorker : BackgroundService
         {
             _logger.LogError(ex, "Error processing adjust stock request: {RequestId}", request.RequestId);
             // The note is included only if the checker was built before the exception.
-            await _socketService.SendWriteResultAsync("adjust_stock", request.RequestId, false,
-                null, ex.Message, note: checker?.Note);
+            try
+            {
+                await _socketService.SendWriteResultAsync("adjust_stock", request.RequestId, false,
+                    null, ex.Message, note: checker?.Note);
+            }
+            catch (Exception sendEx)
+            {
+                _logger.LogError(sendEx, "Could not report adjust_stock failure for request {RequestId}", request.RequestId);
+            }
         }
     }
 }
