@@ -193,7 +193,21 @@ public static class ApplyUpdate
         // release as the old version.
         if (journal.BackupDir is null || !Directory.Exists(journal.BackupDir))
         {
-            journal.BackupDir = Backup(job.InstallDir, job.From);
+            try
+            {
+                journal.BackupDir = Backup(job.InstallDir, job.From);
+            }
+            catch (Exception ex)
+            {
+                // The release is copied only after a backup, so the old version is still in place:
+                // it is started again as it was, and the update is over.
+                Log.Error("Backing up {Install} failed: {Message} - starting {From} again", job.InstallDir, ex.Message, job.From);
+                var started = StartService(sc);
+                Finish(journal);
+                WriteResult(job, started ? "rolled_back" : "failed", "backing up the installed version failed: " + ex.Message,
+                    running: started ? job.From : null);
+                return 1;
+            }
             Step(journal, "backed_up");
         }
 
