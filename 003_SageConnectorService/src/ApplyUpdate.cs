@@ -767,8 +767,9 @@ public static class ApplyUpdate
 
     private static void CreateRecoverTask()
     {
-        // The task names the updater exe by its path.
-        var command = $"{UpdatePaths.UpdaterExe} --apply-update --job {UpdatePaths.JobPath} --recover";
+        // The task names the updater exe and the job by their paths, each quoted so that a path
+        // with spaces reaches the task whole.
+        var command = $"\"{UpdatePaths.UpdaterExe}\" --apply-update --job \"{UpdatePaths.JobPath}\" --recover";
         // /F replaces a task of the same name left by an earlier run. The task runs at boot as
         // SYSTEM.
         var (exit, output) = RunTool("schtasks.exe",
