@@ -88,9 +88,10 @@ public static class TlbDumper
                         var val = "";
                         try
                         {
-                            // Only a non-zero value pointer is converted. A conversion failure
-                            // leaves the value blank.
-                            if (vd.desc.lpvarValue != IntPtr.Zero)
+                            // Only a constant carries a value pointer; for any other variable the
+                            // same field holds its offset. A non-zero pointer is converted, and a
+                            // conversion failure leaves the value blank.
+                            if (vd.varkind == System.Runtime.InteropServices.ComTypes.VARKIND.VAR_CONST && vd.desc.lpvarValue != IntPtr.Zero)
                             {
                                 var obj = System.Runtime.InteropServices.Marshal.GetObjectForNativeVariant(vd.desc.lpvarValue);
                                 if (obj != null) val = " = " + obj;
