@@ -121,15 +121,16 @@ public partial class SyncWorker : BackgroundService
                     await SendFullSyncKeysAsync("bill_of_materials", assemblyCodes);
                 }
             }
-            else if (fullSync)
+            else if (fullSync || !string.IsNullOrEmpty(_sageService.LastError))
             {
                 // An empty full read is either a failed read or a company without assemblies;
-                // neither case sends reconciliation keys, so nothing gets pruned.
+                // neither case sends reconciliation keys, so nothing gets pruned. An empty
+                // incremental read with an error is a failed read too, and keeps its window.
                 if (!string.IsNullOrEmpty(_sageService.LastError))
                 {
                     _logger.LogError(
-                        "Full bill of materials read FAILED: {Error}. Sentinel NOT advanced and no reconciliation keys sent — nothing pruned, will retry.",
-                        _sageService.LastError);
+                        "Bill of materials read FAILED (fullSync: {FullSync}): {Error}. Sentinel NOT advanced and no reconciliation keys sent — nothing pruned, will retry.",
+                        fullSync, _sageService.LastError);
                     return false;
                 }
 
