@@ -193,7 +193,21 @@ public static class ApplyUpdate
         // release as the old version.
         if (journal.BackupDir is null || !Directory.Exists(journal.BackupDir))
         {
-            journal.BackupDir = Backup(job.InstallDir, job.From);
+            try
+            {
+                journal.BackupDir = Backup(job.InstallDir, job.From);
+            }
+            catch (Exception ex)
+            {
+                // The release is copied only after a backup, so the old version is still in place:
+                // it is started again as it was, and the update is over.
+                Log.Error("Backing up {Install} failed: {Message} - starting {From} again", job.InstallDir, ex.Message, job.From);
+                var started = StartService(sc);
+                Finish(journal);
+                WriteResult(job, started ? "rolled_back" : "failed", "backing up the installed version failed: " + ex.Message,
+                    running: started ? job.From : null);
+                return 1;
+            }
             Step(journal, "backed_up");
         }
 
@@ -753,8 +767,9 @@ public static class ApplyUpdate
 
     private static void CreateRecoverTask()
     {
-        // The task names the updater exe by its path.
-        var command = $"{UpdatePaths.UpdaterExe} --apply-update --job {UpdatePaths.JobPath} --recover";
+        // The task names the updater exe and the job by their paths, each quoted so that a path
+        // with spaces reaches the task whole.
+        var command = $"\"{UpdatePaths.UpdaterExe}\" --apply-update --job \"{UpdatePaths.JobPath}\" --recover";
         // /F replaces a task of the same name left by an earlier run. The task runs at boot as
         // SYSTEM.
         var (exit, output) = RunTool("schtasks.exe",
