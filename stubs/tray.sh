@@ -11,10 +11,10 @@
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 dir="${TRAY_DIR:-/tmp/sageconnector-tray}"
-out="$root/002_SageConnectorTray/bin/Debug/net48"
+out="$root/SageConnector.Tray/bin/Debug/net48"
 export PORT="${PORT:-5080}"
 
-dotnet build "$root/002_SageConnectorTray" -v q -nologo
+dotnet build "$root/SageConnector.Tray" -v q -nologo
 dotnet build "$root/stubs/sage/SdoEngine" -o "$out" -v q -nologo
 # The engine is built for netstandard2.0, whose ODBC assembly only throws; Mono needs the package's
 # .NET Framework one.
