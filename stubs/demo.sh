@@ -8,11 +8,11 @@
 set -euo pipefail
 root="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 dir="${DEMO_DIR:-/tmp/sageconnector-demo}"
-out="$root/003_SageConnectorService/bin/Debug/net10.0"
+out="$root/SageConnector.Service/bin/Debug/net10.0"
 export DATA="$dir/backend" PORT="${PORT:-5080}"
 
 [ -d "$root/stubs/backend/node_modules" ] || (cd "$root/stubs/backend" && npm ci --omit=dev --no-audit --no-fund)
-dotnet build "$root/003_SageConnectorService" -v q -nologo
+dotnet build "$root/SageConnector.Service" -v q -nologo
 dotnet build "$root/stubs/sage/SdoEngine" -o "$out" -v q -nologo
 "$root/stubs/sage/make-company.sh" "$dir/company" "$out"
 sed -i "s#127.0.0.1:5080#127.0.0.1:$PORT#" "$out/config.ini"

@@ -40,7 +40,7 @@ public sealed class RunningService : IDisposable
         var repo = DemoCompany.RepoRoot;
         // The test folder's configuration (…/bin/Debug/net10.0) names the service build to copy.
         var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
-        CopyDirectory(Path.Combine(repo, "003_SageConnectorService", "bin", configuration, "net10.0"), ProgramDir);
+        CopyDirectory(Path.Combine(repo, "SageConnector.Service", "bin", configuration, "net10.0"), ProgramDir);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "SdoEngine.dll"), Path.Combine(ProgramDir, "SdoEngine.dll"), true);
         DemoCompany.Run("bash", Path.Combine(repo, "stubs", "sage", "make-company.sh"), CompanyDir);
 

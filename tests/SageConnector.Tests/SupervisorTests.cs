@@ -28,7 +28,7 @@ public sealed class SupervisedInstall : IDisposable
     {
         var repo = DemoCompany.RepoRoot;
         var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
-        var build = Path.Combine(repo, "003_SageConnectorService", "bin", configuration, "net10.0");
+        var build = Path.Combine(repo, "SageConnector.Service", "bin", configuration, "net10.0");
         var program = Path.Combine(_root, "program");
         foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".ini")))
         {
