@@ -207,15 +207,15 @@ public static class ReportOutbox
                     stream.Seek(from, SeekOrigin.Begin);
                     // The length is a snapshot; bytes appended after it wait for the next pass.
                     bytes = new byte[stream.Length - from];
-                    var read0 = 0;
-                    while (read0 < bytes.Length)
+                    var read = 0;
+                    while (read < bytes.Length)
                     {
-                        var n = stream.Read(bytes, read0, bytes.Length - read0);
+                        var n = stream.Read(bytes, read, bytes.Length - read);
                         if (n == 0) break;
-                        read0 += n;
+                        read += n;
                     }
                     // Keep only the bytes actually read if the file came up short.
-                    if (read0 < bytes.Length) Array.Resize(ref bytes, read0);
+                    if (read < bytes.Length) Array.Resize(ref bytes, read);
                 }
                 var end = from;
                 var lineStart = 0;
