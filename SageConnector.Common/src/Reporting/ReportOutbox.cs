@@ -37,7 +37,7 @@ public static class ReportOutbox
     /// Name of the file that has already had its cap notice in this run, so each file gets one
     /// notice.
     /// </summary>
-    private static string? _overflowedDay;
+    private static string? _overflowedFile;
   
     /// <summary>
     /// 2 MiB (2,097,152 bytes) per process file per UTC day.
@@ -122,8 +122,8 @@ public static class ReportOutbox
                 {
                     // From here, entries for that file are dropped until the UTC day changes, and
                     // with it the file name.
-                    if (_overflowedDay == name) return; // nothing more until tomorrow
-                    _overflowedDay = name;
+                    if (_overflowedFile == name) return; // nothing more until tomorrow
+                    _overflowedFile = name;
                     // The entry that crossed the cap is replaced by the notice and is not written.
                     entry = new ReportEntry
                     {
