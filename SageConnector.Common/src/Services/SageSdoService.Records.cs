@@ -421,7 +421,7 @@ public partial class SageSdoService
     {
         try
         {
-            var refusal = Sdo(ws => write(ws), step);
+            var refusal = Sdo(write, step);
             if (refusal == null)
             {
                 _logger?.LogInformation("Sage {Step} written", step);
