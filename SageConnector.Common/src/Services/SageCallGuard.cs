@@ -17,10 +17,10 @@ public static class SageCallGuard
     /// <summary>Allowance for a probe, which re-creates the engine over its own connection.</summary>
     public static readonly TimeSpan ProbeHangAfter = TimeSpan.FromSeconds(60);
 
-    /// <summary>Allowance for the engine's own login + probe inside <c>Sage50Lib.Engine.CreateEngine</c>.</summary>
+    /// <summary>Allowance for the engine's own login, a new workspace connecting to the company.</summary>
     public static readonly TimeSpan LoginHangAfter = TimeSpan.FromMinutes(5);
 
-    /// <summary>Allowance for <c>Session.CreateEngine()</c> and <c>ApiEngines.Create()</c>.</summary>
+    /// <summary>Allowance for creating the SDO engine from its ProgID.</summary>
     public static readonly TimeSpan EngineCreateTimeout = TimeSpan.FromSeconds(60);
 
     /// <summary>
