@@ -138,7 +138,7 @@ public class SdoFieldMap
 
     /// <summary>
     /// Generate a field map from discovered DIR data and write it to file.
-    /// Called by the bridge on first run when no field map exists for the detected version.
+    /// Called by the service on first run when no field map exists for the detected version.
     /// </summary>
     /// <param name="fieldMap">Dictionary of object type to field names from DIR traversal.</param>
     /// <param name="version">Sage major version number.</param>
@@ -213,7 +213,7 @@ public class SdoFieldMap
 
     /// <summary>
     /// Auto-generate field map for the current Sage version by traversing the DIR.
-    /// Called at bridge startup when no field map exists.
+    /// Called at service startup when no field map exists.
     /// Uses the existing DIR-based discovery from SageSdoService.DumpFieldMap().
     /// Also diffs against previous version maps to detect schema drift across Sage upgrades.
     /// </summary>
