@@ -244,7 +244,7 @@ public partial class SageSdoService
             return ReadReference(table, select, map);
         return ReadReference($"{table} since {modifiedSince:yyyy-MM-dd HH:mm:ss}",
             $"{select} WHERE RECORD_MODIFY_DATE >= ?", map,
-            modifiedSince.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+            modifiedSince.Value.ToString(StampFormat, CultureInfo.InvariantCulture));
     }
 
     /// <summary>
