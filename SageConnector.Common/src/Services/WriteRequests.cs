@@ -4,13 +4,11 @@ using SageConnector.Common.Models;
 namespace SageConnector.Common.Services;
 
 /// <summary>
-/// Base for cloud→Sage write commands (Phase 3). Every write carries a
+/// Base for cloud→Sage write commands. Every write carries a
 /// request_id — the Sage side dedupes on it so a cloud re-send (network blip,
 /// reconciliation) is safe: same request_id → cached response, Sage not
-/// touched. Property names match SageConnector-Desktop-V2's
-/// Models.WriteModels.cs wire format (snake_case), so the portal and Desktop
-/// emit/accept one contract; "connector_id" is ignored on receipt (the Sage
-/// side stamps its own ConnectorId).
+/// touched. Property names are snake_case on the wire; "connector_id" is
+/// ignored on receipt (the Sage side stamps its own ConnectorId).
 /// </summary>
 public abstract class WriteRequest
 {
@@ -22,7 +20,7 @@ public abstract class WriteRequest
 }
 
 /// <summary>
-/// Report open-purchase / open-sales period closure status (§5.5). Read-only
+/// Report open-purchase / open-sales period closure status. Read-only
 /// against Sage — uses the TimePeriod business entity with the same
 /// AddQueryFilter pattern Sage's own period-validation spec uses, so it
 /// inherits Sage's open-period semantics without guessing raw-field meaning.
@@ -31,8 +29,7 @@ public abstract class WriteRequest
 /// </summary>
 public class LedgerStateRequest : WriteRequest { }
 
-// ---- Phase 3 write commands (§5.2-§5.4) ------------------------------------
-// Wire contract: SageConnector-Desktop-V2's shared WriteModels.
+// ---- Write commands ---------------------------------------------------------
 // ClosedTo is "YYYY-MM" (last open period) or null. orderType / invoice
 // direction ride on GenerateReferences/Invoice server-side context.
 
@@ -88,7 +85,7 @@ public class StockCodeCheckRequest
     public string Code { get; set; } = "";
 }
 
-// ---- Phase 3b inventory maintenance (§5.11.1) ------------------------------
+// ---- Inventory maintenance --------------------------------------------------
 // Card fields only (name / barcode / default UoM / buy & pack ratios) — opt-in
 // via WriteBackActions inventory.update / inventory.create (default off).
 // Quantities & on-hand stock are owned by Sage's transaction lines and must
