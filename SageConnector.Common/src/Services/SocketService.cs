@@ -460,12 +460,12 @@ public class SocketService : IDisposable
                 if (request == null)
                 {
                     // The row id is the only thing that can be reported back.
-                    int pushIdOnly = TryReadId(response, "request_id");
-                    _logger?.LogWarning("nominal_write could not be read (request={RequestId})", pushIdOnly);
+                    int id = TryReadId(response, "request_id");
+                    _logger?.LogWarning("nominal_write could not be read (request={RequestId})", id);
                     // Same rule as post_journal, with the id read from request_id instead of
                     // push_id.
-                    if (pushIdOnly > 0)
-                        _ = SendNominalWriteResultAsync(pushIdOnly, false,
+                    if (id > 0)
+                        _ = SendNominalWriteResultAsync(id, false,
                             "The connector could not read the nominal code request.");
                     return;
                 }
@@ -585,10 +585,10 @@ public class SocketService : IDisposable
                 if (request == null)
                 {
                     // The row id is the only thing that can be reported back.
-                    int pushIdOnly = TryReadId(response, "request_id");
-                    _logger?.LogWarning("post_bank could not be read (request={RequestId})", pushIdOnly);
-                    if (pushIdOnly > 0)
-                        _ = SendBankPostResultAsync(pushIdOnly, false, null,
+                    int id = TryReadId(response, "request_id");
+                    _logger?.LogWarning("post_bank could not be read (request={RequestId})", id);
+                    if (id > 0)
+                        _ = SendBankPostResultAsync(id, false, null,
                             "The connector could not read the bank entry request.");
                     return;
                 }
@@ -1513,10 +1513,10 @@ public class SocketService : IDisposable
             // A frame may hold its payload as the first element of an array. An empty array, or an
             // object, is read as it stands.
             Newtonsoft.Json.Linq.JToken? target = root is Newtonsoft.Json.Linq.JArray arr && arr.Count > 0 ? arr[0] : root;
-            var push = target?[key];
+            var value = target?[key];
             // The value is read through its string form. "request_id": 42 and "request_id": "42"
             // both give 42. A value of 4.5, "abc", null or a missing key gives 0.
-            return push != null && int.TryParse(push.ToString(), out int id) ? id : 0;
+            return value != null && int.TryParse(value.ToString(), out int id) ? id : 0;
         }
         catch (Exception ex)
         {
