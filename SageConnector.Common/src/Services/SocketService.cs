@@ -313,11 +313,10 @@ public class SocketService : IDisposable
                         return;
                     }
 
-                    var sentinelRaw = intervalChanged ? seconds : (int?)null;
                     // The interval event is raised before the schedule event. When one frame
                     // carries both, subscribers see them in this order.
                     if (intervalChanged)
-                        SiteSentinelIntervalReceived?.Invoke(this, sentinelRaw);
+                        SiteSentinelIntervalReceived?.Invoke(this, seconds);
 
                     if (settings != null)
                         ConnectorSettingsReceived?.Invoke(this, settings);
@@ -1876,7 +1875,7 @@ public class SocketService : IDisposable
                 onFallbackUser = _status.IsSageConnected && _status.SageOnFallbackUser,
                 selfHeals = _status.SageSelfHeals,
                 selfHealFailed = !_status.IsSageConnected && _status.SageSelfHealFailed,
-                selfHealNote = this._status.IsSageConnected ? null : _status.SageSelfHealNote,
+                selfHealNote = _status.IsSageConnected ? null : _status.SageSelfHealNote,
                 // Restarts the SDO session took in the last hour.
                 sdoRestartsLastHour = _status.SdoSessionRestartsLastHour,
                 successCount = _status.SyncSuccessCount,
@@ -1918,7 +1917,7 @@ public class SocketService : IDisposable
         // "<version>|ok|<offer>". A change in any one of the three no longer matches
         // _registeredKey, so a fresh connector_register goes out. With no offer the key simply
         // ends in "|".
-        string key = $"{ConnectorVersion.Current}|{sage}|{feedOffers}" + "";
+        string key = $"{ConnectorVersion.Current}|{sage}|{feedOffers}";
         // Same key as the last successful registration on this connection, so there is nothing new
         // to send.
         if (key == _registeredKey) return;
@@ -2053,8 +2052,7 @@ public class SocketService : IDisposable
     {
         try
         {
-            var jsonElement = response.GetValue<JsonElement>();
-            var json = jsonElement.GetRawText();
+            var json = response.GetValue<JsonElement>().GetRawText();
             // Logs at most the first 500 characters, with "..." marking the cut.
             _logger?.LogInformation("Raw {Type} JSON: {Json}", requestType, json?.Length > 500 ? json.Substring(0, 500) + "..." : json);
 
