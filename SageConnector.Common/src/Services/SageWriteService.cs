@@ -1029,8 +1029,8 @@ public class SageWriteService : IDisposable
         var orderNumberRaw = payload.Value<string>("order_number") ?? payload.Value<string>("sage_order_number") ?? "";
         // Non-digits are stripped before parsing, so "SO-00123" gives 123. No digits, zero, or a
         // number too large for int fails the item.
-        var trimmed = new string(orderNumberRaw.Where(char.IsDigit).ToArray());
-        if (string.IsNullOrEmpty(orderNumberRaw) || !int.TryParse(trimmed, out var orderNumber) || orderNumber <= 0)
+        var digits = new string(orderNumberRaw.Where(char.IsDigit).ToArray());
+        if (string.IsNullOrEmpty(orderNumberRaw) || !int.TryParse(digits, out var orderNumber) || orderNumber <= 0)
             return (false, $"sales_order_post requires a numeric order_number (got '{orderNumberRaw}')", null);
 
         if (_sageService is not SageSdoService sdo)
@@ -1247,11 +1247,11 @@ public class SageWriteService : IDisposable
             return (false, "Credit allocation needs the SDO connection", null);
 
         var accountRef = payload.Value<string>("account_ref") ?? "";
-        var receiptNo = payload.Value<string>("credit_note_number") ?? "";
+        var creditNoteNumber = payload.Value<string>("credit_note_number") ?? "";
         var invoiceNumber = payload.Value<string>("invoice_number") ?? "";
 
         // Missing fields are passed as empty strings.
-        var result = sdo.AllocateCreditToInvoice(accountRef, receiptNo, invoiceNumber, null, true);
+        var result = sdo.AllocateCreditToInvoice(accountRef, creditNoteNumber, invoiceNumber, null, true);
         // Keep the allocation report as the post verification for this item.
         sdo.SetPostVerification(result.Report);
 
@@ -1261,7 +1261,7 @@ public class SageWriteService : IDisposable
         {
             case "not_posted":
                 // WaitPrefix makes ProcessItemAsync park the item instead of failing it.
-                return (false, WaitPrefix + $"Credit note {receiptNo} is not posted in Sage yet — it is allocated to invoice {invoiceNumber} once the office posts it.", null);
+                return (false, WaitPrefix + $"Credit note {creditNoteNumber} is not posted in Sage yet — it is allocated to invoice {invoiceNumber} once the office posts it.", null);
             case "failed":
                 return (false, result.Report, null);
             // Example sage_ref: "applied|12.50|0.00". The amounts use the current culture's
@@ -1463,7 +1463,7 @@ public class SageWriteService : IDisposable
 
             // The gate is taken before the connection opens. Because it is declared first, it is
             // released only after the command and connection are disposed.
-            using var _odbcGate = OdbcGate.Enter();
+            using var gate = OdbcGate.Enter();
             using var conn = new System.Data.Odbc.OdbcConnection(connStr);
             conn.Open();
             // The table and column come only from the fixed mapping above, and the key value is
