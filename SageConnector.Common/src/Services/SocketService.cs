@@ -313,11 +313,10 @@ public class SocketService : IDisposable
                         return;
                     }
 
-                    var sentinelRaw = intervalChanged ? seconds : (int?)null;
                     // The interval event is raised before the schedule event. When one frame
                     // carries both, subscribers see them in this order.
                     if (intervalChanged)
-                        SiteSentinelIntervalReceived?.Invoke(this, sentinelRaw);
+                        SiteSentinelIntervalReceived?.Invoke(this, seconds);
 
                     if (settings != null)
                         ConnectorSettingsReceived?.Invoke(this, settings);
@@ -460,12 +459,12 @@ public class SocketService : IDisposable
                 if (request == null)
                 {
                     // The row id is the only thing that can be reported back.
-                    int pushIdOnly = TryReadId(response, "request_id");
-                    _logger?.LogWarning("nominal_write could not be read (request={RequestId})", pushIdOnly);
+                    int id = TryReadId(response, "request_id");
+                    _logger?.LogWarning("nominal_write could not be read (request={RequestId})", id);
                     // Same rule as post_journal, with the id read from request_id instead of
                     // push_id.
-                    if (pushIdOnly > 0)
-                        _ = SendNominalWriteResultAsync(pushIdOnly, false,
+                    if (id > 0)
+                        _ = SendNominalWriteResultAsync(id, false,
                             "The connector could not read the nominal code request.");
                     return;
                 }
@@ -585,10 +584,10 @@ public class SocketService : IDisposable
                 if (request == null)
                 {
                     // The row id is the only thing that can be reported back.
-                    int pushIdOnly = TryReadId(response, "request_id");
-                    _logger?.LogWarning("post_bank could not be read (request={RequestId})", pushIdOnly);
-                    if (pushIdOnly > 0)
-                        _ = SendBankPostResultAsync(pushIdOnly, false, null,
+                    int id = TryReadId(response, "request_id");
+                    _logger?.LogWarning("post_bank could not be read (request={RequestId})", id);
+                    if (id > 0)
+                        _ = SendBankPostResultAsync(id, false, null,
                             "The connector could not read the bank entry request.");
                     return;
                 }
@@ -1513,10 +1512,10 @@ public class SocketService : IDisposable
             // A frame may hold its payload as the first element of an array. An empty array, or an
             // object, is read as it stands.
             Newtonsoft.Json.Linq.JToken? target = root is Newtonsoft.Json.Linq.JArray arr && arr.Count > 0 ? arr[0] : root;
-            var push = target?[key];
+            var value = target?[key];
             // The value is read through its string form. "request_id": 42 and "request_id": "42"
             // both give 42. A value of 4.5, "abc", null or a missing key gives 0.
-            return push != null && int.TryParse(push.ToString(), out int id) ? id : 0;
+            return value != null && int.TryParse(value.ToString(), out int id) ? id : 0;
         }
         catch (Exception ex)
         {
@@ -1876,7 +1875,7 @@ public class SocketService : IDisposable
                 onFallbackUser = _status.IsSageConnected && _status.SageOnFallbackUser,
                 selfHeals = _status.SageSelfHeals,
                 selfHealFailed = !_status.IsSageConnected && _status.SageSelfHealFailed,
-                selfHealNote = this._status.IsSageConnected ? null : _status.SageSelfHealNote,
+                selfHealNote = _status.IsSageConnected ? null : _status.SageSelfHealNote,
                 // Restarts the SDO session took in the last hour.
                 sdoRestartsLastHour = _status.SdoSessionRestartsLastHour,
                 successCount = _status.SyncSuccessCount,
@@ -1918,7 +1917,7 @@ public class SocketService : IDisposable
         // "<version>|ok|<offer>". A change in any one of the three no longer matches
         // _registeredKey, so a fresh connector_register goes out. With no offer the key simply
         // ends in "|".
-        string key = $"{ConnectorVersion.Current}|{sage}|{feedOffers}" + "";
+        string key = $"{ConnectorVersion.Current}|{sage}|{feedOffers}";
         // Same key as the last successful registration on this connection, so there is nothing new
         // to send.
         if (key == _registeredKey) return;
@@ -2053,8 +2052,7 @@ public class SocketService : IDisposable
     {
         try
         {
-            var jsonElement = response.GetValue<JsonElement>();
-            var json = jsonElement.GetRawText();
+            var json = response.GetValue<JsonElement>().GetRawText();
             // Logs at most the first 500 characters, with "..." marking the cut.
             _logger?.LogInformation("Raw {Type} JSON: {Json}", requestType, json?.Length > 500 ? json.Substring(0, 500) + "..." : json);
 
