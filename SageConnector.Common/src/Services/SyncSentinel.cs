@@ -290,14 +290,14 @@ public class SyncSentinel
 
         if (includeModify)
         {
-            var varcharCol = reader.GetOrdinal("max_modify");
+            var modifyOrd = reader.GetOrdinal("max_modify");
             var bounded = false;
             try
             {
                 // A null MAX, as from an empty table or an all-null column, leaves MaxModifyDate
                 // null.
-                if (!reader.IsDBNull(varcharCol))
-                    snapshot.MaxModifyDate = Convert.ToDateTime(reader.GetValue(varcharCol));
+                if (!reader.IsDBNull(modifyOrd))
+                    snapshot.MaxModifyDate = Convert.ToDateTime(reader.GetValue(modifyOrd));
             }
             catch
             {
@@ -331,12 +331,12 @@ public class SyncSentinel
                     + (target.Where != null ? $" AND ({target.Where})" : "");
         try
         {
-            using var cmd2 = connection.CreateCommand();
-            cmd2.CommandText = $"SELECT MAX({col}) AS max_modify FROM {target.TableName} WHERE {bounded}";
-            cmd2.CommandTimeout = 10;
-            using var r2 = cmd2.ExecuteReader();
-            if (r2.Read() && !r2.IsDBNull(0))
-                return Convert.ToDateTime(r2.GetValue(0));
+            using var cmd = connection.CreateCommand();
+            cmd.CommandText = $"SELECT MAX({col}) AS max_modify FROM {target.TableName} WHERE {bounded}";
+            cmd.CommandTimeout = 10;
+            using var reader = cmd.ExecuteReader();
+            if (reader.Read() && !reader.IsDBNull(0))
+                return Convert.ToDateTime(reader.GetValue(0));
             return null; // The whole column is bad — never fall through to the unbounded MAX
         }
         catch (Exception ex) // The driver can reject an unparseable value inside MAX()
