@@ -229,20 +229,20 @@ public sealed class MachineUptime
     /// <summary>One line for the log: what has been learned, or that nothing has yet.</summary>
     public string Describe(DateTime nowUtc)
     {
-        (TimeSpan? listedHours, TimeSpan? switchedOffHours) = Learn();
-        if (listedHours.HasValue && switchedOffHours.HasValue)
+        (TimeSpan? switchOn, TimeSpan? switchOff) = Learn();
+        if (switchOn.HasValue && switchOff.HasValue)
         {
-            return "usually on from ~" + Hm(listedHours.Value) + " to ~" + Hm(switchedOffHours.Value);
+            return "usually on from ~" + Hm(switchOn.Value) + " to ~" + Hm(switchOff.Value);
         }
 
-        if (listedHours.HasValue)
+        if (switchOn.HasValue)
         {
-            return "usually on from ~" + Hm(listedHours.Value);
+            return "usually on from ~" + Hm(switchOn.Value);
         }
 
-        if (switchedOffHours.HasValue)
+        if (switchOff.HasValue)
         {
-            return "usually off from ~" + Hm(switchedOffHours.Value);
+            return "usually off from ~" + Hm(switchOff.Value);
         }
 
         // If no switch-off has been learned but the history spans at least MinEventsToLearn days,
