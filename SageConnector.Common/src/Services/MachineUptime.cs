@@ -222,7 +222,7 @@ public sealed class MachineUptime
         double value = n % 2 == 1 ? minutes[n / 2] : (minutes[(n / 2) - 1] + minutes[n / 2]) / 2.0;
         // Rounds to whole minutes and wraps back into 0..1439, undoing the shifts above. For
         // example, 1470 becomes 30 (00:30) and -300 becomes 1140 (19:00).
-        value = ((double)Math.Round(value) % 1440.0 + 1440.0) % 1440.0;
+        value = (Math.Round(value) % 1440.0 + 1440.0) % 1440.0;
         return TimeSpan.FromMinutes(value);
     }
 
