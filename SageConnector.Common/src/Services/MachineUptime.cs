@@ -363,7 +363,7 @@ public sealed class MachineUptime
                 }
             }
 
-            return new ReconDecision(ReconTiming.OwedWaiting, owedBecause + "; waiting for " + (switchOff.HasValue ? "the 30 min before the usual switch-off (~" + Hm(switchOff.Value) + ") or the window" : "the window (no usual switch-off learned yet)"));
+            return new ReconDecision(ReconTiming.OwedWaiting, owedBecause + "; waiting for " + (switchOff.HasValue ? $"the {EdgeLength.TotalMinutes:0} min before the usual switch-off (~" + Hm(switchOff.Value) + ") or the window" : "the window (no usual switch-off learned yet)"));
         }
     }
 
