@@ -34,7 +34,7 @@ public static class SupervisorExitPolicy
         // A hung intent is checked first, so it overrides exit code 75 and a fresh-process kill.
         if (intent?.Hung == true)
             return SupervisorExitAction.EndSdoHostAndRestartAll;
-        if (killedForFreshProcess || exitCode == 75)
+        if (killedForFreshProcess || exitCode == ExitIntent.FreshProcessExitCode)
             return SupervisorExitAction.RestartAtOnce;                 // fresh-process exit 75
         // Every other exit goes here, including exit code 0 and an unknown (null) exit code.
         return SupervisorExitAction.CrashBackoff;
