@@ -1,10 +1,5 @@
 namespace SageConnector.Common.Services;
 
-/// <summary>
-/// Worker-exit decision and cleanup rate limit for the service supervisor. Every method here is
-/// deterministic given its inputs — the caller supplies the clock (<c>nowUtc</c>) and the process
-/// facts, and performs the actual kill.
-/// </summary>
 /// <summary>What the supervisor does after a worker child exits.</summary>
 public enum SupervisorExitAction
 {
@@ -16,6 +11,11 @@ public enum SupervisorExitAction
     EndSdoHostAndRestartAll
 }
 
+/// <summary>
+/// Worker-exit decision and cleanup rate limit for the service supervisor. Every method here is
+/// deterministic given its inputs — the caller supplies the clock (<c>nowUtc</c>) and the process
+/// facts, and performs the actual kill.
+/// </summary>
 public static class SupervisorExitPolicy
 {
     /// <summary>
