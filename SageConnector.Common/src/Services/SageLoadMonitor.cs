@@ -193,9 +193,9 @@ public sealed class SageLoadMonitor {
             bool slow = IsSlow(ms, baseline);
             if (callType == Probe) BucketLocked(now).Probes.Add(ms); // recorded whether or not it triggers
             if (!slow) {
-                if (!_quiet.TryGetValue(callType, out var qlst)) _quiet[callType] = qlst = new();
-                qlst.Add((now, ms));
-                PruneLocked(qlst, now);
+                if (!_quiet.TryGetValue(callType, out var samples)) _quiet[callType] = samples = new();
+                samples.Add((now, ms));
+                PruneLocked(samples, now);
             }
             // Other call types stop here. They feed their own baseline but never touch the streak
             // or start a backoff.
@@ -347,9 +347,9 @@ public sealed class SageLoadMonitor {
             // Hours before the current one are complete. The keys are materialised first because
             // the loop removes from _hours.
             var done = _hours.Keys.Where(h => h < current).ToList();
-            var out_ = new List<HourSample>(done.Count);
-            foreach (var h in done) { out_.Add(ToSample(h, _hours[h])); _hours.Remove(h); }
-            return out_;
+            var samples = new List<HourSample>(done.Count);
+            foreach (var h in done) { samples.Add(ToSample(h, _hours[h])); _hours.Remove(h); }
+            return samples;
         }
     }
 
