@@ -26,13 +26,13 @@ public static class DraftReference
                 "characters and contain no brackets.", nameof(reference));
 
         var tag = " [" + reference + "]";
-        var room = (details ?? "").Trim();
+        var text = (details ?? "").Trim();
         // Free text gets whatever the tag leaves of 60. A 10-char reference makes a 13-char tag,
         // leaving 47; a 30-char one leaves 27, so max never goes negative.
         var max = 60 - tag.Length;
-        if (room.Length > max)
-            room = room.Substring(0, max).TrimEnd();
-        return room + tag;
+        if (text.Length > max)
+            text = text.Substring(0, max).TrimEnd();
+        return text + tag;
     }
 
     /// <summary>True when a details string carries the reference tag.</summary>
