@@ -321,9 +321,8 @@ public class PrinterService {
             return (true, "Command sent successfully");
         }
         catch (OperationCanceledException) {
-            var msg = $"Connection timed out ({_config.PrinterIp}:{_config.PrinterPort})";
             _logger?.LogWarning("Raw command send timed out");
-            return (false, msg);
+            return (false, $"Connection timed out ({_config.PrinterIp}:{_config.PrinterPort})");
         }
         catch (Exception ex) {
             _logger?.LogError(ex, "Raw command send failed");
