@@ -222,27 +222,27 @@ public sealed class MachineUptime
         double value = n % 2 == 1 ? minutes[n / 2] : (minutes[(n / 2) - 1] + minutes[n / 2]) / 2.0;
         // Rounds to whole minutes and wraps back into 0..1439, undoing the shifts above. For
         // example, 1470 becomes 30 (00:30) and -300 becomes 1140 (19:00).
-        value = ((double)Math.Round(value) % 1440.0 + 1440.0) % 1440.0;
+        value = (Math.Round(value) % 1440.0 + 1440.0) % 1440.0;
         return TimeSpan.FromMinutes(value);
     }
 
     /// <summary>One line for the log: what has been learned, or that nothing has yet.</summary>
     public string Describe(DateTime nowUtc)
     {
-        (TimeSpan? listedHours, TimeSpan? switchedOffHours) = Learn();
-        if (listedHours.HasValue && switchedOffHours.HasValue)
+        (TimeSpan? switchOn, TimeSpan? switchOff) = Learn();
+        if (switchOn.HasValue && switchOff.HasValue)
         {
-            return "usually on from ~" + Hm(listedHours.Value) + " to ~" + Hm(switchedOffHours.Value);
+            return "usually on from ~" + Hm(switchOn.Value) + " to ~" + Hm(switchOff.Value);
         }
 
-        if (listedHours.HasValue)
+        if (switchOn.HasValue)
         {
-            return "usually on from ~" + Hm(listedHours.Value);
+            return "usually on from ~" + Hm(switchOn.Value);
         }
 
-        if (switchedOffHours.HasValue)
+        if (switchOff.HasValue)
         {
-            return "usually off from ~" + Hm(switchedOffHours.Value);
+            return "usually off from ~" + Hm(switchOff.Value);
         }
 
         // If no switch-off has been learned but the history spans at least MinEventsToLearn days,
@@ -363,7 +363,7 @@ public sealed class MachineUptime
                 }
             }
 
-            return new ReconDecision(ReconTiming.OwedWaiting, owedBecause + "; waiting for " + (switchOff.HasValue ? "the 30 min before the usual switch-off (~" + Hm(switchOff.Value) + ") or the window" : "the window (no usual switch-off learned yet)"));
+            return new ReconDecision(ReconTiming.OwedWaiting, owedBecause + "; waiting for " + (switchOff.HasValue ? $"the {EdgeLength.TotalMinutes:0} min before the usual switch-off (~" + Hm(switchOff.Value) + ") or the window" : "the window (no usual switch-off learned yet)"));
         }
     }
 

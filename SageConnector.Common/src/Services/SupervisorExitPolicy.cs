@@ -1,10 +1,5 @@
 namespace SageConnector.Common.Services;
 
-/// <summary>
-/// Worker-exit decision and cleanup rate limit for the service supervisor. Every method here is
-/// deterministic given its inputs — the caller supplies the clock (<c>nowUtc</c>) and the process
-/// facts, and performs the actual kill.
-/// </summary>
 /// <summary>What the supervisor does after a worker child exits.</summary>
 public enum SupervisorExitAction
 {
@@ -16,6 +11,11 @@ public enum SupervisorExitAction
     EndSdoHostAndRestartAll
 }
 
+/// <summary>
+/// Worker-exit decision and cleanup rate limit for the service supervisor. Every method here is
+/// deterministic given its inputs — the caller supplies the clock (<c>nowUtc</c>) and the process
+/// facts, and performs the actual kill.
+/// </summary>
 public static class SupervisorExitPolicy
 {
     /// <summary>
@@ -34,7 +34,7 @@ public static class SupervisorExitPolicy
         // A hung intent is checked first, so it overrides exit code 75 and a fresh-process kill.
         if (intent?.Hung == true)
             return SupervisorExitAction.EndSdoHostAndRestartAll;
-        if (killedForFreshProcess || exitCode == 75)
+        if (killedForFreshProcess || exitCode == ExitIntent.FreshProcessExitCode)
             return SupervisorExitAction.RestartAtOnce;                 // fresh-process exit 75
         // Every other exit goes here, including exit code 0 and an unknown (null) exit code.
         return SupervisorExitAction.CrashBackoff;
