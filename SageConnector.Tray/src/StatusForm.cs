@@ -36,9 +36,7 @@ public class StatusForm : Form
         _refreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
         // The WinForms timer ticks on the UI thread, so labels can be set directly. Each tick
         // reloads from the store rather than reusing the constructor snapshot.
-        _refreshTimer.Tick += (s, e) => {
-    var updatedStatus = ConnectionStatus.Load(); UpdateDisplay(updatedStatus);
-};
+        _refreshTimer.Tick += (s, e) => UpdateDisplay(ConnectionStatus.Load());
         _refreshTimer.Start();
     }
 
@@ -121,8 +119,7 @@ public class StatusForm : Form
             Location = new Point(Width - 190 - padding, y),
             Size = new Size(80, 30),
         };
-        btnRefresh.Click += (s, e) => { var latestStatus = ConnectionStatus.Load();
-    UpdateDisplay(latestStatus); };
+        btnRefresh.Click += (s, e) => UpdateDisplay(ConnectionStatus.Load());
         Controls.Add(btnRefresh);
     }
 
