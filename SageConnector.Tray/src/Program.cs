@@ -392,7 +392,7 @@ static class Program
                     // Each attempt adds a new workspace with a distinct name: Test1, Test2, and so
                     // on.
                     workspace = workspaces.Add($"Test{attempt + 1}");
-                    workspace.Connect(pathToTry!, username!, password!, "");
+                    workspace.Connect(pathToTry, username, password, "");
                     connected = true;
                     workingPath = pathToTry;
                     Console.WriteLine($"  SUCCESS!");
