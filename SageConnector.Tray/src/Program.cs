@@ -225,8 +225,7 @@ static class Program
             var progId = $"SDOEngine.{v}";
             try
             {
-                // With throwOnError false, an unregistered ProgID returns null instead of
-                // throwing.
+                // An unregistered ProgID returns null instead of throwing.
                 var testType = SageConnector.Common.Services.SageSdoService.EngineTypeFromProgId(progId);
                 if (testType != null)
                 {
