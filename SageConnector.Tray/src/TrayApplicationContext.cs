@@ -51,7 +51,7 @@ public class TrayApplicationContext : ApplicationContext
         if (NeedsSetupWizard())
         {
             // Delay showing wizard until message loop is running
-            BeginInvoke(new Action(() => { ShowSetupWizard(); }));
+            BeginInvoke(ShowSetupWizard);
         }
 
         // Loads status immediately so the tooltip does not read "Loading..." until the first
