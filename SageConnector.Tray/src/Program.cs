@@ -225,8 +225,7 @@ static class Program
             var progId = $"SDOEngine.{v}";
             try
             {
-                // With throwOnError false, an unregistered ProgID returns null instead of
-                // throwing.
+                // An unregistered ProgID returns null instead of throwing.
                 var testType = SageConnector.Common.Services.SageSdoService.EngineTypeFromProgId(progId);
                 if (testType != null)
                 {
@@ -392,7 +391,7 @@ static class Program
                     // Each attempt adds a new workspace with a distinct name: Test1, Test2, and so
                     // on.
                     workspace = workspaces.Add($"Test{attempt + 1}");
-                    workspace.Connect(pathToTry!, username!, password!, "");
+                    workspace.Connect(pathToTry, username, password, "");
                     connected = true;
                     workingPath = pathToTry;
                     Console.WriteLine($"  SUCCESS!");
