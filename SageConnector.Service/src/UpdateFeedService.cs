@@ -126,8 +126,8 @@ public sealed class UpdateFeedService : BackgroundService
 
         // Cache-bust: a stale manifest is exactly the failure to avoid.
         var bust = DateTime.UtcNow.Ticks;
-        var manifestBytes = await _http.GetByteArrayAsync($"{FeedUrl}{"sageconnector.json"}?t={bust}", ct);
-        var signature = await _http.GetStringAsync($"{FeedUrl}{"sageconnector.json.sig"}?t={bust}", ct);
+        var manifestBytes = await _http.GetByteArrayAsync($"{FeedUrl}{ReleaseFeed.ManifestName}?t={bust}", ct);
+        var signature = await _http.GetStringAsync($"{FeedUrl}{ReleaseFeed.SignatureName}?t={bust}", ct);
 
         // The key is compiled into this binary, so pointing UpdateFeedUrl at another feed does not
         // change which signer is accepted.
