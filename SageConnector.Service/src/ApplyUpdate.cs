@@ -416,7 +416,7 @@ public static class ApplyUpdate
                 return (false, false, $"{version} stopped by itself after starting");
 
             var parts = new List<string>();
-            int froms = 0, slogins = 0, seIU = 0;
+            int connected = 0, loggedIn = 0, refused = 0;
 
             foreach (var path in job.StatusFiles)
             {
@@ -442,10 +442,10 @@ public static class ApplyUpdate
                     continue;
                 }
 
-                froms++;
+                connected++;
                 if (status.IsSageConnected)
                 {
-                    slogins++;
+                    loggedIn++;
                     parts.Add(company + ": connected, logged in to Sage");
                     continue;
                 }
@@ -454,7 +454,7 @@ public static class ApplyUpdate
                 // outside cause, not a failure of this release.
                 if (status.SageErrorKind is "exclusive_mode" or "login_in_use")
                 {
-                    seIU++;
+                    refused++;
                     parts.Add(company + ": connected; Sage refuses the login (" + status.SageErrorKind +
                               ") - an outside cause, not this release");
                 }
@@ -470,17 +470,17 @@ public static class ApplyUpdate
             // outside cause counts as "warnings" so the update is not torn up
             // over a condition this release did not cause.
             var total = job.StatusFiles.Count;
-            // An empty StatusFiles list never turns green here; with froms at 0 it fails at the
+            // An empty StatusFiles list never turns green here; with connected at 0 it fails at the
             // deadline. Example: 3 companies, 2 logged in and 1 refused with "exclusive_mode"
             // gives healthy with warnings.
-            if (total > 0 && slogins + seIU == total)
-                return (true, seIU > 0, last);
+            if (total > 0 && loggedIn + refused == total)
+                return (true, refused > 0, last);
 
             // At the deadline, one company that reached its app is enough. With 3 companies, one
             // connected but not logged in and two not reporting yet, the update still counts as
             // applied with warnings. With none connected it is rolled back.
             if (DateTime.UtcNow >= deadline)
-                return froms > 0
+                return connected > 0
                     ? (true, withWarnings: true, last)
                     : (false, false, $"no company reached its app within {HealthLimit.TotalMinutes:0} min ({last})");
 
