@@ -547,9 +547,9 @@ internal class Program {
                 using var svc = new SageSdoService(conf, lf.CreateLogger<SageSdoService>());
                 if (!svc.Connect()) { Log.Error("Failed to connect to Sage: {Error}", svc.LastError); return; }
                 foreach (var n in nums) {
-                    if (int.TryParse(n, out int num)) {
-                        bool ok = svc.DeleteInvoiceByNumber(num);
-                        Console.WriteLine(ok ? $"Deleted invoice {num}" : $"FAILED to delete {num}: {svc.LastError}");
+                    if (int.TryParse(n, out int invoiceNo)) {
+                        bool ok = svc.DeleteInvoiceByNumber(invoiceNo);
+                        Console.WriteLine(ok ? $"Deleted invoice {invoiceNo}" : $"FAILED to delete {invoiceNo}: {svc.LastError}");
                     }
                 }
                 svc.Disconnect();
@@ -860,9 +860,9 @@ internal class Program {
             // stop.
             if (childMode) {
                 var lifetime = host.Services.GetRequiredService<Microsoft.Extensions.Hosting.IHostApplicationLifetime>();
-                Action touch = () => lifetime.StopApplication();
+                Action onStop = () => lifetime.StopApplication();
                 var stopLogger = host.Services.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()?.CreateLogger("ChildStopSignal");
-                childStopListen = ChildStopSignal.Listen(touch, stopLogger);
+                childStopListen = ChildStopSignal.Listen(onStop, stopLogger);
             }
             await host.RunAsync();
             // Keep the stop-signal handle alive for the whole run of the host.
