@@ -565,8 +565,7 @@ internal class Program {
                     return;
                 }
                 using var lf = LoggerFactory.Create(b => b.AddSerilog());
-                var ls = lf.CreateLogger<SageSdoService>();
-                using var svc = new SageSdoService(conf, ls);
+                using var svc = new SageSdoService(conf, lf.CreateLogger<SageSdoService>());
                 if (!svc.Connect()) {
                     Log.Error("Failed to connect to Sage: {Error}", svc.LastError);
                     return;
