@@ -93,8 +93,8 @@ public static class TlbDumper
                             // conversion failure leaves the value blank.
                             if (vd.varkind == System.Runtime.InteropServices.ComTypes.VARKIND.VAR_CONST && vd.desc.lpvarValue != IntPtr.Zero)
                             {
-                                var obj = System.Runtime.InteropServices.Marshal.GetObjectForNativeVariant(vd.desc.lpvarValue);
-                                if (obj != null) val = " = " + obj;
+                                var constValue = System.Runtime.InteropServices.Marshal.GetObjectForNativeVariant(vd.desc.lpvarValue);
+                                if (constValue != null) val = " = " + constValue;
                             }
                         }
                         catch { }
