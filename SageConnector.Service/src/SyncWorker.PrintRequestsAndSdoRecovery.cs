@@ -485,14 +485,14 @@ namespace SageConnector.Service
                     if (health.GaveUp)
                     {
                         // This is +1 because the retry is about to run.
-                        _logger.LogWarning("SDO: retry {N} of {Max} after giving up", health.RetriesAfterGiveUp + 1, 4);
+                        _logger.LogWarning("SDO: retry {N} of {Max} after giving up", health.RetriesAfterGiveUp + 1, SdoSessionHealth.MaxRetriesAfterGiveUp);
                     }
                     await RestartSdoSessionAsync(health, ct);
                     break;
                 case SdoSessionAction.GiveUp:
                     _logger.LogError(
                         "SDO: the Sage session was restarted {N} times in the last hour and still cannot create SDO objects. It will try at most {Max} more times, as the hour moves on, then stop. Check the Sage services on {Machine}.",
-                        health.RestartsInLastHour, 4, Environment.MachineName);
+                        health.RestartsInLastHour, SdoSessionHealth.MaxRetriesAfterGiveUp, Environment.MachineName);
                     break;
             }
 
@@ -507,7 +507,7 @@ namespace SageConnector.Service
         {
             _logger.LogError(
                 "SDO: stopped restarting the Sage session after {N} attempts ({Max} after giving up). It will not try again until Sage works or the Sage Connector service is restarted. Check the Sage 50 services on {Machine}.",
-                health.EpisodeRestarts, 4, Environment.MachineName);
+                health.EpisodeRestarts, SdoSessionHealth.MaxRetriesAfterGiveUp, Environment.MachineName);
         }
 
         private async Task TellOwedSdoAlertAsync(SdoSessionHealth health)
@@ -540,7 +540,7 @@ namespace SageConnector.Service
                     : $"{company}'s Sage connector can't open Sage: check the Sage 50 services on {machine}. "
                       + $"It restarted its Sage session {health.RestartsInLastHour} times in the last hour and Sage still would "
                       + "not create SDO objects, so nothing is reaching Sage or coming from it. It will try up to "
-                      + $"{4} more times, about every 20 minutes, then stop.";
+                      + $"{SdoSessionHealth.MaxRetriesAfterGiveUp} more times, about every 20 minutes, then stop.";
                 // MarkTold runs only after a successful send. An alert that failed to send stays
                 // owed and is tried again on the next pass.
                 if (await SendSdoSessionAsync(owed, message, health))
@@ -603,7 +603,7 @@ namespace SageConnector.Service
 
                 // The loop stops on a hang, on a successful login, or after two tries. Each try
                 // waits ReloginDelay first, which also spaces the first login from the drop.
-                for (var attempt = 1; hungStep == null && attempt <= 2 && !loggedIn; attempt++)
+                for (var attempt = 1; hungStep == null && attempt <= SdoSessionHealth.ReloginAttempts && !loggedIn; attempt++)
                 {
                     await Task.Delay(SdoSessionHealth.ReloginDelay, ct);
                     var login = await SageCallGuard.RunAsync<bool>(TryEstablishSageConnection,
@@ -619,7 +619,7 @@ namespace SageConnector.Service
                     if (!loggedIn)
                     {
                         _logger.LogWarning("SDO: logging in to Sage again failed (attempt {A}/{Max}): {Error}",
-                            attempt, 2, login.Error?.Message ?? _sageService.LastError);
+                            attempt, SdoSessionHealth.ReloginAttempts, login.Error?.Message ?? _sageService.LastError);
                     }
                 }
             }
@@ -696,14 +696,14 @@ namespace SageConnector.Service
             {
                 _logger.LogWarning(
                     "SDO: could not log in to Sage again after {Max} tries - restarting this company's process for a fresh Sage engine (exit code {Code}).",
-                    2, SelfRestartExitCode);
+                    SdoSessionHealth.ReloginAttempts, SelfRestartExitCode);
                 RequestFreshProcess("could not log in to Sage again after an SDO session restart", "fresh_process");
             }
             else
             {
                 _logger.LogWarning(
                     "SDO: could not log in to Sage again after {Max} tries, and there is no supervisor to restart this process - the main loop keeps trying the login.",
-                    2);
+                    SdoSessionHealth.ReloginAttempts);
             }
         }
 
@@ -762,7 +762,7 @@ namespace SageConnector.Service
                     _status.SdoSessionRestartsLastHour = health.RestartsInLastHour;
                     if (health.GaveUp)
                     {
-                        _logger.LogWarning("SDO: retry {N} of {Max} after giving up", health.RetriesAfterGiveUp, 4);
+                        _logger.LogWarning("SDO: retry {N} of {Max} after giving up", health.RetriesAfterGiveUp, SdoSessionHealth.MaxRetriesAfterGiveUp);
                     }
                     if (health.TakeDirty())
                     {
@@ -786,7 +786,7 @@ namespace SageConnector.Service
                 case SdoHangAction.GaveUp:
                     _logger.LogError(
                         "SDO: the Sage session was restarted {N} times in the last hour and a Sage call is hung again. It will try at most {Max} more times, as the hour moves on, then stop. Check the Sage services on {Machine}.",
-                        health.RestartsInLastHour, 4, Environment.MachineName);
+                        health.RestartsInLastHour, SdoSessionHealth.MaxRetriesAfterGiveUp, Environment.MachineName);
                     break;
                 case SdoHangAction.Stopped:
                     LogSdoStopped(health);

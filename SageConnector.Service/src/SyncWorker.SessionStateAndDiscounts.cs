@@ -121,7 +121,7 @@ public partial class SyncWorker : BackgroundService
                 {
                     _logger.LogWarning(
                         "SDO: carrying on an earlier process's session trouble: {N} restart(s) so far, given up {GaveUp}, retries after giving up {Retries}/{Max}, stopped {Stopped}",
-                        health.EpisodeRestarts, health.GaveUp, health.RetriesAfterGiveUp, 4, health.Stopped);
+                        health.EpisodeRestarts, health.GaveUp, health.RetriesAfterGiveUp, SdoSessionHealth.MaxRetriesAfterGiveUp, health.Stopped);
                 }
             }
             else if (saved != null && (saved.GaveUp || saved.EpisodeRestarts > 0))

@@ -121,7 +121,7 @@ public partial class SyncWorker : BackgroundService
                 case "transactions":
                     // A fetch scoped to the given nominal codes (normalised, at most 50). If none remain, the normal
                     // pass runs.
-                    var txAccountRefs = AccountRefList.Normalize(request.AccountRefs, 50);
+                    var txAccountRefs = AccountRefList.Normalize(request.AccountRefs, AccountRefList.MaxAccounts);
                     if (txAccountRefs.Count > 0) await SyncTransactionsForAccountsAsync(txAccountRefs, CancellationToken.None);
                     else await SyncTransactionsAsync(request.FullSync, CancellationToken.None);
                     break;

@@ -72,7 +72,7 @@ namespace SageConnector.Service
         private int _loginInUseStreak;
         private const int LoginInUseFastTries = 3;
 
-        public const int SelfRestartExitCode = 75;
+        public const int SelfRestartExitCode = ExitIntent.FreshProcessExitCode;
 
         private const int QueueCopiesKept = 20;
         private int _exitingForFreshProcess;
