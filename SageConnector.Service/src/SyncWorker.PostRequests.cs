@@ -17,7 +17,7 @@ namespace SageConnector.Service
             // check and the answer, so such a request is only logged.
             var requestId = request?.RequestId ?? 0;
             var ok = false;
-            var outcome = (PostInvoiceOutcome?)null;
+            PostInvoiceOutcome? outcome = null;
             string? error = null;
 
             try
@@ -216,7 +216,7 @@ namespace SageConnector.Service
         {
             var requestId = request?.RequestId ?? 0;
             var ok = false;
-            var outcome = (PostPurchaseOutcome?)null;
+            PostPurchaseOutcome? outcome = null;
             string? error = null;
 
             try
@@ -322,7 +322,7 @@ namespace SageConnector.Service
         {
             var requestId = request?.RequestId ?? 0;
             var ok = false;
-            var outcome = (PostReceiptOutcome?)null;
+            PostReceiptOutcome? outcome = null;
             string? error = null;
 
             try

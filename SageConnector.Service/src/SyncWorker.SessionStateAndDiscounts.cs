@@ -34,7 +34,7 @@ public partial class SyncWorker : BackgroundService
     /// This set is static and shared by every instance. Keys that differ only in case count as the
     /// same entry.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> _referenceSyncsInFlight =
+    private static readonly HashSet<string> _referenceSyncsInFlight =
         new(StringComparer.OrdinalIgnoreCase);
 
     private static readonly TimeSpan VatAuditOverlap = TimeSpan.FromHours(2);
