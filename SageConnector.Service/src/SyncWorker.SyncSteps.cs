@@ -94,11 +94,11 @@ public partial class SyncWorker : BackgroundService
             _logger.LogInformation("Syncing {Type}", syncType);
             // A DTA read does not distinguish an empty register from one SDK call failing: both
             // come back empty. The failure count tells them apart.
-            var difficultiesBefore = _sageService.ReferenceReadFailures;
+            var readFailuresBefore = _sageService.ReferenceReadFailures;
             var data = getter();
             // Compared against the count taken just before the getter, so a failure counted during
             // this read is told apart from an empty register.
-            if (_sageService.ReferenceReadFailures != difficultiesBefore)
+            if (_sageService.ReferenceReadFailures != readFailuresBefore)
             {
                 var why = _sageService.LastError ?? "read failed";
                 _logger.LogError("{Type} read FAILED — {Why}", syncType, why);

@@ -50,11 +50,11 @@ public partial class SyncWorker : BackgroundService
                 {
                     // TRAN_NUMBER watermark is the incremental cursor; also pad by
                     // modify date. DateTimeModified is UK local time, so convert UTC → UK first.
-                    var since2 = since ?? readStart.AddDays(-1);
+                    var sinceUtc = since ?? readStart.AddDays(-1);
                     // With only a TRAN_NUMBER watermark, the date falls back to one day before
                     // readStart. The 5-minute pad widens the window. For example, 12:00 UTC during
                     // UK summer time is 13:00 UK, so the query starts at 12:55.
-                    var sinceUk = SyncSchedule.UtcToUkLocal(since2).AddMinutes(-5);
+                    var sinceUk = SyncSchedule.UtcToUkLocal(sinceUtc).AddMinutes(-5);
                     _logger.LogInformation(
                         "Transactions incremental: modified since {Since:yyyy-MM-dd HH:mm:ss} (UK) or TRAN_NUMBER above {Above}",
                         sinceUk, above?.ToString() ?? "(none yet)");
