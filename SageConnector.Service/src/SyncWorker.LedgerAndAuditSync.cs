@@ -91,7 +91,7 @@ public partial class SyncWorker : BackgroundService
                         "invoice_allocations", result.Success, rows.Count,
                         result.Success ? null : string.Join("; ", result.Errors), null);
                     // The result goes to the parent before this check, so the parent hears of a
-                    // failure too. Returning here skips 109, leaving the sentinel unadvanced.
+                    // failure too. Returning here skips the sentinel record below, leaving it unadvanced.
                     if (!result.Success)
                     {
                         _logger.LogError(
@@ -269,7 +269,7 @@ public partial class SyncWorker : BackgroundService
                     await _socketService.SendSyncResultAsync(
                         "sales_delivery_addresses", result.Success, addresses.Count,
                         result.Success ? null : string.Join("; ", result.Errors), null);
-                    // Returning before 290 leaves the sentinel unadvanced, so the next incremental
+                    // Returning before the sentinel record leaves it unadvanced, so the next incremental
                     // pass rereads these addresses.
                     if (!result.Success)
                     {
@@ -340,7 +340,7 @@ public partial class SyncWorker : BackgroundService
                     await _socketService.SendSyncResultAsync(
                         "purchase_delivery_addresses", result.Success, addresses.Count,
                         result.Success ? null : string.Join("; ", result.Errors), null);
-                    // Returning before 357 leaves the sentinel unadvanced, so the next incremental
+                    // Returning before the sentinel record leaves it unadvanced, so the next incremental
                     // pass rereads these addresses.
                     if (!result.Success)
                     {
@@ -591,7 +591,7 @@ public partial class SyncWorker : BackgroundService
             var failed = false;
             var scanTo = Math.Max(sageMaxKey, serverBands.MaxKey);
             // Bands are fixed 10,000-row ranges starting at 0. They must use the same width asked
-            // of the server at 519, because server bands are looked up by their Lo. For example,
+            // of the server above, because server bands are looked up by their Lo. For example,
             // with a Sage max key of 25,000 and a mirror max key of 18,000, scanTo is 25,000, so
             // bands 0..10000, 10000..20000 and 20000..30000 are checked. No band beyond both max
             // keys is ever visited.

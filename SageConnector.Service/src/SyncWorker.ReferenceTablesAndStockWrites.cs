@@ -12,7 +12,7 @@ using System.Text.Json;
 namespace SageConnector.Service;
 
 /// <summary>
-/// Background worker that synchronizes data between Sage 50 and the registry.
+/// Background worker that synchronizes data between Sage 50 and the backend.
 /// </summary>
 public partial class SyncWorker : BackgroundService
 {
