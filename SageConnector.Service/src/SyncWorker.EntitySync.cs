@@ -378,7 +378,7 @@ public partial class SyncWorker : BackgroundService
             // selects type 0.
             int wantedType = target == "product" ? 2 : 0;
             // Alerts have no sentinel. Every call reads and sends the full set of the wanted type.
-            var alerts = _sageService.GetCustomAlerts().Where(a => (int)a.Type == wantedType).ToList();
+            var alerts = _sageService.GetCustomAlerts().Where(a => a.Type == wantedType).ToList();
 
             // Sent even when the list is empty, so the web receives an empty set for this target.
             await _socketService.SendSyncDataAsync(syncType, alerts);
