@@ -34,7 +34,7 @@ public partial class SyncWorker : BackgroundService
     /// This set is static and shared by every instance. Keys that differ only in case count as the
     /// same entry.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> _referenceSyncsInFlight =
+    private static readonly HashSet<string> _referenceSyncsInFlight =
         new(StringComparer.OrdinalIgnoreCase);
 
     private static readonly TimeSpan VatAuditOverlap = TimeSpan.FromHours(2);
@@ -121,7 +121,7 @@ public partial class SyncWorker : BackgroundService
                 {
                     _logger.LogWarning(
                         "SDO: carrying on an earlier process's session trouble: {N} restart(s) so far, given up {GaveUp}, retries after giving up {Retries}/{Max}, stopped {Stopped}",
-                        health.EpisodeRestarts, health.GaveUp, health.RetriesAfterGiveUp, 4, health.Stopped);
+                        health.EpisodeRestarts, health.GaveUp, health.RetriesAfterGiveUp, SdoSessionHealth.MaxRetriesAfterGiveUp, health.Stopped);
                 }
             }
             else if (saved != null && (saved.GaveUp || saved.EpisodeRestarts > 0))
